@@ -1,0 +1,7 @@
+namespace Paprika.Exporters
+{
+	/// <summary>
+	/// The formats recipes can be exported to.
+	/// </summary>
+	public enum ExportType { Paprikarecipes, HTML }
+}
