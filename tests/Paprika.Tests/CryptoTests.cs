@@ -1,0 +1,21 @@
+using Paprika.Utils;
+using Xunit;
+
+namespace Paprika.Tests
+{
+    /// <summary>
+    /// The sync token is kept with Crypto (log in, then start again logged in).
+    /// </summary>
+    public class CryptoTests
+    {
+        [Fact]
+        public void EncryptedTextDecryptsWithTheSamePassphraseOnly()
+        {
+            var cipher = Crypto.Encrypt("token-123", "user@example.com");
+
+            Assert.NotEqual("token-123", cipher);
+            Assert.Equal("token-123", Crypto.Decrypt(cipher, "user@example.com"));
+            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Crypto.Decrypt(cipher, "other@example.com"));
+        }
+    }
+}
