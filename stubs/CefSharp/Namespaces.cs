@@ -1,0 +1,4 @@
+// Stand-in for CefSharp: the namespaces the program imports.
+namespace CefSharp
+{
+}
