@@ -1,4 +1,0 @@
-// Stand-in for CefSharp: the namespaces the program imports.
-namespace CefSharp
-{
-}

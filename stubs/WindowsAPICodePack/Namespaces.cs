@@ -1,4 +1,0 @@
-// Stand-in for Microsoft.WindowsAPICodePack: the namespaces the program imports.
-namespace Microsoft.WindowsAPICodePack.Dialogs
-{
-}
