@@ -276,7 +276,7 @@ namespace Paprika.Ingredients
                         currentToken = new StringBuilder();
                     }
                 }
-                else if (currentChar.Equals('-') || currentChar.Equals('ȓ'))
+                else if (currentChar.Equals('-') || currentChar.Equals('–'))
                 {
                     nextType = CharType.Hyphen;
                 }
