@@ -9,8 +9,6 @@ using Paprika.Utils;
 using System.Drawing.Imaging;
 using Paprika.Misc;
 using Newtonsoft.Json;
-using Telerik.Windows.Controls;
-using Paprika.Sync;
 using Devart.Data.SQLite.Entity;
 using System.Data.Entity.ModelConfiguration.Conventions;
 using System.Data.Entity.Infrastructure;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using Paprika.Data;
-using Paprika.Diagnostics;
 using Paprika.Misc;
-using Paprika.Recipe;
 using Paprika.Utils;
 
 namespace Paprika.Ingredients

@@ -13,8 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Paprika.Utils;
 using System.Collections.Concurrent;
-using Telerik.Windows.Controls;
-using Telerik.Windows.Data;
 
 namespace Paprika.Misc
 {

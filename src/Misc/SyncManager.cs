@@ -243,7 +243,7 @@ namespace Paprika.Misc
         {
             // An import cancels a running sync. When the import ends, a full sync runs if none is
             // running and automatic sync is on.
-            if (m.Status == ImportStatus.ImportStarting)
+            if (m.Status == ImportStatus.ImportStarted)
             {
                 if (this.IsRunning)
                 {

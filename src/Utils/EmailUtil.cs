@@ -17,7 +17,7 @@ namespace Paprika.Utils
         public string SmtpServer { get { return Properties.Settings.Default.SmtpServer; } }
         public int SmtpPort { get { return Properties.Settings.Default.SmtpPort; } }
         public string Username { get { return Properties.Settings.Default.SmtpUsername; } }
-        public string Password { get { return Properties.Settings.Default.SmtpPassword.Decrypt(); } }
+        public string Password { get { return StringUtil.Decrypt(Properties.Settings.Default.SmtpPassword); } }
         public bool UseSsl { get { return Properties.Settings.Default.SmtpUseSsl; } }
         public string FromEmailAddress { get { return Properties.Settings.Default.FromEmailAddress; } }
 
