@@ -30,7 +30,7 @@ namespace Paprika.Importers
                     {
                         using (Stream fileStream = entry.Open())
                         {
-                            recipeCount = ParseDocument(fileStream);
+                            recipeCount += ParseDocument(fileStream);
                         }
                     }
                 }

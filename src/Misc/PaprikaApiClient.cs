@@ -46,6 +46,7 @@ namespace Paprika.Misc
         /// </summary>
         public void SetUserAgent()
         {
+            httpClient.DefaultRequestHeaders.Remove("User-Agent");
             httpClient.DefaultRequestHeaders.Add("User-Agent", SystemUtil.UserAgent());
         }
 

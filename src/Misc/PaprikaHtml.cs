@@ -150,7 +150,7 @@ namespace Paprika.Misc
 
             String lastGroupLabel = null;
             foreach(ConsolidatedItem item in items) {
-                String groupLabel = showingAisles ? item.Aisle : item.RecipeName;
+                String groupLabel = showingAisles ? item.Aisle : item.RecipeTitle;
                 if (lastGroupLabel == null || !lastGroupLabel.Equals(groupLabel)) {
                     builder.AppendFormat("<h4>{0}</h4>", WebUtility.HtmlEncode(groupLabel));
                     lastGroupLabel = groupLabel;

@@ -228,7 +228,7 @@ namespace Paprika.Utils
             if (string.IsNullOrEmpty(source))
                 return source;
 
-            var regex = new Regex(@"");
+            var regex = new Regex(@"[\p{Cc}-[\t\n\r]]");
             return regex.Replace(source, "");
         }
 

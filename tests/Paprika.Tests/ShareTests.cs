@@ -73,14 +73,16 @@ namespace Paprika.Tests
             var yeast = new ConsolidatedItem { Name = "yeast", Aisle = "Baking", RecipeName = "Pizza" };
             var basil = new ConsolidatedItem { Name = "basil", Aisle = "Produce", RecipeName = "Pizza" };
             basil.Items.Add(new GroceryListItem { Purchased = true });
+            var salt = new ConsolidatedItem { Name = "salt", Aisle = "Produce" };
+            var soap = new ConsolidatedItem { Name = "soap", Aisle = "Produce" };
 
             Settings.Default.GroceryListAisles = true;
             var byAisle = PaprikaHtml.HtmlForGroceryList(new List<ConsolidatedItem> { flour, yeast, basil }, false);
             Settings.Default.GroceryListAisles = false;
-            var byRecipe = PaprikaHtml.HtmlForGroceryList(new List<ConsolidatedItem> { flour, yeast, basil }, false);
+            var byRecipe = PaprikaHtml.HtmlForGroceryList(new List<ConsolidatedItem> { flour, yeast, basil, salt, soap }, false);
 
             Assert.Contains("<h4>Baking</h4>&#9744; flour<br/>&#9744; yeast<br/><h4>Produce</h4>&#9746; basil<br/>", byAisle);
-            Assert.Contains("<h4>Bread</h4>&#9744; flour<br/><h4>Pizza</h4>&#9744; yeast<br/>&#9746; basil<br/>", byRecipe);
+            Assert.Contains("<h4>Bread</h4>&#9744; flour<br/><h4>Pizza</h4>&#9744; yeast<br/>&#9746; basil<br/><h4>My Items</h4>&#9744; salt<br/>&#9744; soap<br/>", byRecipe);
         }
     }
 }
