@@ -296,7 +296,7 @@ namespace Paprika.Misc
             }
         }
         
-        static string BASE_URL = "https://www.recipecloud.example/";
+        static string BASE_URL => Properties.Settings.Default.ApiBaseUrl;
         
         /// <summary>
         /// Central request path. A body or forcePost selects POST; otherwise the request is a GET.

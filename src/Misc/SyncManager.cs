@@ -50,9 +50,8 @@ namespace Paprika.Misc
             _reconnectTimer = new DispatcherTimer();
             _reconnectTimer.Tick += ReconnectTimerTick;
 
-            var url = "wss://www.recipesync.example/socket/";
+            var url = Settings.Default.SyncSocketUrl;
             _socket = new WebSocket(url);
-            _socket.WaitTime = new TimeSpan(0);
             _socket.OnMessage += OnMessage;
             _socket.OnError += OnError;
             _socket.OnClose += OnClose;

@@ -382,5 +382,41 @@ namespace Paprika.Properties {
                 this["RemindLater"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.recipecloud.example/")]
+        public string ApiBaseUrl {
+            get {
+                return ((string)(this["ApiBaseUrl"]));
+            }
+            set {
+                this["ApiBaseUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("wss://www.recipesync.example/socket/")]
+        public string SyncSocketUrl {
+            get {
+                return ((string)(this["SyncSocketUrl"]));
+            }
+            set {
+                this["SyncSocketUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.recipecloud.example/api/v1/update/")]
+        public string UpdateFeedUrl {
+            get {
+                return ((string)(this["UpdateFeedUrl"]));
+            }
+            set {
+                this["UpdateFeedUrl"] = value;
+            }
+        }
     }
 }
