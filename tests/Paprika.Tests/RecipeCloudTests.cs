@@ -133,6 +133,31 @@ namespace Paprika.Tests
         }
 
         [Fact]
+        public async Task RequestsCarryOneUserAgentAfterTheLicenceStateChanges()
+        {
+            var cloud = Cloud.Value;
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var address = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            Settings.Default.ApiBaseUrl = address;
+            var client = new PaprikaApiClient();
+            Settings.Default.ApiBaseUrl = cloud.BaseUrl;
+
+            client.SetUserAgent();
+            var request = listener.GetContextAsync();
+            var call = client.SubmitStatisticsAsync("install-1", "Windows", "os", "1.0.0", null, false, false);
+            var context = await request;
+            context.Response.Close();
+            listener.Stop();
+
+            Assert.Equal(SystemUtil.UserAgent(), context.Request.UserAgent);
+        }
+
+        [Fact]
         public async Task StatisticsReportStoresAndSendsAnInstallId()
         {
             var cloud = Cloud.Value;
