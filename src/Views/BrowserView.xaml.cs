@@ -24,6 +24,7 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
+using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace Paprika.Views
 {

@@ -99,7 +99,7 @@ namespace Paprika.Views
             // Check recipe limit
             if (!PurchaseManager.Shared.CheckRecipeLimit())
             {
-                new ActivationDialog(showDiscount: false, showRestore: true) { Owner = Window.GetWindow(this) }.Show();
+                new ActivationDialog(syncUnavailable: false, recipeLimit: true) { Owner = Window.GetWindow(this) }.Show();
                 return;
             }
             

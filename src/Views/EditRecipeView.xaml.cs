@@ -158,7 +158,7 @@ namespace Paprika.Views
             if (newRecipe && !PurchaseManager.Shared.CheckRecipeLimit())
             {
                 // Recipe limit reached, show purchase popup
-                new ActivationDialog(showDiscount: false, showRestore: true) { Owner = Window.GetWindow(this) }.Show();
+                new ActivationDialog(syncUnavailable: false, recipeLimit: true) { Owner = Window.GetWindow(this) }.Show();
                 return;
             }
 
@@ -255,7 +255,7 @@ namespace Paprika.Views
             // Sent only after SaveChanges returns. An exception there skips this message and
             // RecipeEdited.
             MessengerUtil.SendEntityUpdated(Messenger.Default, "recipes", recipe,
-                newRecipe ? ChangeType.Insert : ChangeType.Modify, ChangeSource.UI);
+                newRecipe ? ChangeType.Add : ChangeType.Update, ChangeSource.UI);
             
 			// Tell the delegate
             if (RecipeEdited != null)

@@ -169,7 +169,7 @@ namespace Paprika.Views {
 
       MenuUtil.Clear(contextMenu);
 
-      MenuUtil.AddItem(contextMenu, "Paste", this.PasteClicked, null, enabled: Clipboard.ContainsData(Meal.ClipboardKey));
+      MenuUtil.AddItem(contextMenu, "Paste", this.PasteClicked, null, isEnabled: Clipboard.ContainsData(Meal.ClipboardKey));
     }
 
     private void CellContextMenuOpened(object sender, RoutedEventArgs e) {

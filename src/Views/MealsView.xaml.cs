@@ -80,7 +80,7 @@ namespace Paprika.Views {
 
     private void PrintClicked(object sender, RadRoutedEventArgs e) {
       this.Dispatcher.BeginInvoke(new Action(() => {
-        var html = PaprikaHtml.HtmlForMeals(mealDayView.Meals);
+        var html = PaprikaHtml.HtmlForMeals(mealDayView.Meals, false);
         Printer.Shared.PrintHtml(html);
       }));
     }
@@ -91,8 +91,8 @@ namespace Paprika.Views {
       string subject = string.Format("{0} ({1})",
         "Meal Plan",
         PaprikaHtml.DateRangeForMeals(meals));
-      // Inline styles are used for the e-mail copy of the HTML.
-      var html = PaprikaHtml.HtmlForMeals(meals, inlineStyles: true);
+      // The e-mail copy of the HTML carries the signature.
+      var html = PaprikaHtml.HtmlForMeals(meals, includeSignature: true);
       var dialog = new EmailDialog();
       dialog.Subject = subject;
       dialog.Html = html;

@@ -1,6 +1,5 @@
 using Paprika.Base;
 using Paprika.Data;
-using Paprika.DataMigration;
 using Paprika.Popups;
 using System;
 using System.Collections.Generic;

@@ -356,7 +356,7 @@ namespace Paprika.Views
         {
             var dialog = new IngredientScaleDialog();
             dialog.Owner = Window.GetWindow(this);
-            dialog.InitialScale = _CurrentRecipe.ScaledFraction.PrintFraction();
+            dialog.InitialScale = IngredientParser.PrintFraction(_CurrentRecipe.ScaledFraction);
 
             if (dialog.ShowDialog() == true)
             {
@@ -558,7 +558,7 @@ namespace Paprika.Views
             favoritesButton.IsChecked = CurrentRecipe.OnFavorites;
 
             // Without an explicit Source, a name derived from SourceUrl is shown instead.
-            string source = string.IsNullOrWhiteSpace(CurrentRecipe.Source) ? CurrentRecipe.SourceUrl.GetSource() : CurrentRecipe.Source;
+            string source = string.IsNullOrWhiteSpace(CurrentRecipe.Source) ? StringUtil.GetSource(CurrentRecipe.SourceUrl) : CurrentRecipe.Source;
 
             if (string.IsNullOrWhiteSpace(source))
             {
@@ -623,7 +623,7 @@ namespace Paprika.Views
             IngredientsWebView.Visibility = Visibility.Hidden;
 
             // load in the html
-            string html = _CurrentRecipe.ScaledIngredients.IngredientsForString().BodyWithString();
+            string html = PaprikaHtml.BodyWithString(PaprikaHtml.IngredientsForString(_CurrentRecipe.ScaledIngredients));
             // The random query string gives every load a distinct URL, so each reload is a new
             // navigation rather than the previous page.
             IngredientsWebView.LoadHtml(html, "http://paprika/recipe/ingredients?" + _random.Next());
@@ -638,7 +638,7 @@ namespace Paprika.Views
             DirectionsWebView.Visibility = Visibility.Hidden;
 
             // load in the html
-            string html = _CurrentRecipe.Directions.DirectionsForString(_CurrentRecipe.Notes, _CurrentRecipe.NutritionalInfo).BodyWithString();
+            string html = PaprikaHtml.BodyWithString(PaprikaHtml.DirectionsForString(_CurrentRecipe.Directions, _CurrentRecipe.Notes, _CurrentRecipe.NutritionalInfo));
             DirectionsWebView.LoadHtml(html, "http://paprika/recipe/directions?" + _random.Next());
         }
 
@@ -648,7 +648,7 @@ namespace Paprika.Views
 
             var scale = _CurrentRecipe.ScaledFraction;
             // A null scale is shown as "1", giving "Scale 1x".
-            var scaleFormatted = (scale != null) ? scale.PrintFraction() : "1";
+            var scaleFormatted = (scale != null) ? IngredientParser.PrintFraction(scale) : "1";
             scaleButton.Content = string.Format("{0} {1}x", "Scale", scaleFormatted);
         }
 

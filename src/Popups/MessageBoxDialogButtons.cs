@@ -1,0 +1,7 @@
+namespace Paprika.Popups
+{
+	/// <summary>
+	/// The button that closed a MessageBoxDialog.
+	/// </summary>
+	public enum MessageBoxDialogButtons { FirstButton, SecondButton, CancelButton }
+}
