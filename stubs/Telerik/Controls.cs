@@ -30,17 +30,23 @@ namespace Telerik.Windows
 namespace Telerik.Windows.Controls
 {
     /// <summary>
-    /// Finds the nearest visual ancestor of a type.
+    /// Finds the nearest ancestor of a type: visual parents, and logical ones for text elements.
     /// </summary>
     public static class ParentOfTypeExtensions
     {
         public static T ParentOfType<T>(this DependencyObject element) where T : DependencyObject
         {
-            for (var parent = VisualTreeHelper.GetParent(element); parent != null; parent = VisualTreeHelper.GetParent(parent))
+            for (var parent = GetParent(element); parent != null; parent = GetParent(parent))
             {
                 if (parent is T) return (T)parent;
             }
             return null;
+        }
+
+        private static DependencyObject GetParent(DependencyObject element)
+        {
+            if (element == null) return null;
+            return element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
         }
     }
 

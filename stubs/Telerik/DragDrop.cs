@@ -102,7 +102,7 @@ namespace Telerik.Windows.DragDrop.Commands
 
 namespace Telerik.Windows.Controls.TreeView
 {
-    public enum DropAction { Move, Copy, Delete, None }
+    public enum DropAction { Move, None }
 
     public enum DropPosition { Before, Inside, After }
 
