@@ -124,6 +124,7 @@ namespace Paprika
 
             // Set the migrator configuration to utilize for migrating the database when needed
             System.Data.Entity.Database.SetInitializer(new System.Data.Entity.MigrateDatabaseToLatestVersion<PaprikaContext, Configuration>());
+            System.Data.Entity.Database.SetInitializer<IngredientContext>(null);
             
             Console.WriteLine("Initializing Database...");
             // Passing false runs the initializer, and so any pending migrations, only if it has

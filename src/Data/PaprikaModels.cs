@@ -66,8 +66,8 @@ namespace Paprika.Data {
             var endOfDay = DateUtil.EndOfDay(date);
 
             // Returns one past the highest OrderFlag among that day's meals. Flags 0, 1 and 3 give
-            // 4.
-            return Meals.Where(m => m.Date >= startOfDay && m.Date <= endOfDay).Select(m => m.OrderFlag).Max() + 1;
+            // 4; an empty day gives 1.
+            return (Meals.Where(m => m.Date >= startOfDay && m.Date <= endOfDay).Select(m => (int?)m.OrderFlag).Max() ?? 0) + 1;
         }
 
         /// <summary>

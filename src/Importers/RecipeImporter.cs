@@ -104,7 +104,7 @@ namespace Paprika.Importers
                 category.Name = trimmed;
                 // A new category sorts after the last one: the largest OrderFlag among non-deleted
                 // categories without a parent, plus one.
-                category.OrderFlag = context.RecipeCategories.Where(c => c.Parent == null && c.Status != "deleted").Select(c => c.OrderFlag).Max() + 1;
+                category.OrderFlag = (context.RecipeCategories.Where(c => c.Parent == null && c.Status != "deleted").Select(c => (int?)c.OrderFlag).Max() ?? 0) + 1;
                 context.RecipeCategories.Add(category);
                 context.SaveChanges();
             }
