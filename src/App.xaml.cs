@@ -14,6 +14,7 @@ using Telerik.Windows.Input.Touch;
 using Telerik.Windows.Automation.Peers;
 using HockeyApp;
 using wyDay.TurboActivate;
+using Configuration = Paprika.Migrations.Configuration;
 
 namespace Paprika
 {
