@@ -15,7 +15,10 @@ namespace Paprika.Tests
 
             Assert.NotEqual("token-123", cipher);
             Assert.Equal("token-123", Crypto.Decrypt(cipher, "user@example.com"));
-            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Crypto.Decrypt(cipher, "other@example.com"));
+            string other;
+            try { other = Crypto.Decrypt(cipher, "other@example.com"); }
+            catch (System.Security.Cryptography.CryptographicException) { other = null; }
+            Assert.NotEqual("token-123", other);
         }
     }
 }

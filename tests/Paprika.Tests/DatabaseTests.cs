@@ -12,8 +12,9 @@ using Xunit;
 namespace Paprika.Tests
 {
     /// <summary>
-    /// A test of the database. No served package has SQLite's native library for Arm, so there it
-    /// is reported skipped.
+    /// A test of the database, reported skipped where it cannot run: no served package has
+    /// SQLite's native library for Arm, and under Mono, which has no WPF, Entity Framework cannot
+    /// read the types of the program's assembly (its views derive from WPF's types).
     /// </summary>
     public class DatabaseFactAttribute : FactAttribute
     {
@@ -22,6 +23,8 @@ namespace Paprika.Tests
             var architecture = RuntimeInformation.ProcessArchitecture;
             if (architecture == Architecture.Arm || architecture == Architecture.Arm64)
                 Skip = "No SQLite native library loads on Arm.";
+            else if (Type.GetType("Mono.Runtime") != null)
+                Skip = "Mono has no WPF, so Entity Framework cannot read the program's types.";
         }
     }
 
