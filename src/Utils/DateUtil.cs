@@ -42,7 +42,7 @@ namespace Paprika.Utils
         }
 
         /// <summary>
-        /// Week starts follow the current culture and fall at midnight.
+        /// Week starts follow the WeekStartDay setting and fall at midnight.
         /// </summary>
         public static DateTime NextWeekStartDay(this DateTime date)
         {
@@ -56,11 +56,11 @@ namespace Paprika.Utils
 
         /// <summary>
         /// Returns the first day of the week that the specified
-        /// date is in using the current culture. 
+        /// date is in, the week starting on the WeekStartDay setting (0 is Sunday).
         /// </summary>
         public static DateTime FirstDayOfWeek(this DateTime date)
         {
-            DayOfWeek firstDay = CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
+            DayOfWeek firstDay = (DayOfWeek)Paprika.Properties.Settings.Default.WeekStartDay;
 
             // gets the first week day on or before the date, so we could end up with the date we've received if it's already the 
             // first day of the week
@@ -74,7 +74,7 @@ namespace Paprika.Utils
 
         /// <summary>
         /// Returns the last day of the week that the specified
-        /// date is in using the current culture. 
+        /// date is in.
         /// </summary>
         public static DateTime LastDayOfWeek(this DateTime date)
         {
@@ -82,7 +82,7 @@ namespace Paprika.Utils
         }
 
         /// <summary>
-        /// Seven consecutive midnights, starting at the culture's first day of the week.
+        /// Seven consecutive midnights, starting at the first day of the week.
         /// </summary>
         public static List<DateTime> GetDaysInWeek(this DateTime date)
         {

@@ -84,7 +84,7 @@ namespace Paprika.Views
 		public void ViewWillDisappearInRecipeContainer()
 		{
 			base.ViewWillDisappear();
-			categoriesTreeView.ViewWillAppear();
+			categoriesTreeView.ViewWillDisappear();
             recipesView.ViewWillDisappear();
         }
 		#endregion

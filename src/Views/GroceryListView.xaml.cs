@@ -167,7 +167,7 @@ namespace Paprika.Views {
 			var radioButton = sender as System.Windows.Controls.RadioButton;
 			// Checked fires for the initially checked button while the XAML loads, before gridView
 			// is set; the guard skips that call. Tag holds the filter's enum value as text: "0"
-			// All, "1" To Buy, "2" Purchased.
+			// All, "1" Purchased, "2" To Buy.
 			if (gridView != null) {
 				FilterType = (GroceryListFilterType) int.Parse((string) radioButton.Tag);
 			}

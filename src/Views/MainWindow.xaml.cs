@@ -77,8 +77,8 @@ namespace Paprika.Views
 
         protected override void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            DataContext = this;
             ConstructMainMenu();
+            DataContext = this;
             this.treeView.Focus();
 
             _notificationTimer = new DispatcherTimer();

@@ -197,7 +197,12 @@ namespace Telerik.Windows.Controls
         public ImageSource DefaultImageSrc { get; set; }
         public ImageSource SelectedImageSrc { get; set; }
         public bool IsDragOver { get; set; }
-        public bool IsInEditMode { get; set; }
+
+        public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register("IsInEditMode", typeof(bool), typeof(RadTreeViewItem));
+        public bool IsInEditMode { get { return (bool)GetValue(IsInEditModeProperty); } set { SetValue(IsInEditModeProperty, value); } }
+
+        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(RadTreeViewItem));
+        public bool? IsChecked { get { return (bool?)GetValue(IsCheckedProperty); } set { SetValue(IsCheckedProperty, value); } }
 
         public void BeginEdit()
         {
