@@ -36,7 +36,7 @@ namespace Paprika.Tests
     [Collection("Database")]
     public class DatabaseTests
     {
-        private static readonly Lazy<PaprikaContext> Main = new Lazy<PaprikaContext>(() =>
+        internal static readonly Lazy<PaprikaContext> Main = new Lazy<PaprikaContext>(() =>
         {
             var databaseDir = Path.Combine(Path.GetTempPath(), "paprika-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(databaseDir);

@@ -19,8 +19,6 @@ namespace Paprika.Tests
     /// <summary>
     /// Account, sync, licence and statistics calls through the program's API client, against the
     /// recipe cloud stand-in started once on free loopback ports, with the settings pointed at it.
-    /// SyncManager.LogIn clears the sync statuses in the database, so its test waits for the
-    /// database.
     /// </summary>
     public class RecipeCloudTests
     {
@@ -155,6 +153,27 @@ namespace Paprika.Tests
             listener.Stop();
 
             Assert.Equal(SystemUtil.UserAgent(), context.Request.UserAgent);
+        }
+
+        [DatabaseFact]
+        public void LogInWithManualSyncStoresTheAccountAndClearsTheSyncStatuses()
+        {
+            var cloud = Cloud.Value;
+            var context = DatabaseTests.Main.Value;
+            context.SyncStatuses.Add(new SyncStatus { Name = "recipes", Revision = 7 });
+            context.SaveChanges();
+            Settings.Default.AccountEmail = "";
+            Settings.Default.SyncUpdate = "Manually";
+            var syncManager = new SyncManager();
+            syncManager.Initialize();
+
+            syncManager.LogIn("cook@example.com", null, "token-1");
+
+            Assert.True(syncManager.IsLoggedIn);
+            Assert.Equal("cook@example.com", Settings.Default.AccountEmail);
+            Assert.Equal("token-1", Crypto.Decrypt(Settings.Default.SyncToken, "SYNC_TOKEN_ENCRYPTION_KEY"));
+            Assert.Empty(context.SyncStatuses.ToList());
+            syncManager.LogOut();
         }
 
         [Fact]
