@@ -4,8 +4,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace CefSharp
@@ -133,15 +131,8 @@ namespace CefSharp
         {
         }
 
-        /// <summary>
-        /// Registers the html as the page at url with the browser's
-        /// <see cref="DefaultResourceHandlerFactory"/>, then loads url.
-        /// </summary>
         public static bool LoadHtml(this IWebBrowser browser, string html, string url)
         {
-            var factory = browser.ResourceHandlerFactory as DefaultResourceHandlerFactory;
-            if (factory != null)
-                factory.Handlers[url] = ResourceHandler.FromString(html);
             browser.Load(url);
             return true;
         }
@@ -168,25 +159,9 @@ namespace CefSharp
     {
     }
 
-    /// <summary>
-    /// Serves the pages registered by url (<see cref="WebBrowserExtensions.LoadHtml"/>).
-    /// </summary>
     public class DefaultResourceHandlerFactory : IResourceHandlerFactory
     {
-        public ConcurrentDictionary<string, ResourceHandler> Handlers { get; } = new ConcurrentDictionary<string, ResourceHandler>();
-    }
-
-    /// <summary>
-    /// The content of one registered page.
-    /// </summary>
-    public class ResourceHandler
-    {
-        public Stream Stream { get; set; }
-
-        public static ResourceHandler FromString(string text)
-        {
-            return new ResourceHandler { Stream = new MemoryStream(Encoding.UTF8.GetBytes(text)) };
-        }
+        public ConcurrentDictionary<string, object> Handlers { get; } = new ConcurrentDictionary<string, object>();
     }
 
     public interface IBrowser

@@ -22,6 +22,13 @@ namespace Telerik.Windows
     /// </summary>
     public class RadRoutedEventArgs : RoutedEventArgs
     {
+        public RadRoutedEventArgs()
+        {
+        }
+
+        public RadRoutedEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source)
+        {
+        }
     }
 
     public delegate void RadRoutedEventHandler(object sender, RadRoutedEventArgs e);
@@ -101,6 +108,12 @@ namespace Telerik.Windows.Controls
 
         public bool IsSeparator { get; set; }
 
+        protected override void OnClick()
+        {
+            base.OnClick();
+            Click?.Invoke(this, new RadRoutedEventArgs(ClickEvent, this));
+        }
+
         /// <summary>
         /// The menu or context menu at the root of this item's menu.
         /// </summary>
@@ -144,6 +157,11 @@ namespace Telerik.Windows.Controls
 
         public event RadRoutedEventHandler ItemClick;
 
+        public RadContextMenu()
+        {
+            AddHandler(MenuItem.ClickEvent, new RoutedEventHandler((sender, e) => ItemClick?.Invoke(this, new RadRoutedEventArgs(e.RoutedEvent, e.OriginalSource))));
+        }
+
         /// <summary>
         /// The element of a type under the mouse in the element the menu opened on, or null.
         /// </summary>
@@ -156,12 +174,20 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A tree view. Members WPF's TreeView lacks or types otherwise are plain: SelectedItem is
-    /// settable here and is not the base selection.
+    /// A tree view. Members WPF's TreeView lacks or types otherwise are plain. SelectedItem is
+    /// the base selection; setting it selects a top-level item whose container exists.
     /// </summary>
     public class RadTreeView : System.Windows.Controls.TreeView
     {
-        public new object SelectedItem { get; set; }
+        public new object SelectedItem
+        {
+            get { return base.SelectedItem; }
+            set
+            {
+                var container = value == null ? null : ItemContainerGenerator.ContainerFromItem(value) as TreeViewItem;
+                if (container != null) container.IsSelected = true;
+            }
+        }
         public DataTemplate ItemEditTemplate { get; set; }
         public bool IsDragDropEnabled { get; set; }
         public bool IsEditable { get; set; }
@@ -180,6 +206,13 @@ namespace Telerik.Windows.Controls
 
         public void BringItemIntoView(object item)
         {
+        }
+
+        protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<object> e)
+        {
+            base.OnSelectedItemChanged(e);
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent,
+                e.OldValue == null ? new object[0] : new[] { e.OldValue }, e.NewValue == null ? new object[0] : new[] { e.NewValue }));
         }
 
         protected override DependencyObject GetContainerForItemOverride()
@@ -260,6 +293,12 @@ namespace Telerik.Windows.Controls
     public class RadTabControl : TabControl
     {
         public new event RadSelectionChangedEventHandler SelectionChanged;
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            SelectionChanged?.Invoke(this, new RadSelectionChangedEventArgs(e.RoutedEvent, e.RemovedItems, e.AddedItems));
+        }
     }
 
     public class RadTabItem : TabItem

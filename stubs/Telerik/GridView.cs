@@ -14,8 +14,17 @@ using Telerik.Windows.Data;
 
 namespace Telerik.Windows.Controls
 {
+    /// <summary>
+    /// A grid whose items sit in a GridViewScrollViewer, as the program's code looks it up.
+    /// </summary>
     public class RadGridView : GridViewDataControl
     {
+        public RadGridView()
+        {
+            var scrollViewer = new FrameworkElementFactory(typeof(GridViewScrollViewer));
+            scrollViewer.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+            Template = new ControlTemplate(typeof(RadGridView)) { VisualTree = scrollViewer };
+        }
     }
 
     /// <summary>

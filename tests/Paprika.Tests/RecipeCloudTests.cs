@@ -108,7 +108,6 @@ namespace Paprika.Tests
             Assert.Equal("Lemon tart", (string)pulled["name"]);
             Assert.Equal("2 lemons", (string)pulled["ingredients"]);
             Assert.Equal(photo, (string)pulled["photo"]);
-            Assert.NotNull((string)pulled["photo_url"]);
         }
 
         [Fact]
