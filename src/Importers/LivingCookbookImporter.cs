@@ -115,7 +115,7 @@ namespace Paprika.Importers
                                     case "RecipeImage":
                                         {
                                             // only import image if we don't have one (probably not possible, but just in case...)
-                                            if (data.GetValueOrDefault("photo") == null)
+                                            if (image == null)
                                             {
                                                 image = ParseImage(reader);
                                             }

@@ -34,7 +34,7 @@ namespace Paprika.Importers
             List<string> categories = null;
             List<string> notes = null;
 
-            foreach (var line in File.ReadLines(filename))
+            foreach (var line in File.ReadLines(filename, Encoding.GetEncoding("ISO-8859-1")))
             {
                 // State invariants:
                 // data, ingredients, directions, categories != null always

@@ -68,8 +68,9 @@ namespace Paprika.Misc
                 importer = new LivingCookbookFdxzImporter();
             }
 
-            // Import-finished is sent even if parsing throws. Recipe and category updates are sent
-            // only when at least one recipe was imported.
+            // Recipe and category updates and import-finished are sent whenever the import ends,
+            // also when parsing throws (the recipe limit, a cancel, a failure) after some recipes
+            // and their categories were saved.
             int count = 0;
             if (importer != null) {
                 importer.MainThreadDispatcher = MainThreadDispatcher;
@@ -79,11 +80,9 @@ namespace Paprika.Misc
                     MessengerUtil.SendImportStarted(Messenger.Default);
                     importer.ProgressUpdated += importer_ProgressUpdated;
                     count = importer.ParseFile(filename);
-                    if (count > 0) {
-                        MessengerUtil.SendEntityUpdated(Messenger.Default, "recipes", ChangeSource.Import);
-                        MessengerUtil.SendEntityUpdated(Messenger.Default, "categories", ChangeSource.Import);
-                    }
                 } finally {
+                    MessengerUtil.SendEntityUpdated(Messenger.Default, "recipes", ChangeSource.Import);
+                    MessengerUtil.SendEntityUpdated(Messenger.Default, "categories", ChangeSource.Import);
                     MessengerUtil.SendImportFinished(Messenger.Default);
                 }
             } else {

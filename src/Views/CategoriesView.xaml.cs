@@ -1,5 +1,5 @@
 using System;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using Paprika.Base;
 using Paprika.Billing;
 using Paprika.Data;

@@ -20,7 +20,7 @@ using Paprika.Popups;
 using Paprika.Properties;
 using Paprika.Utils;
 using Paprika.Windows.Utils;
-using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using HockeyApp;
 using Telerik.Windows;

@@ -1,9 +1,14 @@
 // Stand-in for CefSharp (the Chromium browser engine for .NET), the API of its 57-71 releases:
-// the types and members the program calls. It loads nothing and renders nothing: a load of a page
-// completes at once with an empty page, and scripts return empty responses.
+// the types and members the program calls. It keeps the page it is given, the HTML handed to
+// LoadHtml or the page Load fetches over HTTP(S), and answers document.documentElement.outerHTML
+// with it; it runs no script and renders nothing, so any other script gets an empty string and
+// the page's laid-out height is 0.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace CefSharp
@@ -105,8 +110,55 @@ namespace CefSharp
     }
 
     /// <summary>
+    /// A browser that holds a page: its HTML, and the address it came from.
+    /// </summary>
+    internal interface IPageBrowser : IWebBrowser
+    {
+        string Html { get; }
+
+        /// <summary>
+        /// Holds html as the page at address and raises the browser's load events.
+        /// </summary>
+        void ShowPage(string address, string html);
+    }
+
+    /// <summary>
+    /// Fetches the pages the browsers load.
+    /// </summary>
+    internal static class PageLoader
+    {
+        private static readonly HttpClient client = new HttpClient();
+
+        /// <summary>
+        /// Fetches the page at url and shows it in the browser, unless the browser has moved on
+        /// to another address meanwhile. A failed fetch shows an empty page.
+        /// </summary>
+        public static async void Load(IPageBrowser browser, string url)
+        {
+            var html = "";
+            try
+            {
+                html = await client.GetStringAsync(url).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+            }
+            if (browser.Address == url) browser.ShowPage(url, html);
+        }
+
+        /// <summary>
+        /// The text of the page's title element, or null.
+        /// </summary>
+        public static string Title(string html)
+        {
+            var match = Regex.Match(html ?? "", "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value).Trim() : null;
+        }
+    }
+
+    /// <summary>
     /// The browser's navigation and script calls. Navigation has no history here, and scripts
-    /// run nowhere.
+    /// run nowhere: only the page's HTML and its height, 0 as nothing is laid out, are known.
     /// </summary>
     public static class WebBrowserExtensions
     {
@@ -133,7 +185,7 @@ namespace CefSharp
 
         public static bool LoadHtml(this IWebBrowser browser, string html, string url)
         {
-            browser.Load(url);
+            ((IPageBrowser)browser).ShowPage(url, html);
             return true;
         }
 
@@ -143,12 +195,15 @@ namespace CefSharp
 
         public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script)
         {
-            return Task.FromResult(new JavascriptResponse());
+            object result = "";
+            if (script == "document.documentElement.outerHTML") result = ((IPageBrowser)browser).Html;
+            else if (script == "document.body.scrollHeight") result = 0;
+            return Task.FromResult(new JavascriptResponse { Result = result });
         }
     }
 
     /// <summary>
-    /// The result of a script: always empty here.
+    /// The result of a script.
     /// </summary>
     public class JavascriptResponse
     {

@@ -1,15 +1,18 @@
 // Stand-in for CefSharp.OffScreen (the Chromium browser without a window), the API of its 57-71
-// releases. It loads nothing and prints nothing: a load completes at once with an empty page.
+// releases. It holds the page it loads or is given and prints nothing.
 using System;
 
 namespace CefSharp.OffScreen
 {
     /// <summary>
     /// The window-less browser. Its browser is ready as soon as it exists, and
-    /// <see cref="Load"/> raises FrameLoadEnd for the main frame at once.
+    /// <see cref="Load"/> fetches the page and raises FrameLoadEnd for the main frame once it is
+    /// held.
     /// </summary>
-    public class ChromiumWebBrowser : IWebBrowser
+    public class ChromiumWebBrowser : IPageBrowser
     {
+        private string html = "";
+
         public event EventHandler BrowserInitialized;
         public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
 
@@ -27,6 +30,15 @@ namespace CefSharp.OffScreen
         public void Load(string url)
         {
             Address = url;
+            PageLoader.Load(this, url);
+        }
+
+        string IPageBrowser.Html { get { return html; } }
+
+        void IPageBrowser.ShowPage(string address, string html)
+        {
+            Address = address;
+            this.html = html;
             FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(MainFrame.Instance));
         }
     }

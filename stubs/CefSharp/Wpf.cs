@@ -1,6 +1,6 @@
 // Stand-in for CefSharp.Wpf (the Chromium browser as a WPF control), the API of its 57-71
-// releases: a control that XAML and panels can hold. It loads nothing and renders nothing: a load
-// completes at once with an empty page.
+// releases: a control that XAML and panels can hold. It holds the page it loads or is given and
+// renders nothing.
 using System;
 using System.Windows.Controls;
 
@@ -14,13 +14,14 @@ namespace CefSharp.Wpf
     }
 
     /// <summary>
-    /// The browser control. Its browser is ready as soon as it exists, and setting
-    /// <see cref="Address"/> (or <see cref="Load"/>) raises FrameLoadStart and FrameLoadEnd for
-    /// the main frame at once.
+    /// The browser control. Its browser is ready as soon as it exists. Setting
+    /// <see cref="Address"/> (or <see cref="Load"/>) raises FrameLoadStart for the main frame,
+    /// fetches the page, and raises FrameLoadEnd from the fetching thread once it is held.
     /// </summary>
-    public class ChromiumWebBrowser : Control, IWebBrowser
+    public class ChromiumWebBrowser : Control, IPageBrowser
     {
         private string address;
+        private string html = "";
 
         public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
         public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
@@ -43,7 +44,10 @@ namespace CefSharp.Wpf
 
         public bool CanGoForward { get { return false; } }
 
-        public string Title { get { return null; } }
+        /// <summary>
+        /// The title of the page held.
+        /// </summary>
+        public string Title { get { return PageLoader.Title(html); } }
 
         public string Address
         {
@@ -52,8 +56,17 @@ namespace CefSharp.Wpf
             {
                 address = value;
                 FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(MainFrame.Instance, value));
-                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(MainFrame.Instance));
+                PageLoader.Load(this, value);
             }
+        }
+
+        string IPageBrowser.Html { get { return html; } }
+
+        void IPageBrowser.ShowPage(string address, string html)
+        {
+            this.address = address;
+            this.html = html;
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(MainFrame.Instance));
         }
 
         public void Load(string url)
