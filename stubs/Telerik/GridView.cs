@@ -1,9 +1,15 @@
-// Stand-in for Telerik UI for WPF: the data grid (RadGridView), its columns, rows, cells and event
-// arguments. The grid is a WPF multi-selector; its descriptors are plain collections that nothing
-// applies, and it raises none of its own events.
+// Stand-in for Telerik UI for WPF: the data grid (RadGridView), its columns, commands, keyboard
+// handling and event arguments, on WPF's DataGrid. Each declared column becomes a DataGrid column;
+// the grid's filter, sort and group descriptors are applied to its items' view; header clicks,
+// cell edits, row edits, double-clicks and Enter raise the grid's own events; BeginInsert adds the
+// item AddingNewDataItem gives and edits it. Rows and cells are in GridViewRows.cs.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -15,33 +21,126 @@ using Telerik.Windows.Data;
 namespace Telerik.Windows.Controls
 {
     /// <summary>
-    /// A grid whose items sit in a GridViewScrollViewer, as the program's code looks it up.
+    /// The data grid the program's XAML declares.
     /// </summary>
     public class RadGridView : GridViewDataControl
     {
-        public RadGridView()
+    }
+
+    /// <summary>
+    /// A grid column, declared in XAML under RadGridView.Columns. The grid shows it through a
+    /// DataGrid column made when it is added; Header, Width and IsReadOnly set later reach that
+    /// column too, and Width reads back the width the user gave it.
+    /// </summary>
+    public class GridViewColumn : FrameworkContentElement
+    {
+        private static readonly DependencyProperty OwnerProperty = DependencyProperty.RegisterAttached(
+            "Owner", typeof(GridViewColumn), typeof(GridViewColumn));
+
+        private protected DataGridColumn dataGridColumn;
+        private object header;
+        private GridLength width;
+        private bool isReadOnly;
+
+        public object Header
         {
-            var scrollViewer = new FrameworkElementFactory(typeof(GridViewScrollViewer));
-            scrollViewer.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
-            Template = new ControlTemplate(typeof(RadGridView)) { VisualTree = scrollViewer };
+            get { return header; }
+            set
+            {
+                header = value;
+                if (dataGridColumn != null) dataGridColumn.Header = value;
+            }
+        }
+
+        public GridLength Width
+        {
+            get { return dataGridColumn == null ? width : ToGridLength(dataGridColumn.Width); }
+            set
+            {
+                width = value;
+                if (dataGridColumn != null) dataGridColumn.Width = ToDataGridLength(value);
+            }
+        }
+
+        public DataTemplate CellTemplate { get; set; }
+
+        public bool IsReadOnly
+        {
+            get { return isReadOnly; }
+            set
+            {
+                isReadOnly = value;
+                if (dataGridColumn != null) dataGridColumn.IsReadOnly = value;
+            }
+        }
+
+        /// <summary>
+        /// The stand-in offers no column filters, so there are none to clear.
+        /// </summary>
+        public void ClearFilters()
+        {
+        }
+
+        /// <summary>
+        /// The DataGrid column that shows this column, made on first use.
+        /// </summary>
+        internal DataGridColumn DataGridColumn
+        {
+            get
+            {
+                if (dataGridColumn == null)
+                {
+                    dataGridColumn = CreateDataGridColumn();
+                    dataGridColumn.SetValue(OwnerProperty, this);
+                    dataGridColumn.Header = header;
+                    dataGridColumn.Width = ToDataGridLength(width);
+                    dataGridColumn.IsReadOnly = isReadOnly;
+                    if (MemberPath != null) dataGridColumn.SortMemberPath = MemberPath;
+                }
+                return dataGridColumn;
+            }
+        }
+
+        /// <summary>
+        /// The property of the items this column shows, or null.
+        /// </summary>
+        internal virtual string MemberPath
+        {
+            get { return null; }
+        }
+
+        /// <summary>
+        /// A column whose cells are made from CellTemplate.
+        /// </summary>
+        internal virtual DataGridColumn CreateDataGridColumn()
+        {
+            return new DataGridTemplateColumn { CellTemplate = CellTemplate };
+        }
+
+        /// <summary>
+        /// The column a DataGrid column shows, or null for one the DataGrid generated itself.
+        /// </summary>
+        internal static GridViewColumn FromDataGridColumn(DataGridColumn column)
+        {
+            return (GridViewColumn)column.GetValue(OwnerProperty);
+        }
+
+        private static DataGridLength ToDataGridLength(GridLength length)
+        {
+            if (length.IsStar) return new DataGridLength(length.Value, DataGridLengthUnitType.Star);
+            return length.IsAbsolute ? new DataGridLength(length.Value, DataGridLengthUnitType.Pixel) : DataGridLength.Auto;
+        }
+
+        private static GridLength ToGridLength(DataGridLength length)
+        {
+            if (length.IsStar) return new GridLength(length.Value, GridUnitType.Star);
+            return length.IsAbsolute ? new GridLength(length.Value) : GridLength.Auto;
         }
     }
 
     /// <summary>
-    /// A grid column, declared in XAML under RadGridView.Columns.
+    /// A column bound to a property of the items through DataMemberBinding.
     /// </summary>
-    public class GridViewColumn : FrameworkContentElement
-    {
-        public object Header { get; set; }
-        public GridLength Width { get; set; }
-        public DataTemplate CellTemplate { get; set; }
-        public bool IsReadOnly { get; set; }
-
-        public void ClearFilters()
-        {
-        }
-    }
-
     public class GridViewBoundColumnBase : GridViewColumn
     {
         public Binding DataMemberBinding { get; set; }
@@ -50,19 +149,64 @@ namespace Telerik.Windows.Controls
         {
             return !IsReadOnly;
         }
+
+        internal override string MemberPath
+        {
+            get { return DataMemberBinding.Path.Path; }
+        }
     }
 
+    /// <summary>
+    /// A text cell bound to DataMemberBinding, editable unless IsReadOnly, or the CellTemplate
+    /// where one is given.
+    /// </summary>
     public class GridViewDataColumn : GridViewBoundColumnBase
     {
+        internal override DataGridColumn CreateDataGridColumn()
+        {
+            return CellTemplate == null ? new DataGridTextColumn { Binding = DataMemberBinding } : base.CreateDataGridColumn();
+        }
     }
 
+    /// <summary>
+    /// A cell that picks DataMemberBinding's value from ItemsSource.
+    /// </summary>
     public class GridViewComboBoxColumn : GridViewBoundColumnBase
     {
-        public System.Collections.IEnumerable ItemsSource { get; set; }
+        private IEnumerable itemsSource;
+
+        public IEnumerable ItemsSource
+        {
+            get { return itemsSource; }
+            set
+            {
+                itemsSource = value;
+                if (dataGridColumn != null) ((DataGridComboBoxColumn)dataGridColumn).ItemsSource = value;
+            }
+        }
+
+        internal override DataGridColumn CreateDataGridColumn()
+        {
+            return new DataGridComboBoxColumn { SelectedItemBinding = DataMemberBinding, ItemsSource = itemsSource };
+        }
     }
 
+    /// <summary>
+    /// A check box per row, bound both ways to whether the row is selected.
+    /// </summary>
     public class GridViewSelectColumn : GridViewColumn
     {
+        internal override DataGridColumn CreateDataGridColumn()
+        {
+            var checkBox = new FrameworkElementFactory(typeof(CheckBox));
+            checkBox.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            checkBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsSelected")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(DataGridRow), 1),
+                Mode = BindingMode.TwoWay
+            });
+            return new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = checkBox } };
+        }
     }
 
     public enum SortingState { None, Ascending, Descending }
@@ -71,9 +215,20 @@ namespace Telerik.Windows.Controls
 
     public enum GridViewClipboardCopyMode { None }
 
+    /// <summary>
+    /// The grid's commands, which run on the grid the key or call that executes them comes from.
+    /// </summary>
     public static class RadGridViewCommands
     {
+        /// <summary>
+        /// Commits the edit of the current row.
+        /// </summary>
         public static readonly RoutedUICommand CommitEdit = new RoutedUICommand("Commit Edit", "CommitEdit", typeof(RadGridViewCommands));
+
+        /// <summary>
+        /// Raises RowActivated for the current row.
+        /// </summary>
+        public static readonly RoutedUICommand ActivateRow = new RoutedUICommand("Activate Row", "ActivateRow", typeof(RadGridViewCommands));
     }
 
     public class GridViewBeginningEditRoutedEventArgs : RadRoutedEventArgs
@@ -85,6 +240,10 @@ namespace Telerik.Windows.Controls
         public GridViewEditOperationType EditOperationType { get; set; }
         public GridViewEditAction EditAction { get; set; }
         public object EditedItem { get; set; }
+
+        /// <summary>
+        /// The values of the columns' members when the row's edit began, by member name.
+        /// </summary>
         public IDictionary<string, object> OldValues { get; set; }
     }
 
@@ -101,49 +260,365 @@ namespace Telerik.Windows.Controls
 namespace Telerik.Windows.Controls.GridView
 {
     /// <summary>
-    /// The grid's base: the members the program calls on RadGridView.
+    /// The grid: a DataGrid whose rows are GridViewRows, inside a GridViewScrollViewer. Its
+    /// descriptors are applied to the view of its ItemsSource whenever they or the source change.
+    /// It raises BeginningEdit before a cell edit, RowEditEnded once a row edit has been committed
+    /// or cancelled, RowActivated on a row's double-click or the ActivateRow command, and Sorting
+    /// on a header click. Keys for which KeyboardCommandProvider gives commands run those commands;
+    /// other keys are the DataGrid's.
     /// </summary>
-    public abstract class GridViewDataControl : MultiSelector
+    public abstract class GridViewDataControl : DataGrid
     {
-        public ObservableCollection<GridViewColumn> Columns { get; } = new ObservableCollection<GridViewColumn>();
+        public static readonly new DependencyProperty SelectionModeProperty = DependencyProperty.Register(
+            "SelectionMode", typeof(SelectionMode), typeof(GridViewDataControl), new PropertyMetadata(SelectionMode.Single, OnSelectionModeChanged));
+
+        private static readonly ControlTemplate GridTemplate = CreateGridTemplate();
+        private static readonly DataTemplate GroupHeaderTemplate = CreateGroupHeaderTemplate();
+
+        private IDictionary<string, object> oldValues;
+        private GridViewClipboardCopyMode clipboardCopyMode;
+
+        protected GridViewDataControl()
+        {
+            Template = GridTemplate;
+            HeadersVisibility = DataGridHeadersVisibility.Column;
+            CanUserAddRows = false;
+            base.SelectionMode = DataGridSelectionMode.Single;
+            CanSelectMultipleItems = true;
+            GroupStyle.Add(new GroupStyle { HeaderTemplate = GroupHeaderTemplate });
+            Columns.CollectionChanged += ColumnsAdded;
+            FilterDescriptors.CollectionChanged += DescriptorsChanged;
+            SortDescriptors.CollectionChanged += DescriptorsChanged;
+            GroupDescriptors.CollectionChanged += DescriptorsChanged;
+            CommandBindings.Add(new CommandBinding(RadGridViewCommands.CommitEdit, (sender, e) => CommitEdit()));
+            CommandBindings.Add(new CommandBinding(RadGridViewCommands.ActivateRow,
+                (sender, e) => ActivateRow(ItemContainerGenerator.ContainerFromItem(CurrentItem) as GridViewRow)));
+        }
+
+        public new ObservableCollection<GridViewColumn> Columns { get; } = new ObservableCollection<GridViewColumn>();
         public FilterDescriptorCollection FilterDescriptors { get; } = new FilterDescriptorCollection();
         public ObservableCollection<ISortDescriptor> SortDescriptors { get; } = new ObservableCollection<ISortDescriptor>();
         public ObservableCollection<GroupDescriptor> GroupDescriptors { get; } = new ObservableCollection<GroupDescriptor>();
 
-        public bool AutoGenerateColumns { get; set; }
         public bool ShowGroupPanel { get; set; }
         public Visibility RowIndicatorVisibility { get; set; }
-        public SelectionMode SelectionMode { get; set; }
         public bool CanUserInsertRows { get; set; }
-        public bool CanUserDeleteRows { get; set; }
-        public bool IsReadOnly { get; set; }
         public GridViewClipboardPasteMode ClipboardPasteMode { get; set; }
-        public GridViewClipboardCopyMode ClipboardCopyMode { get; set; }
         public IKeyboardCommandProvider KeyboardCommandProvider { get; set; }
-        public GridViewCell CurrentCell { get; set; }
-        public object CurrentItem { get; set; }
 
-        public event EventHandler<GridViewBeginningEditRoutedEventArgs> BeginningEdit;
+        /// <summary>
+        /// Single lets a click select one row, Extended several with Ctrl and Shift, and in
+        /// Multiple a click toggles a row. In every mode the program may change SelectedItems.
+        /// </summary>
+        public new SelectionMode SelectionMode
+        {
+            get { return (SelectionMode)GetValue(SelectionModeProperty); }
+            set { SetValue(SelectionModeProperty, value); }
+        }
+
+        /// <summary>
+        /// None, the only mode the program sets, turns the DataGrid's copying off.
+        /// </summary>
+        public new GridViewClipboardCopyMode ClipboardCopyMode
+        {
+            get { return clipboardCopyMode; }
+            set
+            {
+                clipboardCopyMode = value;
+                base.ClipboardCopyMode = DataGridClipboardCopyMode.None;
+            }
+        }
+
+        /// <summary>
+        /// The cell of the DataGrid's current cell, or null when there is none or its row isn't
+        /// shown.
+        /// </summary>
+        public new GridViewCell CurrentCell
+        {
+            get
+            {
+                var current = base.CurrentCell;
+                var content = current.IsValid ? current.Column.GetCellContent(current.Item) : null;
+                return content == null ? null : content.ParentOfType<GridViewCell>();
+            }
+        }
+
+        public new event EventHandler<GridViewBeginningEditRoutedEventArgs> BeginningEdit;
         public event EventHandler<GridViewRowEditEndedEventArgs> RowEditEnded;
         public event EventHandler<RowEventArgs> RowActivated;
-        public event EventHandler<GridViewSortingEventArgs> Sorting;
+        public new event EventHandler<GridViewSortingEventArgs> Sorting;
         public event EventHandler<GridViewAddingNewEventArgs> AddingNewDataItem;
 
+        /// <summary>
+        /// Holds back the refresh of the items until the returned object is disposed. An open row
+        /// edit is committed first, since a WPF view can't defer while an item is being edited.
+        /// </summary>
         public IDisposable DeferRefresh()
         {
+            CommitItemEdit();
             return Items.DeferRefresh();
         }
 
+        /// <summary>
+        /// Re-reads the items: filters, sorts and groups them again.
+        /// </summary>
         public void Rebind()
         {
+            ApplyDescriptors();
         }
 
+        /// <summary>
+        /// Adds the item AddingNewDataItem sets in NewObject to the items and edits it.
+        /// </summary>
         public void BeginInsert()
         {
+            CommitItemEdit();
+            var e = new GridViewAddingNewEventArgs();
+            AddingNewDataItem?.Invoke(this, e);
+            var item = ((IEditableCollectionViewAddNewItem)Items).AddNewItem(e.NewObject);
+            ScrollIntoView(item);
+            UpdateLayout();
+            CurrentItem = item;
+            BeginEdit();
         }
 
-        public void BeginEdit()
+        /// <summary>
+        /// Edits the current cell; when the current row has no current cell that can be edited,
+        /// its first editable one.
+        /// </summary>
+        public new bool BeginEdit()
         {
+            if (CurrentColumn == null || CurrentColumn.IsReadOnly) CurrentColumn = base.Columns.First(c => !c.IsReadOnly);
+            return base.BeginEdit();
+        }
+
+        /// <summary>
+        /// Raises RowActivated for a row, if there is one.
+        /// </summary>
+        internal void ActivateRow(GridViewRow row)
+        {
+            if (row != null) RowActivated?.Invoke(this, new RowEventArgs { Row = row });
+        }
+
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new GridViewRow();
+        }
+
+        protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
+        {
+            base.OnItemsSourceChanged(oldValue, newValue);
+            ApplyDescriptors();
+        }
+
+        /// <summary>
+        /// Records the row's values when its edit begins, then raises BeginningEdit.
+        /// </summary>
+        protected override void OnBeginningEdit(DataGridBeginningEditEventArgs e)
+        {
+            base.OnBeginningEdit(e);
+            if (e.Cancel) return;
+            var item = e.Row.Item;
+            if (((IEditableCollectionView)Items).CurrentEditItem != item)
+            {
+                oldValues = new Dictionary<string, object>();
+                foreach (var member in Columns.Select(c => c.MemberPath).Where(m => m != null))
+                {
+                    oldValues[member] = Descriptors.ValueOf(item, member);
+                }
+            }
+            BeginningEdit?.Invoke(this, new GridViewBeginningEditRoutedEventArgs());
+        }
+
+        /// <summary>
+        /// Raises RowEditEnded once the DataGrid has finished ending the row's edit: only then have
+        /// the cells' values reached the item, and a new item its place among the others.
+        /// </summary>
+        protected override void OnRowEditEnding(DataGridRowEditEndingEventArgs e)
+        {
+            base.OnRowEditEnding(e);
+            if (e.Cancel) return;
+            var ended = new GridViewRowEditEndedEventArgs
+            {
+                EditOperationType = ((IEditableCollectionView)Items).CurrentAddItem == e.Row.Item ? GridViewEditOperationType.Insert : GridViewEditOperationType.Edit,
+                EditAction = e.EditAction == DataGridEditAction.Commit ? GridViewEditAction.Commit : GridViewEditAction.Cancel,
+                EditedItem = e.Row.Item,
+                OldValues = oldValues
+            };
+            Dispatcher.BeginInvoke(new Action(() => RowEditEnded?.Invoke(this, ended)));
+        }
+
+        /// <summary>
+        /// Raises Sorting for a header click, then sorts by that column alone in the direction the
+        /// handlers leave in NewSortingState, unless they cancel. Columns the DataGrid generated
+        /// itself sort the DataGrid's way.
+        /// </summary>
+        protected override void OnSorting(DataGridSortingEventArgs eventArgs)
+        {
+            var column = GridViewColumn.FromDataGridColumn(eventArgs.Column);
+            if (column == null)
+            {
+                base.OnSorting(eventArgs);
+                return;
+            }
+            eventArgs.Handled = true;
+            var direction = eventArgs.Column.SortDirection;
+            var state = direction == null ? SortingState.None : direction == ListSortDirection.Ascending ? SortingState.Ascending : SortingState.Descending;
+            var e = new GridViewSortingEventArgs
+            {
+                DataControl = this,
+                Column = column,
+                OldSortingState = state,
+                NewSortingState = state == SortingState.None ? SortingState.Ascending : state == SortingState.Ascending ? SortingState.Descending : SortingState.None
+            };
+            Sorting?.Invoke(this, e);
+            if (e.Cancel) return;
+            using (DeferRefresh())
+            {
+                SortDescriptors.Clear();
+                if (e.NewSortingState != SortingState.None)
+                {
+                    SortDescriptors.Add(new ColumnSortDescriptor
+                    {
+                        Column = column,
+                        SortDirection = e.NewSortingState == SortingState.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending
+                    });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the commands KeyboardCommandProvider (or the default one) gives for the key, if it
+        /// gives any; otherwise the DataGrid handles the key.
+        /// </summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            var commands = (KeyboardCommandProvider ?? new DefaultKeyboardCommandProvider(this)).ProvideCommandsForKey(e.Key).ToList();
+            if (commands.Count == 0)
+            {
+                base.OnKeyDown(e);
+                return;
+            }
+            foreach (var command in commands)
+            {
+                command.Execute(null);
+            }
+            e.Handled = true;
+        }
+
+        private static void OnSelectionModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var grid = (GridViewDataControl)d;
+            ((DataGrid)grid).SelectionMode = (SelectionMode)e.NewValue == SelectionMode.Single ? DataGridSelectionMode.Single : DataGridSelectionMode.Extended;
+            grid.CanSelectMultipleItems = true;
+        }
+
+        /// <summary>
+        /// Columns are only ever added, from XAML; each is shown through its DataGrid column.
+        /// </summary>
+        private void ColumnsAdded(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            foreach (GridViewColumn column in e.NewItems)
+            {
+                base.Columns.Add(column.DataGridColumn);
+            }
+        }
+
+        private void DescriptorsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ApplyDescriptors();
+        }
+
+        /// <summary>
+        /// Applies the descriptors to the view of ItemsSource, the one the DataGrid shows, and
+        /// shows each column's sort direction in its header.
+        /// </summary>
+        private void ApplyDescriptors()
+        {
+            var view = CollectionViewSource.GetDefaultView(ItemsSource) as ListCollectionView;
+            if (view == null) return;
+            CommitItemEdit();
+            Descriptors.Apply(view, FilterDescriptors, SortDescriptors, GroupDescriptors);
+            foreach (var column in Columns)
+            {
+                var sort = SortDescriptors.OfType<ColumnSortDescriptor>().FirstOrDefault(d => d.Column == column);
+                column.DataGridColumn.SortDirection = sort == null ? (ListSortDirection?)null : sort.SortDirection;
+            }
+        }
+
+        /// <summary>
+        /// Commits an open row edit: a WPF view can't be refiltered, resorted, deferred or added to
+        /// while one of its items is being edited.
+        /// </summary>
+        private void CommitItemEdit()
+        {
+            var items = (IEditableCollectionView)Items;
+            if (items.IsEditingItem || items.IsAddingNew) CommitEdit();
+        }
+
+        /// <summary>
+        /// The column headers above the rows, both in a GridViewScrollViewer, over a Grid that
+        /// takes the clicks outside the rows.
+        /// </summary>
+        private static ControlTemplate CreateGridTemplate()
+        {
+            var headers = new FrameworkElementFactory(typeof(DataGridColumnHeadersPresenter), "PART_ColumnHeadersPresenter");
+            headers.SetValue(DockPanel.DockProperty, Dock.Top);
+            var content = new FrameworkElementFactory(typeof(ScrollContentPresenter), "PART_ScrollContentPresenter");
+            content.SetValue(ScrollContentPresenter.CanContentScrollProperty, new TemplateBindingExtension(ScrollViewer.CanContentScrollProperty));
+            var scrollPanel = new FrameworkElementFactory(typeof(DockPanel));
+            scrollPanel.AppendChild(headers);
+            scrollPanel.AppendChild(CreateScrollBar(Orientation.Horizontal));
+            scrollPanel.AppendChild(CreateScrollBar(Orientation.Vertical));
+            scrollPanel.AppendChild(content);
+
+            var scrollViewer = new FrameworkElementFactory(typeof(GridViewScrollViewer), "DG_ScrollViewer");
+            scrollViewer.SetValue(FocusableProperty, false);
+            scrollViewer.SetValue(ScrollViewer.CanContentScrollProperty, new TemplateBindingExtension(ScrollViewer.CanContentScrollProperty));
+            scrollViewer.SetValue(TemplateProperty, new ControlTemplate(typeof(ScrollViewer)) { VisualTree = scrollPanel });
+            scrollViewer.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+
+            var background = new FrameworkElementFactory(typeof(Grid));
+            background.SetValue(Panel.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+            background.AppendChild(scrollViewer);
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
+            border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
+            border.AppendChild(background);
+            return new ControlTemplate(typeof(GridViewDataControl)) { VisualTree = border };
+        }
+
+        /// <summary>
+        /// A scroll bar of the scroll viewer's template, following the viewer's offset.
+        /// </summary>
+        private static FrameworkElementFactory CreateScrollBar(Orientation orientation)
+        {
+            bool vertical = orientation == Orientation.Vertical;
+            var scrollBar = new FrameworkElementFactory(typeof(ScrollBar), vertical ? "PART_VerticalScrollBar" : "PART_HorizontalScrollBar");
+            scrollBar.SetValue(ScrollBar.OrientationProperty, orientation);
+            scrollBar.SetValue(DockPanel.DockProperty, vertical ? Dock.Right : Dock.Bottom);
+            scrollBar.SetValue(RangeBase.MaximumProperty, new TemplateBindingExtension(vertical ? ScrollViewer.ScrollableHeightProperty : ScrollViewer.ScrollableWidthProperty));
+            scrollBar.SetValue(ScrollBar.ViewportSizeProperty, new TemplateBindingExtension(vertical ? ScrollViewer.ViewportHeightProperty : ScrollViewer.ViewportWidthProperty));
+            scrollBar.SetValue(VisibilityProperty, new TemplateBindingExtension(
+                vertical ? ScrollViewer.ComputedVerticalScrollBarVisibilityProperty : ScrollViewer.ComputedHorizontalScrollBarVisibilityProperty));
+            scrollBar.SetBinding(RangeBase.ValueProperty, new Binding(vertical ? "VerticalOffset" : "HorizontalOffset")
+            {
+                RelativeSource = RelativeSource.TemplatedParent,
+                Mode = BindingMode.OneWay
+            });
+            return scrollBar;
+        }
+
+        /// <summary>
+        /// A group's header: the value its items share.
+        /// </summary>
+        private static DataTemplate CreateGroupHeaderTemplate()
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding("Name"));
+            text.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
+            text.SetValue(MarginProperty, new Thickness(4, 6, 4, 2));
+            return new DataTemplate { VisualTree = text };
         }
     }
 
@@ -153,38 +628,27 @@ namespace Telerik.Windows.Controls.GridView
     }
 
     /// <summary>
-    /// The grid's key handling: the stand-in gives no command for any key.
+    /// The grid's default keys: Enter commits the edit in progress, or else activates the current
+    /// row. Other keys get no command and are left to the DataGrid.
     /// </summary>
     public class DefaultKeyboardCommandProvider : IKeyboardCommandProvider
     {
+        private readonly GridViewDataControl grid;
+
         public DefaultKeyboardCommandProvider(GridViewDataControl grid)
         {
+            this.grid = grid;
         }
 
         public virtual IEnumerable<ICommand> ProvideCommandsForKey(Key key)
         {
-            return new List<ICommand>();
-        }
-    }
-
-    public class GridViewRowItem : Control
-    {
-        public bool IsSelected { get; set; }
-    }
-
-    public class GridViewRow : GridViewRowItem
-    {
-        public object Item { get { return DataContext; } }
-    }
-
-    public class GridViewCell : ContentControl
-    {
-        public GridViewBoundColumnBase DataColumn { get; set; }
-        public bool IsCurrent { get; set; }
-        public bool IsInEditMode { get; set; }
-
-        public void CommitEdit()
-        {
+            var commands = new List<ICommand>();
+            if (key == Key.Enter)
+            {
+                var cell = grid.CurrentCell;
+                commands.Add(cell != null && cell.IsInEditMode ? RadGridViewCommands.CommitEdit : RadGridViewCommands.ActivateRow);
+            }
+            return commands;
         }
     }
 
@@ -206,8 +670,17 @@ namespace Telerik.Windows.Controls.GridView
         public GridViewRowItem Row { get; set; }
     }
 
-    public class ColumnSortDescriptor : ISortDescriptor
+    /// <summary>
+    /// Sorts by the member a column shows.
+    /// </summary>
+    public class ColumnSortDescriptor : ISortDescriptor, ISortKey
     {
         public GridViewColumn Column { get; set; }
+        public ListSortDirection SortDirection { get; set; }
+
+        Func<object, object> ISortKey.CreateKey()
+        {
+            return item => Descriptors.ValueOf(item, Column.MemberPath);
+        }
     }
 }
