@@ -189,7 +189,8 @@ namespace Telerik.Windows.Controls
             }
         }
         public DataTemplate ItemEditTemplate { get; set; }
-        public bool IsDragDropEnabled { get; set; }
+        public static readonly DependencyProperty IsDragDropEnabledProperty = DependencyProperty.Register("IsDragDropEnabled", typeof(bool), typeof(RadTreeView), new PropertyMetadata(false, TreeViewDragDrop.OnIsDragDropEnabledChanged));
+        public bool IsDragDropEnabled { get { return (bool)GetValue(IsDragDropEnabledProperty); } set { SetValue(IsDragDropEnabledProperty, value); } }
         public bool IsEditable { get; set; }
         public bool IsEditing { get; private set; }
         public bool IsOptionElementsEnabled { get; set; }
@@ -229,7 +230,8 @@ namespace Telerik.Windows.Controls
         public object Item { get { return DataContext; } }
         public ImageSource DefaultImageSrc { get; set; }
         public ImageSource SelectedImageSrc { get; set; }
-        public bool IsDragOver { get; set; }
+        public static readonly DependencyProperty IsDragOverProperty = DependencyProperty.Register("IsDragOver", typeof(bool), typeof(RadTreeViewItem), new PropertyMetadata(false, TreeViewDragDrop.OnIsDragOverChanged));
+        public bool IsDragOver { get { return (bool)GetValue(IsDragOverProperty); } set { SetValue(IsDragOverProperty, value); } }
 
         public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register("IsInEditMode", typeof(bool), typeof(RadTreeViewItem));
         public bool IsInEditMode { get { return (bool)GetValue(IsInEditModeProperty); } set { SetValue(IsInEditModeProperty, value); } }
