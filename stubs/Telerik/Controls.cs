@@ -5,7 +5,7 @@
 // a popup; the tree raises its item events, edits headers, checks option boxes, blocks collapses
 // and keeps selections asked for before the containers exist; the rating, calendar, panel bar,
 // separator items, watermark box and busy indicator show and set what the program gives them.
-// Nothing here sorts, filters or drags.
+// The tree's own item drag is in DragDrop.cs, the grid in GridView.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -578,7 +578,12 @@ namespace Telerik.Windows.Controls
         public bool IsDragOver { get { return (bool)GetValue(IsDragOverProperty); } set { SetValue(IsDragOverProperty, value); } }
 
         public static readonly DependencyProperty IsInEditModeProperty = DependencyProperty.Register("IsInEditMode", typeof(bool), typeof(RadTreeViewItem));
-        public bool IsInEditMode { get { return (bool)GetValue(IsInEditModeProperty); } set { SetValue(IsInEditModeProperty, value); } }
+
+        /// <summary>
+        /// Whether the item is being edited. Setting it keeps a binding of the property (the
+        /// items' style binds it to the view model both ways) and updates its source.
+        /// </summary>
+        public bool IsInEditMode { get { return (bool)GetValue(IsInEditModeProperty); } set { SetCurrentValue(IsInEditModeProperty, value); } }
 
         public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(RadTreeViewItem));
         public bool? IsChecked { get { return (bool?)GetValue(IsCheckedProperty); } set { SetValue(IsCheckedProperty, value); } }
