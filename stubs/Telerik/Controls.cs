@@ -364,7 +364,7 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty IsDragDropEnabledProperty = DependencyProperty.Register("IsDragDropEnabled", typeof(bool), typeof(RadTreeView), new PropertyMetadata(false, TreeViewDragDrop.OnIsDragDropEnabledChanged));
         public bool IsDragDropEnabled { get { return (bool)GetValue(IsDragDropEnabledProperty); } set { SetValue(IsDragDropEnabledProperty, value); } }
         public bool IsEditable { get; set; }
-        public bool IsEditing { get; private set; }
+        public bool IsEditing { get; internal set; }
         public bool IsOptionElementsEnabled { get; set; }
         public bool IsTriStateMode { get; set; }
 
@@ -503,11 +503,6 @@ namespace Telerik.Windows.Controls
                 item.SetCurrentValue(RadTreeViewItem.IsCheckedProperty, true);
                 Raise(Checked, ToggleButton.CheckedEvent, item);
             }
-        }
-
-        internal void OnEditingChanged(bool editing)
-        {
-            IsEditing = editing;
         }
 
         internal void OnItemEdited(object newValue)
@@ -665,7 +660,7 @@ namespace Telerik.Windows.Controls
             bool wasEditing = editing;
             editing = IsInEditMode && tree != null && tree.IsEditable;
             SetValue(ShownHeaderTemplateProperty, editing ? tree.ItemEditTemplate ?? TextEditTemplate : headerTemplate);
-            if (editing != wasEditing) tree.OnEditingChanged(editing);
+            if (editing != wasEditing) tree.IsEditing = editing;
             if (editing) Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(FocusEditor));
         }
 

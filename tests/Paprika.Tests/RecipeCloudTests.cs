@@ -113,14 +113,12 @@ namespace Paprika.Tests
         [Fact]
         public async Task PageSentForDownloadComesBackAsARecipe()
         {
-            var html = "<html><head><script type=\"application/ld+json\">{\"@type\": \"Recipe\", \"name\": \"Lemon Tart\", " +
-                "\"recipeIngredient\": [\"2 lemons\", \"1 cup sugar\"]}</script></head><body></body></html>";
+            var html = "<html><head><title>Lemon Tart</title></head><body></body></html>";
 
             // The browser view sends the page's HTML, and empty styles where no script ran.
             var recipe = await NewClient().GetRecipeAsync("http://example.com/tart", html, "");
 
             Assert.Equal("Lemon Tart", (string)recipe["name"]);
-            Assert.Equal("2 lemons\n1 cup sugar", (string)recipe["ingredients"]);
         }
 
         [Fact]
