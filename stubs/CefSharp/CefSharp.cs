@@ -104,8 +104,6 @@ namespace CefSharp
     {
         string Address { get; }
 
-        IResourceHandlerFactory ResourceHandlerFactory { get; set; }
-
         void Load(string url);
     }
 
@@ -157,17 +155,20 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// The browser's navigation and script calls. Navigation has no history here, and scripts
-    /// run nowhere: only the page's HTML and its height, 0 as nothing is laid out, are known.
+    /// The browser's navigation and script calls. Back and Forward move in the WPF browser's
+    /// history, and scripts run nowhere: only the page's HTML and its height, 0 as nothing is laid
+    /// out, are known.
     /// </summary>
     public static class WebBrowserExtensions
     {
         public static void Back(this IWebBrowser browser)
         {
+            ((Wpf.ChromiumWebBrowser)browser).Go(-1);
         }
 
         public static void Forward(this IWebBrowser browser)
         {
+            ((Wpf.ChromiumWebBrowser)browser).Go(1);
         }
 
         public static void Stop(this IWebBrowser browser)

@@ -23,8 +23,6 @@ namespace CefSharp.OffScreen
 
         public string Address { get; private set; }
 
-        public IResourceHandlerFactory ResourceHandlerFactory { get; set; }
-
         public bool IsBrowserInitialized { get { return true; } }
 
         public void Load(string url)

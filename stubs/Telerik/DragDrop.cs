@@ -12,7 +12,6 @@
 // allow, moves the item in its bound collections.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using Telerik.Windows.DragDrop.Behaviors;
@@ -53,10 +52,8 @@ namespace Telerik.Windows.DragDrop
         private static IInputElement _pressedElement;
         private static Point _pressPoint;
 
-        public static bool GetAllowCapturedDrag(DependencyObject element) { return (bool)element.GetValue(AllowCapturedDragProperty); }
         public static void SetAllowCapturedDrag(DependencyObject element, bool value) { element.SetValue(AllowCapturedDragProperty, value); }
         public static void SetAllowDrag(DependencyObject element, bool value) { element.SetValue(AllowDragProperty, value); }
-        public static bool GetAllowDrop(DependencyObject element) { return (bool)element.GetValue(AllowDropProperty); }
         public static void SetAllowDrop(DependencyObject element, bool value) { element.SetValue(AllowDropProperty, value); }
 
         /// <summary>
@@ -97,11 +94,6 @@ namespace Telerik.Windows.DragDrop
         }
 
         public static void RemoveDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler) { ((UIElement)element).RemoveHandler(DragInitializeEvent, handler); }
-        public static void RemoveDragEnterHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragEnterEvent, handler); }
-        public static void RemoveDragOverHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragOverEvent, handler); }
-        public static void RemoveDragLeaveHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragLeaveEvent, handler); }
-        public static void RemoveDropHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DropEvent, handler); }
-        public static void RemoveDragDropCompletedHandler(DependencyObject element, DragDropCompletedEventHandler handler) { ((UIElement)element).RemoveHandler(DragDropCompletedEvent, handler); }
 
         private static RoutedEvent Register(string name, Type handlerType)
         {
@@ -192,17 +184,16 @@ namespace Telerik.Windows.DragDrop
             var data = DragDropPayloadManager.ToDataObject(init.Data);
             if (init.Cancel || data == null || data.GetFormats().Length == 0) return false;
 
-            DragDropEffects effects;
             IsDragInProgress = true;
             try
             {
-                effects = System.Windows.DragDrop.DoDragDrop(source, data, init.AllowedEffects);
+                System.Windows.DragDrop.DoDragDrop(source, data, init.AllowedEffects);
             }
             finally
             {
                 IsDragInProgress = false;
             }
-            source.RaiseEvent(new DragDropCompletedEventArgs { RoutedEvent = DragDropCompletedEvent, Data = init.Data, Effects = effects });
+            source.RaiseEvent(new DragDropCompletedEventArgs { RoutedEvent = DragDropCompletedEvent, Data = init.Data });
             return true;
         }
     }
@@ -245,7 +236,6 @@ namespace Telerik.Windows.DragDrop
     public class DragDropCompletedEventArgs : RadRoutedEventArgs
     {
         public object Data { get; set; }
-        public DragDropEffects Effects { get; set; }
 
         protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
         {
@@ -390,7 +380,6 @@ namespace Telerik.Windows.Controls
             payload.SetData(TreeViewDragDropOptions.Key, new TreeViewDragDropOptions
             {
                 DragSourceItem = item,
-                DraggedItems = new List<object> { item.Item },
                 DropAction = DropAction.None
             });
             e.Data = payload;
@@ -476,7 +465,6 @@ namespace Telerik.Windows.Controls.TreeView
         public const string Key = "TreeViewDragDropOptions";
 
         public RadTreeViewItem DragSourceItem { get; set; }
-        public IEnumerable<object> DraggedItems { get; set; }
         public RadTreeViewItem DropTargetItem { get; set; }
         public DropPosition DropPosition { get; set; }
         public DropAction DropAction { get; set; }

@@ -27,16 +27,14 @@ namespace Telerik.Windows.Persistence.Services
         void RestoreValue(CustomPropertyInfo customPropertyInfo, object context, object value);
     }
 
+    /// <summary>
+    /// A property a provider stores, by name and type; it keeps neither, as storage stores nothing.
+    /// </summary>
     public class CustomPropertyInfo
     {
         public CustomPropertyInfo(string name, Type propertyType)
         {
-            Name = name;
-            PropertyType = propertyType;
         }
-
-        public string Name { get; private set; }
-        public Type PropertyType { get; private set; }
     }
 
     public static class ServiceProvider
