@@ -911,21 +911,22 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// A calendar whose selection mode is the list controls' one: Single picks one date, Multiple
-    /// and Extended pick ranges (the calendar's MultipleRange). SelectionChanged is raised from the
-    /// calendar's SelectedDatesChanged.
+    /// and Extended pick ranges (the calendar's MultipleRange). In Extended a click on a day adds
+    /// it to the selection or removes it. SelectionChanged is raised from the calendar's
+    /// SelectedDatesChanged.
     /// </summary>
     public class RadCalendar : Calendar
     {
-        private SelectionMode selectionMode;
+        public static readonly new DependencyProperty SelectionModeProperty = DependencyProperty.Register(
+            "SelectionMode", typeof(SelectionMode), typeof(RadCalendar), new PropertyMetadata(SelectionMode.Single, OnSelectionModeChanged));
+
+        // Set while the selection a click replaced is put back, whose changes are not reported.
+        private bool restoringSelection;
 
         public new SelectionMode SelectionMode
         {
-            get { return selectionMode; }
-            set
-            {
-                selectionMode = value;
-                base.SelectionMode = value == SelectionMode.Single ? CalendarSelectionMode.SingleDate : CalendarSelectionMode.MultipleRange;
-            }
+            get { return (SelectionMode)GetValue(SelectionModeProperty); }
+            set { SetValue(SelectionModeProperty, value); }
         }
 
         public event SelectionChangedEventHandler SelectionChanged;
@@ -933,7 +934,35 @@ namespace Telerik.Windows.Controls
         protected override void OnSelectedDatesChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectedDatesChanged(e);
+            if (restoringSelection) return;
+            if (SelectionMode == SelectionMode.Extended && e.AddedItems.Count == 1 && e.RemovedItems.Count > 0) e = ToggleClickedDate(e);
             SelectionChanged?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// A plain click in MultipleRange replaces the selection with the clicked date, reported as
+        /// one change. This puts the rest of the selection back and toggles that date instead, and
+        /// gives the change to report: that date added, or removed if it was selected.
+        /// </summary>
+        private SelectionChangedEventArgs ToggleClickedDate(SelectionChangedEventArgs e)
+        {
+            var date = (DateTime)e.AddedItems[0];
+            bool wasSelected = e.RemovedItems.Contains(date);
+            restoringSelection = true;
+            foreach (DateTime removed in e.RemovedItems)
+            {
+                if (removed != date) SelectedDates.Add(removed);
+            }
+            if (wasSelected) SelectedDates.Remove(date);
+            restoringSelection = false;
+            var changed = new[] { date };
+            var none = new DateTime[0];
+            return new SelectionChangedEventArgs(e.RoutedEvent, wasSelected ? changed : none, wasSelected ? none : changed);
+        }
+
+        private static void OnSelectionModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((Calendar)d).SelectionMode = (SelectionMode)e.NewValue == SelectionMode.Single ? CalendarSelectionMode.SingleDate : CalendarSelectionMode.MultipleRange;
         }
     }
 
