@@ -775,8 +775,39 @@ namespace Telerik.Windows.Controls
         }
     }
 
+    /// <summary>
+    /// A list box item. In Extended mode a plain press on its own content, when it is one of
+    /// several selected items, selects it alone only on the release, so a drag that starts from
+    /// it carries the whole selection.
+    /// </summary>
     public class RadListBoxItem : ListBoxItem
     {
+        private bool selectsOnRelease;
+
+        /// <summary>
+        /// Holds the press back: handled, WPF's item neither selects nor captures with it.
+        /// </summary>
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseLeftButtonDown(e);
+            var listBox = (ListBox)ItemsControl.ItemsControlFromItemContainer(this);
+            selectsOnRelease = !e.Handled && IsSelected && listBox.SelectionMode == SelectionMode.Extended && listBox.SelectedItems.Count > 1
+                && Keyboard.Modifiers == ModifierKeys.None && ((DependencyObject)e.OriginalSource).SelfOrParentOfType<Control>() == this;
+            if (selectsOnRelease) e.Handled = true;
+        }
+
+        /// <summary>
+        /// A release that ends a held-back press, with no drag between them, selects the item alone.
+        /// </summary>
+        protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseLeftButtonUp(e);
+            if (!selectsOnRelease) return;
+            selectsOnRelease = false;
+            ((ListBox)ItemsControl.ItemsControlFromItemContainer(this)).UnselectAll();
+            SetCurrentValue(IsSelectedProperty, true);
+            Focus();
+        }
     }
 
     public class RadComboBox : ComboBox

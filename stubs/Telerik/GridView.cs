@@ -29,13 +29,17 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// A grid column, declared in XAML under RadGridView.Columns. The grid shows it through a
-    /// DataGrid column made when it is added; Header, Width and IsReadOnly set later reach that
-    /// column too, and Width reads back the width the user gave it.
+    /// DataGrid column made once XAML has set its properties; Header, Width and IsReadOnly set
+    /// later reach that column too, and Width reads back the width the user gave it.
     /// </summary>
     public class GridViewColumn : FrameworkContentElement
     {
         private static readonly DependencyProperty OwnerProperty = DependencyProperty.RegisterAttached(
             "Owner", typeof(GridViewColumn), typeof(GridViewColumn));
+
+        // A template's cells leave the row's binding group, so a value their controls change
+        // reaches the item at once instead of when the row's edit commits.
+        private static readonly Style TemplateCellStyle = CreateTemplateCellStyle();
 
         private protected DataGridColumn dataGridColumn;
         private object header;
@@ -114,7 +118,7 @@ namespace Telerik.Windows.Controls
         /// </summary>
         internal virtual DataGridColumn CreateDataGridColumn()
         {
-            return new DataGridTemplateColumn { CellTemplate = CellTemplate };
+            return new DataGridTemplateColumn { CellTemplate = CellTemplate, CellStyle = TemplateCellStyle };
         }
 
         /// <summary>
@@ -123,6 +127,13 @@ namespace Telerik.Windows.Controls
         internal static GridViewColumn FromDataGridColumn(DataGridColumn column)
         {
             return (GridViewColumn)column.GetValue(OwnerProperty);
+        }
+
+        private static Style CreateTemplateCellStyle()
+        {
+            var style = new Style(typeof(DataGridCell));
+            style.Setters.Add(new Setter(FrameworkElement.BindingGroupProperty, null));
+            return style;
         }
 
         private static DataGridLength ToDataGridLength(GridLength length)
@@ -278,6 +289,12 @@ namespace Telerik.Windows.Controls.GridView
         private IDictionary<string, object> oldValues;
         private GridViewClipboardCopyMode clipboardCopyMode;
 
+        // The column whose Sorting the handlers cancelled, the direction of the state they gave it
+        // and the sort descriptors they left: the column shows that direction while those stay.
+        private GridViewColumn keptSortColumn;
+        private ListSortDirection? keptSortDirection;
+        private List<ISortDescriptor> keptSortDescriptors;
+
         protected GridViewDataControl()
         {
             Template = GridTemplate;
@@ -290,7 +307,7 @@ namespace Telerik.Windows.Controls.GridView
             FilterDescriptors.CollectionChanged += DescriptorsChanged;
             SortDescriptors.CollectionChanged += DescriptorsChanged;
             GroupDescriptors.CollectionChanged += DescriptorsChanged;
-            CommandBindings.Add(new CommandBinding(RadGridViewCommands.CommitEdit, (sender, e) => CommitEdit()));
+            CommandBindings.Add(new CommandBinding(RadGridViewCommands.CommitEdit, (sender, e) => CommitEdit(DataGridEditingUnit.Row, true)));
             CommandBindings.Add(new CommandBinding(RadGridViewCommands.ActivateRow,
                 (sender, e) => ActivateRow(ItemContainerGenerator.ContainerFromItem(CurrentItem) as GridViewRow)));
         }
@@ -305,6 +322,11 @@ namespace Telerik.Windows.Controls.GridView
         public bool CanUserInsertRows { get; set; }
         public GridViewClipboardPasteMode ClipboardPasteMode { get; set; }
         public IKeyboardCommandProvider KeyboardCommandProvider { get; set; }
+
+        /// <summary>
+        /// The cell whose last press ends on the release, until the release or another press.
+        /// </summary>
+        internal GridViewCell PressedCell { get; set; }
 
         /// <summary>
         /// Single lets a click select one row, Extended several with Ctrl and Shift, and in
@@ -405,6 +427,28 @@ namespace Telerik.Windows.Controls.GridView
             return new GridViewRow();
         }
 
+        /// <summary>
+        /// A press forgets the press before it, whose release a drag may have taken.
+        /// </summary>
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            PressedCell = null;
+            base.OnPreviewMouseLeftButtonDown(e);
+        }
+
+        /// <summary>
+        /// The release ends the click on the pressed cell, before the program's handlers of the
+        /// release on the grid run. A drag takes the release, so a press that starts one ends no
+        /// click.
+        /// </summary>
+        protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseLeftButtonUp(e);
+            var cell = PressedCell;
+            PressedCell = null;
+            if (cell != null) cell.EndClick();
+        }
+
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
@@ -412,10 +456,12 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         /// <summary>
+        /// Refuses the edit WPF's cell begins on a press, as a click edits on its release.
         /// Records the row's values when its edit begins, then raises BeginningEdit.
         /// </summary>
         protected override void OnBeginningEdit(DataGridBeginningEditEventArgs e)
         {
+            if (e.EditingEventArgs is MouseButtonEventArgs) e.Cancel = true;
             base.OnBeginningEdit(e);
             if (e.Cancel) return;
             var item = e.Row.Item;
@@ -450,8 +496,9 @@ namespace Telerik.Windows.Controls.GridView
 
         /// <summary>
         /// Raises Sorting for a header click, then sorts by that column alone in the direction the
-        /// handlers leave in NewSortingState, unless they cancel. Columns the DataGrid generated
-        /// itself sort the DataGrid's way.
+        /// handlers leave in NewSortingState. When they cancel, having sorted in their own way,
+        /// the column keeps their NewSortingState until the sort descriptors change. Columns the
+        /// DataGrid generated itself sort the DataGrid's way.
         /// </summary>
         protected override void OnSorting(DataGridSortingEventArgs eventArgs)
         {
@@ -472,7 +519,14 @@ namespace Telerik.Windows.Controls.GridView
                 NewSortingState = state == SortingState.None ? SortingState.Ascending : state == SortingState.Ascending ? SortingState.Descending : SortingState.None
             };
             Sorting?.Invoke(this, e);
-            if (e.Cancel) return;
+            if (e.Cancel)
+            {
+                keptSortColumn = column;
+                keptSortDirection = DirectionOf(e.NewSortingState);
+                keptSortDescriptors = SortDescriptors.ToList();
+                ShowSortDirections();
+                return;
+            }
             using (DeferRefresh())
             {
                 SortDescriptors.Clear();
@@ -481,7 +535,7 @@ namespace Telerik.Windows.Controls.GridView
                     SortDescriptors.Add(new ColumnSortDescriptor
                     {
                         Column = column,
-                        SortDirection = e.NewSortingState == SortingState.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending
+                        SortDirection = DirectionOf(e.NewSortingState).Value
                     });
                 }
             }
@@ -514,13 +568,16 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         /// <summary>
-        /// Columns are only ever added, from XAML; each is shown through its DataGrid column.
+        /// Columns are only ever added, from XAML, which adds each one before it sets the column's
+        /// properties. Each is shown through its DataGrid column once it is initialized, so the
+        /// DataGrid column is made from all that XAML sets.
         /// </summary>
         private void ColumnsAdded(object sender, NotifyCollectionChangedEventArgs e)
         {
             foreach (GridViewColumn column in e.NewItems)
             {
-                base.Columns.Add(column.DataGridColumn);
+                if (column.IsInitialized) base.Columns.Add(column.DataGridColumn);
+                else column.Initialized += (s, args) => base.Columns.Add(column.DataGridColumn);
             }
         }
 
@@ -539,21 +596,37 @@ namespace Telerik.Windows.Controls.GridView
             if (view == null) return;
             CommitItemEdit();
             Descriptors.Apply(view, FilterDescriptors, SortDescriptors, GroupDescriptors);
-            foreach (var column in Columns)
-            {
-                var sort = SortDescriptors.OfType<ColumnSortDescriptor>().FirstOrDefault(d => d.Column == column);
-                column.DataGridColumn.SortDirection = sort == null ? (ListSortDirection?)null : sort.SortDirection;
-            }
+            ShowSortDirections();
         }
 
         /// <summary>
-        /// Commits an open row edit: a WPF view can't be refiltered, resorted, deferred or added to
-        /// while one of its items is being edited.
+        /// Shows in each column's header the direction it is sorted in: its ColumnSortDescriptor's,
+        /// or the state a cancelled Sorting gave it while the descriptors are those it left.
+        /// </summary>
+        private void ShowSortDirections()
+        {
+            bool keepsSort = keptSortDescriptors != null && keptSortDescriptors.SequenceEqual(SortDescriptors);
+            foreach (var column in Columns)
+            {
+                var sort = SortDescriptors.OfType<ColumnSortDescriptor>().FirstOrDefault(d => d.Column == column);
+                column.DataGridColumn.SortDirection = sort != null ? sort.SortDirection : keepsSort && column == keptSortColumn ? keptSortDirection : null;
+            }
+        }
+
+        private static ListSortDirection? DirectionOf(SortingState state)
+        {
+            if (state == SortingState.None) return null;
+            return state == SortingState.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending;
+        }
+
+        /// <summary>
+        /// Commits an open row edit, its cell's edit first: a WPF view can't be refiltered,
+        /// resorted, deferred or added to while one of its items is being edited.
         /// </summary>
         private void CommitItemEdit()
         {
             var items = (IEditableCollectionView)Items;
-            if (items.IsEditingItem || items.IsAddingNew) CommitEdit();
+            if (items.IsEditingItem || items.IsAddingNew) CommitEdit(DataGridEditingUnit.Row, true);
         }
 
         /// <summary>

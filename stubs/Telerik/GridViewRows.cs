@@ -1,7 +1,9 @@
 // Stand-in for Telerik UI for WPF: the grid's rows and cells, on WPF's DataGridRow and DataGridCell.
 // A row lays its cells out in a presenter that makes them GridViewCells; a left double-click
 // activates the row, and in Multiple selection mode a click toggles the row's selection. A cell
-// answers for its column, whether it is current or being edited, and commits its row's edit.
+// answers for its column, whether it is current or being edited, and commits its row's edit. A
+// press on a selected cell that would select its row alone or edit the cell does so only on the
+// release, so a drag from it keeps the selection and opens no editor.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -76,6 +78,10 @@ namespace Telerik.Windows.Controls.GridView
     /// </summary>
     public class GridViewCell : DataGridCell
     {
+        // What this cell's last press does on the release: select its row alone, edit the cell.
+        private bool selectsOnRelease;
+        private bool editsOnRelease;
+
         /// <summary>
         /// The program's bound column this cell is in, or null.
         /// </summary>
@@ -121,6 +127,41 @@ namespace Telerik.Windows.Controls.GridView
         public void CommitEdit()
         {
             DataControl.CommitEdit(DataGridEditingUnit.Row, true);
+        }
+
+        /// <summary>
+        /// Does on the release what WPF's cell does on the press: selects the row alone and makes
+        /// the cell current, then edits the cell.
+        /// </summary>
+        internal void EndClick()
+        {
+            var grid = DataControl;
+            if (selectsOnRelease)
+            {
+                grid.UnselectAll();
+                grid.SelectedItem = DataContext;
+                IsCurrent = true;
+                Focus();
+            }
+            if (editsOnRelease) IsInEditMode = true;
+        }
+
+        /// <summary>
+        /// A plain single press on this selected cell's own content (not on a control in it) that
+        /// would select its row alone out of several selected, or edit the cell, leaves that to the
+        /// release, which the grid passes to EndClick. To keep the selection, the press is handled,
+        /// so WPF's cell doesn't see it; the grid refuses the edit WPF's cell begins on a press.
+        /// </summary>
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseLeftButtonDown(e);
+            var grid = DataControl;
+            if (e.Handled || e.ClickCount > 1 || IsEditing || !IsSelected || Keyboard.Modifiers != ModifierKeys.None
+                || ((DependencyObject)e.OriginalSource).SelfOrParentOfType<Control>() != this) return;
+            selectsOnRelease = grid.SelectionMode == SelectionMode.Extended && grid.SelectedItems.Count > 1;
+            editsOnRelease = IsKeyboardFocusWithin && !IsReadOnly;
+            if (selectsOnRelease) e.Handled = true;
+            if (selectsOnRelease || editsOnRelease) grid.PressedCell = this;
         }
 
         private GridViewDataControl DataControl
