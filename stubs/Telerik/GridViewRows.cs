@@ -147,17 +147,19 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         /// <summary>
-        /// A plain single press on this selected cell's own content (not on a control in it) that
-        /// would select its row alone out of several selected, or edit the cell, leaves that to the
-        /// release, which the grid passes to EndClick. To keep the selection, the press is handled,
-        /// so WPF's cell doesn't see it; the grid refuses the edit WPF's cell begins on a press.
+        /// A plain single press on this selected cell's content (not on a control of its template)
+        /// that would select its row alone out of several selected, or edit the cell, leaves that
+        /// to the release, which the grid passes to EndClick. To keep the selection, the press is
+        /// handled, so WPF's cell doesn't see it; the grid refuses the edit WPF's cell begins on a
+        /// press.
         /// </summary>
         protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseLeftButtonDown(e);
             var grid = DataControl;
+            var control = ((DependencyObject)e.OriginalSource).SelfOrParentOfType<Control>();
             if (e.Handled || e.ClickCount > 1 || IsEditing || !IsSelected || Keyboard.Modifiers != ModifierKeys.None
-                || ((DependencyObject)e.OriginalSource).SelfOrParentOfType<Control>() != this) return;
+                || (control != this && control != Content)) return;
             selectsOnRelease = grid.SelectionMode == SelectionMode.Extended && grid.SelectedItems.Count > 1;
             editsOnRelease = IsKeyboardFocusWithin && !IsReadOnly;
             if (selectsOnRelease) e.Handled = true;
