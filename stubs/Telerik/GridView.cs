@@ -477,21 +477,21 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         /// <summary>
-        /// Raises RowEditEnded once the DataGrid has finished ending the row's edit: only then have
-        /// the cells' values reached the item, and a new item its place among the others.
+        /// Commits the DataGrid's way; RowEditEnded follows once that has ended the row's edit.
         /// </summary>
-        protected override void OnRowEditEnding(DataGridRowEditEndingEventArgs e)
+        protected override void OnExecutedCommitEdit(ExecutedRoutedEventArgs e)
         {
-            base.OnRowEditEnding(e);
-            if (e.Cancel) return;
-            var ended = new GridViewRowEditEndedEventArgs
-            {
-                EditOperationType = ((IEditableCollectionView)Items).CurrentAddItem == e.Row.Item ? GridViewEditOperationType.Insert : GridViewEditOperationType.Edit,
-                EditAction = e.EditAction == DataGridEditAction.Commit ? GridViewEditAction.Commit : GridViewEditAction.Cancel,
-                EditedItem = e.Row.Item,
-                OldValues = oldValues
-            };
-            Dispatcher.BeginInvoke(new Action(() => RowEditEnded?.Invoke(this, ended)));
+            EndRowEdit(() => base.OnExecutedCommitEdit(e), GridViewEditAction.Commit);
+        }
+
+        /// <summary>
+        /// Cancels the DataGrid's way; RowEditEnded follows once that has ended the row's edit,
+        /// also where the DataGrid ends it without RowEditEnding, as it does for an item that
+        /// can't cancel its own edit.
+        /// </summary>
+        protected override void OnExecutedCancelEdit(ExecutedRoutedEventArgs e)
+        {
+            EndRowEdit(() => base.OnExecutedCancelEdit(e), GridViewEditAction.Cancel);
         }
 
         /// <summary>
@@ -579,6 +579,27 @@ namespace Telerik.Windows.Controls.GridView
                 if (column.IsInitialized) base.Columns.Add(column.DataGridColumn);
                 else column.Initialized += (s, args) => base.Columns.Add(column.DataGridColumn);
             }
+        }
+
+        /// <summary>
+        /// Ends an edit and, when that ended the edit of a row, raises RowEditEnded after the
+        /// DataGrid has finished the row: only then have the cells' values reached the item, and
+        /// a new item its place among the others.
+        /// </summary>
+        private void EndRowEdit(Action endEdit, GridViewEditAction action)
+        {
+            var items = (IEditableCollectionView)Items;
+            var item = items.CurrentAddItem ?? items.CurrentEditItem;
+            var ended = new GridViewRowEditEndedEventArgs
+            {
+                EditOperationType = items.IsAddingNew ? GridViewEditOperationType.Insert : GridViewEditOperationType.Edit,
+                EditAction = action,
+                EditedItem = item,
+                OldValues = oldValues
+            };
+            endEdit();
+            if (item == null || item == items.CurrentAddItem || item == items.CurrentEditItem) return;
+            Dispatcher.BeginInvoke(new Action(() => RowEditEnded?.Invoke(this, ended)));
         }
 
         private void DescriptorsChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -131,11 +131,13 @@ namespace Telerik.Windows.Controls.GridView
 
         /// <summary>
         /// Does on the release what WPF's cell does on the press: selects the row alone and makes
-        /// the cell current, then edits the cell.
+        /// the cell current, then edits the cell. A cell whose row has left the grid since the press
+        /// does nothing.
         /// </summary>
         internal void EndClick()
         {
             var grid = DataControl;
+            if (grid == null) return;
             if (selectsOnRelease)
             {
                 grid.UnselectAll();
