@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Configuration;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
 using CefSharp;
 using Microsoft.Win32;
@@ -48,7 +49,7 @@ namespace Paprika
             }
         }
 
-        private void ApplicationStartup(object sender, StartupEventArgs e)
+        private async void ApplicationStartup(object sender, StartupEventArgs e)
         {
             // Must run before anything reads Settings.Default, because a damaged user.config would
             // throw there. On false, Shutdown has already been requested, so this only returns.
@@ -103,7 +104,7 @@ namespace Paprika
 
             try
             {
-                ShowMainWindow();
+                await ShowMainWindow();
             }
             catch (Exception ex)
             {
@@ -134,10 +135,9 @@ namespace Paprika
         }
 
         /// <summary>
-        /// Exceptions in this async void method are raised on the dispatcher, not thrown back into
-        /// the caller's try block.
+        /// Exceptions in this method reach the caller's try block through the returned task.
         /// </summary>
-        private async void ShowMainWindow()
+        private async Task ShowMainWindow()
         {
             // Initialize the browser engine
             if (!InitializeBrowser()) return;
