@@ -54,20 +54,22 @@ namespace Paprika.Popups
             string[] separator = new string[] { ",", " ", "\t" };
             string[] emailAddresses = toTextBox.Text.Trim().Split(separator, StringSplitOptions.RemoveEmptyEntries);
 
-            if (Html.Length > 0 && !string.IsNullOrWhiteSpace(messageBox.Text))
+            // The note goes into a copy, so a retry after a failed send does not add it again.
+            string html = Html;
+            if (html.Length > 0 && !string.IsNullOrWhiteSpace(messageBox.Text))
             {
                 // The note goes straight after the opening body tag so it reads first. The match
                 // is case-sensitive, and if no tag matches, the note is left out without notice.
                 Regex expr = new Regex(@"<body[^>]*?>");
                 try
                 {
-                    var match = expr.Match(Html);
+                    var match = expr.Match(html);
                     if (match.Success)
                     {
                         // For "<body class='m'>" at index 0 the match length is 16, so the
                         // paragraph is inserted at 16.
                         int index = match.Index + match.Length;
-                        Html = Html.Insert(index, "<p>" + messageBox.Text.Trim() + "</p>");
+                        html = html.Insert(index, "<p>" + messageBox.Text.Trim() + "</p>");
                     }
                 }
                 catch (Exception ex)
@@ -86,7 +88,7 @@ namespace Paprika.Popups
 
             try
             {
-                await EmailUtil.SendEmailAsync(emailCredentials, Html, subjectTextBox.Text.Trim(), emailAddresses, Attachment, AttachmentName);
+                await EmailUtil.SendEmailAsync(emailCredentials, html, subjectTextBox.Text.Trim(), emailAddresses, Attachment, AttachmentName);
             }
             catch (Exception ex)
             {
