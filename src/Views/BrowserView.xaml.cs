@@ -335,8 +335,8 @@ namespace Paprika.Views
                 {
                     // Responses over 16 * 1024 * 1024 = 16,777,216 bytes throw, and null is
                     // returned.
-                    var httpClient = new HttpClient {MaxResponseContentBufferSize = 16 * 1024 * 1024, DefaultRequestHeaders = { { "User-Agent", SystemUtil.UserAgent() } }};
-                    data = await httpClient.GetByteArrayAsync(url);
+                    using (var httpClient = new HttpClient {MaxResponseContentBufferSize = 16 * 1024 * 1024, DefaultRequestHeaders = { { "User-Agent", SystemUtil.UserAgent() } }})
+                        data = await httpClient.GetByteArrayAsync(url);
                 }
                 catch (Exception)
                 {
@@ -631,6 +631,7 @@ namespace Paprika.Views
             downloadedImageUrl = imageUrl;
 
             image.Source = downloadedImage;
+            UpdateClipboardButtons();
         }
         
         private async void SaveImageClicked(object sender, RoutedEventArgs e)
@@ -697,10 +698,10 @@ namespace Paprika.Views
         {
             Console.WriteLine("onBeforeClose");
             
-            // Only this view's own browser is recreated. Handler callbacks arrive off the WPF
-            // dispatcher thread, so removing and rebuilding the control is queued onto the UI
-            // thread.
-            if ((object)browser == Browser)
+            // Only this view's own browser is recreated, not a popup it opened. Handler callbacks
+            // arrive off the WPF dispatcher thread, so removing and rebuilding the control is
+            // queued onto the UI thread.
+            if (browserControl == Browser && !browser.IsPopup)
             {
                 Dispatcher.BeginInvoke((Action)(() =>
                 {

@@ -222,6 +222,7 @@ namespace CefSharp
 
     public interface IBrowser
     {
+        bool IsPopup { get; }
     }
 
     public interface IFrame
