@@ -21,6 +21,8 @@ namespace Paprika.Windows.Utils
         private Random Random = new Random();
 
         private string Html;
+        // Guards Html, as BrowserInitialized runs on the browser's thread.
+        private readonly object HtmlLock = new object();
 
         private Printer()
         {            
@@ -35,19 +37,23 @@ namespace Paprika.Windows.Utils
 
         private void BrowserInitialized(object sender, EventArgs e)
         {
-            if (Html != null)
+            lock (HtmlLock)
             {
-                // Pending html is loaded once the browser is ready and then cleared, so it loads
-                // only once.
-                WebView.LoadHtml(Html, "http://paprika/print?" + Random.Next().ToString()); //the string at the end prevents caching
-                Html = null;
+                if (Html != null)
+                {
+                    // Pending html is loaded once the browser is ready and then cleared, so it
+                    // loads only once.
+                    WebView.LoadHtml(Html, "http://paprika/print?" + Random.Next().ToString()); //the string at the end prevents caching
+                    Html = null;
+                }
             }
         }
 
         private void FrameLoadEnd(object sender, FrameLoadEndEventArgs e)
         {
-            // Printing starts from the load-end event, so it runs after each completed frame load.
-            WebView.Print();
+            // Printing starts from the load-end event of the main frame, so a page with frames
+            // prints once.
+            if (e.Frame.IsMain) WebView.Print();
         }
 
         /// <summary>
@@ -56,12 +62,15 @@ namespace Paprika.Windows.Utils
         /// </summary>
         public void PrintHtml(string html)
         {
-            if (WebView.IsBrowserInitialized)
+            lock (HtmlLock)
             {
-                WebView.LoadHtml(html, "http://paprika/print?" + Random.Next().ToString()); //the string at the end prevents caching
-            }
-            else {
-                Html = html;
+                if (WebView.IsBrowserInitialized)
+                {
+                    WebView.LoadHtml(html, "http://paprika/print?" + Random.Next().ToString()); //the string at the end prevents caching
+                }
+                else {
+                    Html = html;
+                }
             }
         }
     }
