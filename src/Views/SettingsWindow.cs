@@ -114,6 +114,7 @@ namespace Paprika.Views
 
         private void ControlUnloaded(object sender, RoutedEventArgs e)
         {
+            Messenger.Default.Unregister<SyncMessage>(this, SyncMessageReceived);
         }
 
         private void SaveClicked(object sender, RoutedEventArgs e)
@@ -430,29 +431,6 @@ namespace Paprika.Views
 
         private void SaveSettings()
         {
-            // General
-            UpdateSetting("DefaultUrl", DefaultUrlTextBox.Text);
-            UpdateSetting("DisableBrowserPlugins", IndexToBool(DisableBrowserPluginsComboBox.SelectedIndex));
-
-            // Advanced
-            UpdateSetting("DefaultEmail", DefaultEmailTextBox.Text);
-            UpdateSetting("FromEmailAddress", FromEmailTextBox.Text);
-            UpdateSetting("FontSize", FontSizeComboBox.SelectedValue);
-            UpdateSetting("AlphabetizeCategories", IndexToBool(AlphabetizeCategoriesComboBox.SelectedIndex));
-            UpdateSetting("ShowRecipeImagePlaceholder", IndexToBool(ShowImagePlaceholderComboBox.SelectedIndex));
-            UpdateSetting("GroceryListAisles", IndexToBool(GroceryListAislesComboBox.SelectedIndex));
-            UpdateSetting("GroceryListConsolidation", IndexToBool(GroceryListConsolidationComboBox.SelectedIndex));
-            UpdateSetting("WeekStartDay", WeekStartDayComboBox.SelectedIndex);
-
-            // Sync
-            UpdateSetting("SyncUpdate", SyncUpdateComboBox.SelectedValue);
-
-            // SMTP
-            UpdateSetting("SmtpServer", smtpServerTextBox.Text);
-            UpdateSetting("SmtpUsername", smtpUsernameTextBox.Text);
-            UpdateSetting("SmtpPassword", StringUtil.Encrypt(smtpPasswordTextBox.Password));
-            UpdateSetting("SmtpUseSsl", IndexToBool(smtpUseSslComboBox.SelectedIndex));
-
             int port;
             bool isInt = int.TryParse(smtpPortTextBox.Text, out port);
             // Port checks run only when the entered port differs from the stored one. For example,
@@ -484,6 +462,29 @@ namespace Paprika.Views
                     return;
                 }
             }
+
+            // General
+            UpdateSetting("DefaultUrl", DefaultUrlTextBox.Text);
+            UpdateSetting("DisableBrowserPlugins", IndexToBool(DisableBrowserPluginsComboBox.SelectedIndex));
+
+            // Advanced
+            UpdateSetting("DefaultEmail", DefaultEmailTextBox.Text);
+            UpdateSetting("FromEmailAddress", FromEmailTextBox.Text);
+            UpdateSetting("FontSize", FontSizeComboBox.SelectedValue);
+            UpdateSetting("AlphabetizeCategories", IndexToBool(AlphabetizeCategoriesComboBox.SelectedIndex));
+            UpdateSetting("ShowRecipeImagePlaceholder", IndexToBool(ShowImagePlaceholderComboBox.SelectedIndex));
+            UpdateSetting("GroceryListAisles", IndexToBool(GroceryListAislesComboBox.SelectedIndex));
+            UpdateSetting("GroceryListConsolidation", IndexToBool(GroceryListConsolidationComboBox.SelectedIndex));
+            UpdateSetting("WeekStartDay", WeekStartDayComboBox.SelectedIndex);
+
+            // Sync
+            UpdateSetting("SyncUpdate", SyncUpdateComboBox.SelectedValue);
+
+            // SMTP
+            UpdateSetting("SmtpServer", smtpServerTextBox.Text);
+            UpdateSetting("SmtpUsername", smtpUsernameTextBox.Text);
+            UpdateSetting("SmtpPassword", StringUtil.Encrypt(smtpPasswordTextBox.Password));
+            UpdateSetting("SmtpUseSsl", IndexToBool(smtpUseSslComboBox.SelectedIndex));
 
             Settings.Default.Save();
 
