@@ -36,6 +36,11 @@ namespace Paprika.Popups
             searchBox.Focus();
         }
 
+        protected override void WindowUnloaded(object sender, RoutedEventArgs e)
+        {
+            _ingredientContext.Dispose();
+        }
+
         private void AddClicked(object sender, RoutedEventArgs e)
         {
             var ingredient = ((Button)sender).DataContext as Ingredient;
