@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -133,7 +134,8 @@ namespace Paprika.Utils
 
             timeStr = Regex.Replace(timeStr, @"(?<=\d)(?=[a-zA-Z])|(?<=[a-zA-Z])(?=\d)", " "); //Ensures numbers are separated from letters
 
-            string[] words = timeStr.Split(new char[] { ' ', ',', '.' }, StringSplitOptions.RemoveEmptyEntries);
+            // A point between two digits is a decimal point and stays in its number.
+            string[] words = Regex.Split(timeStr, @"[ ,]|(?<!\d)\.|\.(?!\d)").Where(w => w.Length > 0).ToArray();
 
             if (words.Count() > 0)
             {
@@ -158,7 +160,7 @@ namespace Paprika.Utils
 
                         break;                        
                     }
-                    else if (double.TryParse(word, out tempValue))
+                    else if (double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out tempValue))
                     {
                         tempType = "value";
                     }
