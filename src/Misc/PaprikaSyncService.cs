@@ -369,8 +369,9 @@ namespace Paprika.Misc
         }
 
         /// <summary>
-        /// Overwrites every field from the server detail. rating and on_favorites must be present,
-        /// or the casts throw. A missing created value falls back to the current time.
+        /// Overwrites every field from the server detail, but keeps the photo and the recipe hash
+        /// when the photo download fails. rating and on_favorites must be present, or the casts
+        /// throw. A missing created value falls back to the current time.
         /// </summary>
         private async Task UpdateRecipeAsync(Paprika.Data.Recipe clientRecipe, JObject serverRecipe)
         {
@@ -395,19 +396,24 @@ namespace Paprika.Misc
             clientRecipe.Created = createdStr != null ? DateUtil.FromString(createdStr) : DateTime.Now;
 
             // async download an updated photo
+            bool photoDownloaded = true;
             if ((string)serverRecipe["photo"] != null && (string)serverRecipe["photo_url"] != null)
             {
                 // The photo is downloaded only when its hash differs. DownloadPhoto logs and
-                // swallows its own errors, so Photo and PhotoHash are recorded either way.
+                // swallows its own errors; Photo and PhotoHash are recorded only when it succeeds,
+                // and the recipe hash is then not recorded either, so the next pull tries again.
                 if (clientRecipe.PhotoHash != (string)serverRecipe["photo_hash"])
                 {
                     // GetFileName drops any directory part of the server value, so the file always
                     // lands directly in the database directory.
                     var photoFilename = Path.GetFileName((string)serverRecipe["photo"]);
-                    await DownloadPhoto((string)serverRecipe["photo_url"], photoFilename);
+                    photoDownloaded = await DownloadPhoto((string)serverRecipe["photo_url"], photoFilename);
 
-                    clientRecipe.Photo = (string)serverRecipe["photo"];
-                    clientRecipe.PhotoHash = (string)serverRecipe["photo_hash"];
+                    if (photoDownloaded)
+                    {
+                        clientRecipe.Photo = (string)serverRecipe["photo"];
+                        clientRecipe.PhotoHash = (string)serverRecipe["photo_hash"];
+                    }
                 }
             }
             else if (clientRecipe.Photo != null)
@@ -429,33 +435,44 @@ namespace Paprika.Misc
                     clientRecipe.Categories.Add(c);
                 }
             }
-            clientRecipe.HashValue = (string)serverRecipe["hash"];
+            if (photoDownloaded)
+            {
+                clientRecipe.HashValue = (string)serverRecipe["hash"];
+            }
             // Marking the recipe unmodified keeps the push pass from sending back what was just
             // pulled.
             clientRecipe.Status = "unmodified";
         }
 
-        private async Task DownloadPhoto(string imageUrl, string filename)
+        /// <summary>
+        /// Returns false when the photo could not be downloaded or written.
+        /// </summary>
+        private async Task<bool> DownloadPhoto(string imageUrl, string filename)
         {
             var photoPath = Path.Combine(SystemUtil.DatabaseDirectory(), filename);
             try
             {
-                var httpClient = new HttpClient();
-                // Responses over 16 MB make GetByteArrayAsync throw, which the catch below turns
-                // into a log line.
-                httpClient.MaxResponseContentBufferSize = 16777216; // 16 MB
-                httpClient.DefaultRequestHeaders.Add("User-Agent", SystemUtil.UserAgent());
-                byte[] imageData = await httpClient.GetByteArrayAsync(imageUrl);
+                byte[] imageData;
+                using (var httpClient = new HttpClient())
+                {
+                    // Responses over 16 MB make GetByteArrayAsync throw, which the catch below
+                    // turns into a log line.
+                    httpClient.MaxResponseContentBufferSize = 16777216; // 16 MB
+                    httpClient.DefaultRequestHeaders.Add("User-Agent", SystemUtil.UserAgent());
+                    imageData = await httpClient.GetByteArrayAsync(imageUrl);
+                }
 
                 // FileMode.Create overwrites an earlier photo with the same file name.
                 using (var fileStream = new FileStream(photoPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
                 {
                     await fileStream.WriteAsync(imageData, 0, imageData.Length);
                 }
+                return true;
             }
             catch (Exception e)
             {
                 Console.WriteLine("HttpClient Sync Exception: Photo could not be downloaded. " + e.Message);
+                return false;
             }
         }
 
