@@ -680,7 +680,12 @@ namespace Paprika.Misc
                         t clientCachedItem = clientObjects
                             .Where(o => o.Uid == serverUid)
                             .First();
-                        await updateRelationships(clientCachedItem, serverItem, _cts.Token);
+                        // Links of items with pending local edits are left as they are, like
+                        // their fields above.
+                        if (clientCachedItem.Status == "unmodified")
+                        {
+                            await updateRelationships(clientCachedItem, serverItem, _cts.Token);
+                        }
                         await context.SaveChangesAsync(_cts.Token);
                     }
                 }
