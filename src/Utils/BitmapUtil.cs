@@ -155,14 +155,15 @@ namespace Paprika.Utils
                     int height = originalImageSource.PixelHeight;
 
                     // Straight copy of the bits. 
-                    int bytesPerPixel = originalImageSource.Format.BitsPerPixel / 8;
-                    // Stride is taken as width times bytes per pixel, with no row padding.
-                    int stride = width * bytesPerPixel;
+                    int bitsPerPixel = originalImageSource.Format.BitsPerPixel;
+                    // Stride is width times bits per pixel rounded up to whole bytes, with no
+                    // further row padding, so 1, 2 and 4 bit formats fit too.
+                    int stride = (width * bitsPerPixel + 7) / 8;
                     var pixelData = new byte[stride * height];
                     originalImageSource.CopyPixels(pixelData, stride, 0);
 
                     // Then we create it as a "regular" image.  
-                    image = BitmapSource.Create(width, height, dpi, dpi, originalImageSource.Format, null, pixelData, stride);
+                    image = BitmapSource.Create(width, height, dpi, dpi, originalImageSource.Format, originalImageSource.Palette, pixelData, stride);
                 }
 
                 // Scale down by ratio to 280px JPEG if either dimension is bigger than 280px
