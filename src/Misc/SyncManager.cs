@@ -146,9 +146,10 @@ namespace Paprika.Misc
                 _syncIsQueued = false;
                 await this.RunSyncAsync();
             }
-            else if (_syncAutomatically)
+            else if (_syncAutomatically && this.IsLoggedIn)
             {
-                // Restore all synchronizing operations after the sync
+                // Restore all synchronizing operations after the sync, unless a log out came
+                // during it
                 StartTimersAndConnectSocket();
             }
         }
@@ -270,7 +271,9 @@ namespace Paprika.Misc
         public void SyncUpdateChanged(SettingChangedMessage m)
         {
             _syncAutomatically = Settings.Default.SyncUpdate == "Automatically";
-            if (_syncAutomatically)
+            // While logged out nothing is started; LogIn adds the handlers and its sync starts
+            // the timer and socket.
+            if (_syncAutomatically && this.IsLoggedIn)
             {
                 AddEntityChangedHandlers();
                 StartTimersAndConnectSocket();
