@@ -12,7 +12,7 @@ namespace Paprika.Utils
         public static void SendSyncMessage(this IMessenger messenger, SyncState state, bool userInitiated, System.Exception error)
         {
             Application.Current.Dispatcher.Invoke(() => {
-                Messenger.Default.Send(new SyncMessage(state, userInitiated, error));
+                messenger.Send(new SyncMessage(state, userInitiated, error));
             });
         }
 
@@ -50,7 +50,7 @@ namespace Paprika.Utils
         public static void SendImportFinished(this IMessenger messenger)
         {
             Application.Current.Dispatcher.Invoke(() => {
-                Messenger.Default.Send(new ImportMessage(ImportStatus.ImportFinished));
+                messenger.Send(new ImportMessage(ImportStatus.ImportFinished));
             });
         }
     }
