@@ -68,7 +68,12 @@ namespace Paprika.Utils
                 msg.Attachments.Add(attachment);
             }
 
-            await smtp.SendMailAsync(msg);
+            // The client is disposed to close its connection. The message is not, as that would
+            // close the caller's attachment stream, which EmailDialog keeps for a retry.
+            using (smtp)
+            {
+                await smtp.SendMailAsync(msg);
+            }
         }
     }
 }
