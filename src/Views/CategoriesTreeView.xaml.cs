@@ -105,6 +105,28 @@ namespace Paprika.Views {
 
 			QueueRefresh();
 		}
+
+		/// <summary>
+		/// Takes back what Control_Loaded adds, so the next Loaded adds each once.
+		/// </summary>
+		protected override void Control_Unloaded(object sender, RoutedEventArgs e) {
+			treeView.Edited -= treeView_Edited;
+			treeView.ItemClick -= treeView_ItemClick;
+			treeView.ItemPrepared -= treeView_ItemPrepared;
+			treeView.SelectionChanged -= treeView_SelectionChanged;
+			treeView.Checked -= treeView_Checked;
+			treeView.Unchecked -= treeView_Unchecked;
+			treeView.PreviewUnchecked -= treeView_PreviewUnchecked;
+			treeView.PreviewMouseDown -= treeView_PreviewMouseDown;
+			DragDropManager.RemoveDragDropCompletedHandler(treeView, OnDragDropCompleted);
+			DragDropManager.RemoveDragOverHandler(treeView, OnDragOver);
+			DragDropManager.RemoveDragInitializeHandler(treeView, OnDragInitialize);
+			DragDropManager.RemoveDragLeaveHandler(treeView, OnDragLeave);
+			DragDropManager.RemoveDropHandler(treeView, OnDropRecipes);
+			Messenger.Default.Unregister<EntityUpdatedMessage>(this, "categories");
+			Messenger.Default.Unregister<SettingChangedMessage>(this, "AlphabetizeCategories");
+		}
+
 		public override void ViewWillAppear() {
 			base.ViewWillAppear();
 		}

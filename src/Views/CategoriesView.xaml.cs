@@ -32,7 +32,8 @@ namespace Paprika.Views
 		{
 			categoriesTreeView.ChooseCategoriesMode = false;
             
-            // These handlers are attached on every Loaded; Control_Unloaded detaches none of them.
+            // These handlers are attached on every Loaded; Control_Unloaded detaches them, so each
+            // is attached once.
             categoriesTreeView.treeView.SelectionChanged += TreeViewSelectionChanged;
             categoriesTreeView.RecipesDropCompleted += new EventHandler(categoriesTreeView_RecipesDropCompleted);
 			AddButton.Command = new RelayCommand(categoriesTreeView.CreateNewCategory);
@@ -54,7 +55,12 @@ namespace Paprika.Views
 		
 		protected override void Control_Unloaded(object sender, System.Windows.RoutedEventArgs e)
 		{
-			
+            categoriesTreeView.treeView.SelectionChanged -= TreeViewSelectionChanged;
+            categoriesTreeView.RecipesDropCompleted -= categoriesTreeView_RecipesDropCompleted;
+            recipesView.AddRecipe -= AddRecipe;
+            recipesView.ShowRecipe -= ShowRecipe;
+            recipesView.EditRecipe -= EditRecipe;
+            recipesView.DuplicateRecipe -= DuplicateRecipe;
 		}
 
 		/// <summary>

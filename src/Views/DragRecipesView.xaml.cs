@@ -29,6 +29,15 @@ namespace Paprika.Views
 			DragDropManager.AddDragInitializeHandler(listBox, OnDragInitialize);
 		}
 
+		/// <summary>
+		/// Removes the drag handler Control_Loaded added, so the next Loaded adds it once.
+		/// </summary>
+		protected override void Control_Unloaded(object sender, System.Windows.RoutedEventArgs e)
+		{
+			base.Control_Unloaded(sender, e);
+			DragDropManager.RemoveDragInitializeHandler(listBox, OnDragInitialize);
+		}
+
 	    private void OnDragInitialize(object sender, DragInitializeEventArgs e)
         {
 	        // The recipe comes from the DataContext of the element under the pointer. Anything

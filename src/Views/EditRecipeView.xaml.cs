@@ -143,7 +143,9 @@ namespace Paprika.Views
       
 		protected override void Control_Unloaded(object sender, System.Windows.RoutedEventArgs e)
 		{
-			
+            PhotoImage.LostFocus -= PhotoImage_LostFocus;
+            directionsPanelBar.Expanded -= directionsPanelBar_Expanded;
+            Messenger.Default.Unregister<SettingChangedMessage>(this, "FontSize");
 		}
 
 		#region Private

@@ -50,7 +50,9 @@ namespace Paprika.Views {
 			QueueRefresh();
 		}
 
-		protected override void Control_Unloaded(object sender, RoutedEventArgs e) { }
+		protected override void Control_Unloaded(object sender, RoutedEventArgs e) {
+			GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister<EntityUpdatedMessage>(this, "groceries");
+		}
 
 		public override void ViewWillAppear() {
 			base.ViewWillAppear();

@@ -54,6 +54,10 @@ namespace Paprika.Views {
     }
 
     protected override void Control_Unloaded(object sender, RoutedEventArgs e) {
+      DragDropManager.RemoveDropHandler(listBox, OnDrop);
+      DragDropManager.RemoveDragEnterHandler(listBox, OnDragEnter);
+      DragDropManager.RemoveDragLeaveHandler(listBox, OnDragLeave);
+      Messenger.Default.Unregister<EntityUpdatedMessage>(this, "meals");
     }
 
     public override void ViewWillAppear() {

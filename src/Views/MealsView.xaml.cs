@@ -30,6 +30,7 @@ namespace Paprika.Views {
     }
 
     protected override void Control_Unloaded(object sender, RoutedEventArgs e) {
+      mealDayView.ShowRecipe -= ShowRecipe;
     }
 
     /// <summary>

@@ -94,6 +94,11 @@ namespace Telerik.Windows.DragDrop
         }
 
         public static void RemoveDragInitializeHandler(DependencyObject element, DragInitializeEventHandler handler) { ((UIElement)element).RemoveHandler(DragInitializeEvent, handler); }
+        public static void RemoveDragEnterHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragEnterEvent, handler); }
+        public static void RemoveDragOverHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragOverEvent, handler); }
+        public static void RemoveDragLeaveHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DragLeaveEvent, handler); }
+        public static void RemoveDropHandler(DependencyObject element, DragEventHandler handler) { ((UIElement)element).RemoveHandler(DropEvent, handler); }
+        public static void RemoveDragDropCompletedHandler(DependencyObject element, DragDropCompletedEventHandler handler) { ((UIElement)element).RemoveHandler(DragDropCompletedEvent, handler); }
 
         private static RoutedEvent Register(string name, Type handlerType)
         {
