@@ -173,7 +173,8 @@ namespace Paprika.Views {
 
       MenuUtil.Clear(contextMenu);
 
-      MenuUtil.AddItem(contextMenu, "Paste", this.PasteClicked, null, isEnabled: Clipboard.ContainsData(Meal.ClipboardKey));
+      // Paste needs a day to paste to, so a right-click outside every day leaves it disabled.
+      MenuUtil.AddItem(contextMenu, "Paste", this.PasteClicked, null, isEnabled: Clipboard.ContainsData(Meal.ClipboardKey) && GetRightClickedItem<RadListBoxItem>(sender) != null);
     }
 
     private void CellContextMenuOpened(object sender, RoutedEventArgs e) {
@@ -265,6 +266,9 @@ namespace Paprika.Views {
       _meals = FetchMealsForDates(days);
       _sections = ProcessMealsForDates(Meals, days);
       listBox.ItemsSource = _sections;
+      // The new sections start with nothing selected, and so does the selection Copy, Delete and
+      // drags act on.
+      _selectedMeals = new List<Meal>();
 
       // Relies on GetDaysInWeek returning seven days.
       DateTime startOfWeek = days[0];
