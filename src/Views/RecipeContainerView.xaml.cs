@@ -162,6 +162,12 @@ namespace Paprika.Views
 
         private void RecipeEdited(object sender, EditRecipeEventArgs e)
         {
+            // A copy saved from the recipe view is shown there in place of the recipe it was made
+            // from.
+            if (returnToView == RecipeContainerType.Recipe && recipeView.CurrentRecipe != e.Recipe)
+            {
+                recipeView.CurrentRecipe = e.Recipe;
+            }
             UpdateSelectedView(returnToView);
         }
 
