@@ -97,10 +97,13 @@ namespace Paprika.Views
 
         /// <summary>
         /// After the panel has expanded once, any of these text boxes takes focus when it becomes
-        /// visible.
+        /// visible. Each expansion removes the handlers before adding them, so each is added once.
         /// </summary>
         void directionsPanelBar_Expanded(object sender, Telerik.Windows.RadRoutedEventArgs e)
         {
+            DirectionsTextBox.IsVisibleChanged -= TextBox_IsVisibleChanged;
+            notesTextBox.IsVisibleChanged -= TextBox_IsVisibleChanged;
+            nutritionTextBox.IsVisibleChanged -= TextBox_IsVisibleChanged;
             DirectionsTextBox.IsVisibleChanged += TextBox_IsVisibleChanged;
             notesTextBox.IsVisibleChanged += TextBox_IsVisibleChanged;
             nutritionTextBox.IsVisibleChanged += TextBox_IsVisibleChanged;
