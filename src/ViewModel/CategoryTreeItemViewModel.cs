@@ -216,11 +216,11 @@ namespace Paprika.ViewModel
 
         public void UncheckAll()
         {
-            // Nodes without a category have no Children, so returning here also avoids walking a
-            // null collection.
+            IsChecked = false;
+            // Nodes without a category have no Children, so returning here avoids walking a null
+            // collection.
             if (Category == null)
                 return;
-            IsChecked = false;
             foreach (var child in Children)
             {
                 child.UncheckAll();
