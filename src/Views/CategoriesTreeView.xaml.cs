@@ -137,7 +137,8 @@ namespace Paprika.Views {
 
 		protected override void QueueRefresh() {
 			// Rebuilding replaces every item container, so it is put off while a rename or drag is
-			// under way; treeView_Edited runs the deferred refresh once the edit ends.
+			// under way; treeView_Edited runs the deferred refresh once the edit ends, and
+			// OnDragDropCompleted once a drag from this tree ends.
 			if (IsVisible && !treeView.IsEditing && !DragDropManager.IsDragInProgress) {
 				RefreshData();
 			} else {
@@ -340,8 +341,12 @@ namespace Paprika.Views {
 				// by name with the moved item kept selected.
 				if (Settings.Default.AlphabetizeCategories) {
 					_savedSelectedItem = dragSourceItem;
-					RefreshData();
+					_needsRefresh = true;
 				}
+			}
+			// Also runs a refresh that QueueRefresh put off while the drag was under way.
+			if (_needsRefresh) {
+				RefreshData();
 			}
 			e.Handled = true;
 		}
