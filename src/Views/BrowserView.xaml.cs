@@ -77,6 +77,10 @@ namespace Paprika.Views
             // The browser is cleaned up when the main window closes, not on Unloaded.
             App.CurrentApp.MainWindow.Closing += MainWindowClosing;
 
+            // A later Loaded, after an Unloaded such as a theme change's, keeps the browser, its
+            // save binding and the captured data.
+            if (Browser != null) return;
+
             _saveRecipeCommandBinding = new CommandBinding(SaveRecipeCommand, SaveRecipeClicked);
 
             CreateBrowser();
@@ -90,7 +94,7 @@ namespace Paprika.Views
 
             if (javascriptCode == null)
             {
-                // The script is read once per instance; later Loaded events reuse it.
+                // The script is read once per instance.
                 using (var streamReader = new StreamReader(Application.GetResourceStream(new Uri("pack://application:,,,/Resources/browser.js")).Stream))
                     javascriptCode = streamReader.ReadToEnd();
             }
