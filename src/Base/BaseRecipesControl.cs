@@ -123,7 +123,14 @@ namespace Paprika.Base
 			QueueRefresh();
 		}
 		
+		/// <summary>
+		/// Takes back what Control_Loaded adds, so the next Loaded adds each once.
+		/// </summary>
 		protected override void Control_Unloaded(object sender, RoutedEventArgs e) {
+			searchTextBox.TextChanged -= SearchBoxTextChanged;
+			searchContextMenu.Opened -= SearchContextMenuOpened;
+			searchContextMenu.ItemClick -= SearchContextChanged;
+			Messenger.Default.Unregister<EntityUpdatedMessage>(this, "recipes");
 		}
 
 		protected virtual void SearchBoxTextChanged(object sender, TextChangedEventArgs e) {

@@ -123,8 +123,17 @@ namespace Paprika.Views
             Messenger.Default.Register<SettingChangedMessage>(this, "ShowRecipeImagePlaceholder", ShowPlaceholderChanged);
         }
 
+        /// <summary>
+        /// Takes back what Control_Loaded adds, so the next Loaded adds each once.
+        /// </summary>
         protected override void Control_Unloaded(object sender, RoutedEventArgs e)
         {
+            recipesGridView.PreviewMouseDown -= recipesGridView_PreviewMouseDown;
+            recipesGridView.PreviewMouseUp -= recipesGridView_PreviewMouseUp;
+            DragDropManager.RemoveDragInitializeHandler(recipesGridView, OnDragInitialize);
+            DragDropManager.RemoveDragInitializeHandler(recipesListBox, OnDragInitialize);
+            Messenger.Default.Unregister<SettingChangedMessage>(this, "ShowRecipeImagePlaceholder");
+            base.Control_Unloaded(sender, e);
         }
 
         #region BaseController
