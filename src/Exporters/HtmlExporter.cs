@@ -125,7 +125,7 @@ namespace Paprika.Exporters {
                     var href = $"Recipes/{recipeFile.Key}";
                     writer.AddAttribute(HtmlTextWriterAttribute.Href, href);
                     writer.RenderBeginTag(HtmlTextWriterTag.A);
-                    writer.Write(recipeFile.Value);
+                    writer.WriteEncodedText(recipeFile.Value);
                     writer.RenderEndTag();
                     writer.RenderEndTag();
                 }
@@ -283,7 +283,7 @@ namespace Paprika.Exporters {
         {
             writer.AddAttribute(ITEMPROP, "name");
             writer.RenderBeginTag(HtmlTextWriterTag.H1);
-            writer.Write(string.IsNullOrWhiteSpace(recipe.Name) ? "Untitled" : recipe.Name.Trim());
+            writer.WriteEncodedText(string.IsNullOrWhiteSpace(recipe.Name) ? "Untitled" : recipe.Name.Trim());
             writer.RenderEndTag();
             // Shows one star per rating point. A rating of zero or below writes no rating
             // paragraph at all.
@@ -300,7 +300,7 @@ namespace Paprika.Exporters {
             writer.AddAttribute(HtmlTextWriterAttribute.Class, "categories");
             writer.AddAttribute(ITEMPROP, "categories");
             writer.RenderBeginTag(HtmlTextWriterTag.P);
-            writer.Write(catString);
+            writer.WriteEncodedText(catString);
             writer.RenderEndTag();
 
             writer.AddAttribute(HtmlTextWriterAttribute.Class, "recipe_info");
@@ -314,7 +314,7 @@ namespace Paprika.Exporters {
                 writer.RenderEndTag();
                 writer.AddAttribute(ITEMPROP, "prepTime");
                 writer.RenderBeginTag(HtmlTextWriterTag.Span);
-                writer.Write(recipe.PrepTime.Trim() + " ");
+                writer.WriteEncodedText(recipe.PrepTime.Trim() + " ");
                 writer.RenderEndTag();
             }
             if (!string.IsNullOrWhiteSpace(recipe.CookTime)) {
@@ -323,7 +323,7 @@ namespace Paprika.Exporters {
                 writer.RenderEndTag();
                 writer.AddAttribute(ITEMPROP, "cookTime");
                 writer.RenderBeginTag(HtmlTextWriterTag.Span);
-                writer.Write(recipe.CookTime.Trim() + " ");
+                writer.WriteEncodedText(recipe.CookTime.Trim() + " ");
                 writer.RenderEndTag();
             }
             // The check looks at Servings, but the text shown is ScaledServings.
@@ -333,7 +333,7 @@ namespace Paprika.Exporters {
                 writer.RenderEndTag();
                 writer.AddAttribute(ITEMPROP, "yield");
                 writer.RenderBeginTag(HtmlTextWriterTag.Span);
-                writer.Write(recipe.ScaledServings + " ");
+                writer.WriteEncodedText(recipe.ScaledServings + " ");
                 writer.RenderEndTag();
             }
             if (!string.IsNullOrWhiteSpace(recipe.Difficulty)) {
@@ -342,7 +342,7 @@ namespace Paprika.Exporters {
                 writer.RenderEndTag();
                 writer.AddAttribute(ITEMPROP, "difficulty");
                 writer.RenderBeginTag(HtmlTextWriterTag.Span);
-                writer.Write(recipe.Difficulty.Trim() + " ");
+                writer.WriteEncodedText(recipe.Difficulty.Trim() + " ");
                 writer.RenderEndTag();
             }
             if (!string.IsNullOrWhiteSpace(recipe.Source) || !string.IsNullOrWhiteSpace(recipe.SourceUrl)) {
@@ -359,7 +359,7 @@ namespace Paprika.Exporters {
                 }
                 writer.AddAttribute(ITEMPROP, "author");
                 writer.RenderBeginTag(recipe.SourceUrl != null && _options.ExportDestination != HtmlOptions.Destination.Email ? HtmlTextWriterTag.A : HtmlTextWriterTag.Span);
-                writer.Write(linkText);
+                writer.WriteEncodedText(linkText);
                 writer.RenderEndTag();
             }
             writer.RenderEndTag();
@@ -415,7 +415,7 @@ namespace Paprika.Exporters {
                         writer.AddAttribute(ITEMPROP, "ingredientHeader");
                         writer.RenderBeginTag(HtmlTextWriterTag.Li);
                         writer.RenderBeginTag(HtmlTextWriterTag.B);
-                        writer.Write(ingredientText);
+                        writer.WriteEncodedText(ingredientText);
                         writer.RenderEndTag();
                     } else {
                         writer.AddAttribute(ITEMPROP, "ingredient");
@@ -426,11 +426,11 @@ namespace Paprika.Exporters {
                         var ingredient = found ? m.Groups[2].Value : rawIngredient;
                         if (amounts.Length > 0) {
                             writer.RenderBeginTag(HtmlTextWriterTag.B);
-                            writer.Write(amounts);
+                            writer.WriteEncodedText(amounts);
                             writer.RenderEndTag();
-                            writer.Write(ingredient);
+                            writer.WriteEncodedText(ingredient);
                         } else {
-                            writer.Write(ingredient);
+                            writer.WriteEncodedText(ingredient);
                         }
                     }
                     // Closes the Li opened in either branch above.

@@ -62,6 +62,16 @@ namespace Paprika.Tests
         }
 
         [Fact]
+        public void HtmlIndexShowsRecipeNamesAsText()
+        {
+            var exporter = new HtmlExporter(new HtmlOptions { ExportDestination = HtmlOptions.Destination.Export, FontSize = 14 });
+
+            var html = exporter.HtmlForIndexFile(new Dictionary<string, string> { { "Fish and Chips.html", "Fish & Chips <b>deluxe</b>" } });
+
+            Assert.Contains(">Fish &amp; Chips &lt;b&gt;deluxe&lt;/b&gt;</a>", html);
+        }
+
+        [Fact]
         public void HashChangesWithEveryPushedFieldOnly()
         {
             var recipe = FullRecipe();
