@@ -23,7 +23,7 @@ namespace Paprika.Importers
 
         public override int ParseFile(string filename)
         {
-            using (Stream fileStream = new FileStream(filename, FileMode.Open))
+            using (Stream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return ParseDocument(fileStream);
             }    
@@ -118,7 +118,7 @@ namespace Paprika.Importers
                         {
                             reader.Read();
                             string directionText = reader.Value;
-                            // Direction pieces are later joined with no separator between them.
+                            // Direction pieces are later joined one per line.
                             directions.Add(directionText);
                         }
                         else if (nodeName.Equals("Serv"))
@@ -252,9 +252,9 @@ namespace Paprika.Importers
             recipe.Initialize();
             recipe.Name = StringUtil.CleanAndCollapse(data["name"]);
             recipe.Ingredients = StringUtil.CleanControlChars(string.Join("\n", ingredients));
-            // Direction pieces are joined with no separator, and only the outer whitespace is
+            // Direction pieces are joined one per line, and only the outer whitespace is
             // trimmed.
-            recipe.Directions = StringUtil.CleanControlChars(string.Join("", directions)).Trim();
+            recipe.Directions = StringUtil.CleanControlChars(string.Join("\n", directions)).Trim();
             recipe.Notes = data.GetValueOrDefault("notes");
             recipe.Servings = data.GetValueOrDefault("servings");
             recipe.Difficulty = null;
