@@ -44,7 +44,7 @@ namespace Paprika.Importers
 			{
 				// Not in XML, look in fdxz
 				String filename = reader.GetAttribute("FileName");
-				if (filename != null)
+				if (filename != null && archive.GetEntry("Images/" + filename) != null)
 				{
 					using (Stream imgStream = archive.GetEntry("Images/" + filename).Open())
 					{

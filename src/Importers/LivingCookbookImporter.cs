@@ -22,7 +22,7 @@ namespace Paprika.Importers
 
         public override int ParseFile(string filename)
         {
-            using (Stream stream = new FileStream(filename, FileMode.Open))
+            using (Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return ParseDocument(stream);
             }
@@ -125,9 +125,12 @@ namespace Paprika.Importers
                                     case "ProcedureText":
                                         {
                                             // Moves onto the element's text node, whose Value is
-                                            // the step text.
-                                            reader.Read();
-                                            directions.Add(reader.Value);
+                                            // the step text. A self-closing step has no text node.
+                                            if (!reader.IsEmptyElement)
+                                            {
+                                                reader.Read();
+                                                directions.Add(reader.Value);
+                                            }
                                         }
                                         break;
 
@@ -189,11 +192,14 @@ namespace Paprika.Importers
 
                                     case "RecipeAuthorNote":
                                         {
-                                            reader.Read();
-                                            var note = reader.Value;
-                                            if (note != null && note.Trim().Length > 0)
+                                            if (!reader.IsEmptyElement)
                                             {
-                                                notes.Add(note.Trim());
+                                                reader.Read();
+                                                var note = reader.Value;
+                                                if (note != null && note.Trim().Length > 0)
+                                                {
+                                                    notes.Add(note.Trim());
+                                                }
                                             }
                                         }
                                         break;

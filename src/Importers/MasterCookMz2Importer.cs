@@ -41,7 +41,7 @@ namespace Paprika.Importers
 
         protected override BitmapSource ParseImage(string filename)
         {
-            if (string.IsNullOrEmpty(filename)) { return null; }
+            if (string.IsNullOrEmpty(filename) || archive.GetEntry(filename) == null) { return null; }
 
             // The img attribute names an entry in the archive. The entry stream cannot seek, so it
             // is copied into memory and rewound before decoding.
