@@ -55,6 +55,7 @@ namespace Paprika.Importers
 
         public void Dispose()
         {
+            context.Dispose();
         }
 
         public virtual int ParseFile(string filename)

@@ -13,10 +13,12 @@ namespace Paprika.Importers
 		public override int ParseFile(string filename)
 		{
 			int numberImported = 0;
-			var input = File.OpenText(filename);
-
-			var d = new Deserializer();
-			object ymlObject = d.Deserialize(input);
+			object ymlObject;
+			using (var input = File.OpenText(filename))
+			{
+				var d = new Deserializer();
+				ymlObject = d.Deserialize(input);
+			}
 			// A single mapping is one recipe and a sequence is a list of recipes. Any other
 			// top-level shape imports nothing and returns 0.
 			if (ymlObject is Dictionary<object,object>)

@@ -48,6 +48,9 @@ namespace Paprika.Misc
         {
             // Lowercased with the leading dot stripped, so "Soup.MX2" gives "mx2".
             String extension = Path.GetExtension(filename).ToLower().TrimStart(new char[]{'.'});
+            // The importer of an earlier file is released first, so an unrecognized file finds none.
+            Dispose();
+            importer = null;
             if (extension.Equals("mx2")) {
                 importer = new MasterCookImporter();
             } else if (extension.Equals("mxp")) {
