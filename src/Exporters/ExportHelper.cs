@@ -70,7 +70,7 @@ namespace Paprika.Exporters
 			if (recipes.Count() == 1)
 			{
 				Recipe recipe = recipes.First();
-				subject = "Recipe: " + recipe.Name.Trim();
+				subject = "Recipe: " + recipe.Name?.Trim();
 				HtmlExporter exporter = new HtmlExporter(HtmlOptions.EmailDefaults, null);
 				html = exporter.HtmlForRecipe(recipe);
 			}

@@ -96,7 +96,7 @@ namespace Paprika.Importers
             context.Recipes.Add(recipe);
 
             // Import categories
-            if (recipeContent["categories"] != null)
+            if (recipeContent["categories"] is JArray)
             {
                 // Each array element is read as a category name. GetCategory skips blank names and
                 // reuses existing categories.
