@@ -1,6 +1,7 @@
 using Fractions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text;
@@ -94,7 +95,7 @@ namespace Paprika.Ingredients
                     {
                         // Strings like "1.2.3" still match [\d\.]+; the parse failure leaves
                         // quantity null, so the ingredient comes back unchanged.
-                        var s = decimal.Parse(intString1);
+                        var s = decimal.Parse(intString1, CultureInfo.InvariantCulture);
                         quantity = new Fraction(s); // 1.25
                     }
                     catch
@@ -106,6 +107,10 @@ namespace Paprika.Ingredients
                 {
                     quantity = new Fraction(int.Parse(intString1)); // just an integer           
                 }
+            }
+            else if (fractionString1 != null && fractionString2 != null)
+            {
+                quantity = new Fraction(int.Parse(fractionString1), int.Parse(fractionString2)); // - 1/2
             }
             else if (fractionString4 != null)
             {
@@ -247,9 +252,11 @@ namespace Paprika.Ingredients
                         return null;
                     }
 
-                    int a = int.Parse(parts[0]);
-                    int b = int.Parse(intParts[0]);
-                    int c = int.Parse(intParts[1]);
+                    int a, b, c;
+                    if (!int.TryParse(parts[0], out a) || !int.TryParse(intParts[0], out b) || !int.TryParse(intParts[1], out c) || c == 0)
+                    {
+                        return null;
+                    }
 
                     // "2 1/2": 2*2+1 over 2 = 5/2.
                     return new Fraction(new BigInteger(a * c + b), new BigInteger(c)); // 3 1/2 -> combine the ints     
@@ -263,8 +270,13 @@ namespace Paprika.Ingredients
                         return null;
                     }
 
-                    return new Fraction(int.Parse(intParts[0]), // numerator
-                                        int.Parse(intParts[1])); // denominator
+                    int numerator, denominator;
+                    if (!int.TryParse(intParts[0], out numerator) || !int.TryParse(intParts[1], out denominator) || denominator == 0)
+                    {
+                        return null;
+                    }
+
+                    return new Fraction(numerator, denominator);
                 }
             }
             else
@@ -272,8 +284,13 @@ namespace Paprika.Ingredients
                 if (number.Contains("%")) // 50%
                 {
                     // "33.3333%" becomes 0.333333, which is then rounded to 0.333.
-                    var a = decimal.Parse(number.Replace("%", "")) / 100;
-                    return new Fraction(Math.Round(a, 3));
+                    decimal a;
+                    if (!decimal.TryParse(number.Replace("%", ""), out a))
+                    {
+                        return null;
+                    }
+
+                    return new Fraction(Math.Round(a / 100, 3));
                 }
                 else
                 {

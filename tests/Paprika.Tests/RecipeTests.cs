@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -107,6 +108,22 @@ namespace Paprika.Tests
             Assert.Equal("6 to 9 (Scaled)", recipe.ScaledServings);
             recipe.Scale = null;
             Assert.Equal("4 to 6", recipe.ScaledServings);
+
+            // A decimal quantity is read with its dot in any culture; a malformed factor scales nothing.
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("3 cups milk", new Recipe { Scale = "2/1", Ingredients = "1.5 cups milk" }.ScaledIngredients);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            foreach (var scale in new[] { "2 x/3", "1/", "1/0", "2 1/0", "50a%" })
+            {
+                Assert.Null(new Recipe { Scale = scale }.ScaledFraction);
+            }
         }
 
         [Fact]
