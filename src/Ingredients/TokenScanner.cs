@@ -79,6 +79,7 @@ namespace Paprika.Ingredients
                 var item = tokens[0];
                 tokens.RemoveAt(0);
                 usedTokens.Add(item);
+                skippedTokens.Add(item);
                 count--;
             }
             return skippedTokens;

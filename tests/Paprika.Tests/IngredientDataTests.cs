@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using Paprika.Ingredients;
 using Xunit;
 
 namespace Paprika.Tests
@@ -11,7 +12,8 @@ namespace Paprika.Tests
     /// <summary>
     /// The grocery list's shared parser and its UnitConverter read every key of parser.json and
     /// conversions.json, and look the converted units up in the units table of ingredients.db.
-    /// WPF resources do not load under Mono, so the files are read from the repository.
+    /// WPF resources do not load under Mono, so the files are read from the repository. The
+    /// parser's token scanner hands back the tokens it skips.
     /// </summary>
     public class IngredientDataTests
     {
@@ -59,6 +61,15 @@ namespace Paprika.Tests
 
             // Each name is a canonical value and the name of a row: FetchUnit finds convert_to.
             Assert.All(names, name => Assert.Equal((string)name, units.TryGetValue((string)name, out string canonical) ? canonical : null));
+        }
+
+        [Fact]
+        public void ScannerSkipReturnsTheSkippedTokens()
+        {
+            var scanner = new TokenScanner(new[] { "1", "/", "2", "cups" }.Select(v => new IngredientToken { value = v }).ToList());
+
+            Assert.Equal(new[] { "1", "/" }, scanner.Skip(2).Select(t => t.value));
+            Assert.Equal("2", scanner.ValueAt(0));
         }
     }
 }
