@@ -7,6 +7,7 @@ using Paprika.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -413,7 +414,11 @@ namespace Paprika.Ingredients
                 else if (type == TokenType.Conjunction)
                 {
                     // A conjunction turns the words gathered so far into one candidate.
-                    matches.Add(string.Join(" ", buffer));
+                    if (buffer.Count > 0)
+                    {
+                        matches.Add(string.Join(" ", buffer));
+                        buffer.Clear();
+                    }
                 }
             }
 
@@ -693,13 +698,13 @@ namespace Paprika.Ingredients
                 }
                 else if (type == TokenType.Period && scanner.TypeAt(0) == TokenType.Number)
                 {
-                    decimal converted = decimal.Parse(string.Format(".{0}", scanner.ValueAt(0)));
+                    decimal converted = decimal.Parse(string.Format(".{0}", scanner.ValueAt(0)), CultureInfo.InvariantCulture);
                     tokenValue = new Fraction(converted);
                     scanner.Skip(1);
                 }
                 else if (type == TokenType.Number && scanner.TypeAt(0) == TokenType.Period && scanner.TypeAt(1) == TokenType.Number)
                 {
-                    decimal converted = decimal.Parse(string.Format("{0}.{1}", value, scanner.ValueAt(1)));
+                    decimal converted = decimal.Parse(string.Format("{0}.{1}", value, scanner.ValueAt(1)), CultureInfo.InvariantCulture);
                     tokenValue = new Fraction(converted);
                     scanner.Skip(2);
                 }
@@ -727,6 +732,12 @@ namespace Paprika.Ingredients
                     int converted = int.Parse(value);
                     tokenValue = new Fraction(converted);
                     scanner.Skip(3);
+                }
+                else if (type == TokenType.Number && scanner.TypeAt(0) == TokenType.Number && !fractions.Contains(value) && fractions.Contains(scanner.ValueAt(0)))
+                {
+                    // Whole number and fraction glyph (e.g. like '1½' or '1 ½')
+                    tokenValue = new Fraction(int.Parse(value)).Add(ConvertFraction(scanner.ValueAt(0)).Value);
+                    scanner.Skip(1);
                 }
                 else if (type == TokenType.Color && colors.Contains(value))
                 {
@@ -858,6 +869,10 @@ namespace Paprika.Ingredients
                         {
                             string validated;
                             quantityNew = _converter.ConvertUnit(quantityNew.Value, foundNew.Canonical, foundCurrent.Canonical, out validated);
+                            if (quantityRangeNew.HasValue)
+                            {
+                                quantityRangeNew = _converter.ConvertUnit(quantityRangeNew.Value, foundNew.Canonical, foundCurrent.Canonical, out validated);
+                            }
                         }
                     }
                 }
