@@ -109,7 +109,8 @@ namespace Paprika.Tests
             recipe.Scale = null;
             Assert.Equal("4 to 6", recipe.ScaledServings);
 
-            // A decimal quantity is read with its dot in any culture; a malformed factor scales nothing.
+            // A decimal quantity is read with its dot in any culture; a malformed factor scales
+            // nothing.
             var culture = CultureInfo.CurrentCulture;
             try
             {
