@@ -369,9 +369,9 @@ namespace Paprika.Misc
         }
 
         /// <summary>
-        /// Overwrites every field from the server detail, but keeps the photo and the recipe hash
-        /// when the photo download fails. rating and on_favorites must be present, or the casts
-        /// throw. A missing created value falls back to the current time.
+        /// Overwrites every field from the server detail, but keeps the recipe hash when the photo
+        /// download fails. rating and on_favorites must be present, or the casts throw. A missing
+        /// created value falls back to the current time.
         /// </summary>
         private async Task UpdateRecipeAsync(Paprika.Data.Recipe clientRecipe, JObject serverRecipe)
         {
@@ -399,21 +399,19 @@ namespace Paprika.Misc
             bool photoDownloaded = true;
             if ((string)serverRecipe["photo"] != null && (string)serverRecipe["photo_url"] != null)
             {
-                // The photo is downloaded only when its hash differs. DownloadPhoto logs and
-                // swallows its own errors; Photo and PhotoHash are recorded only when it succeeds,
-                // and the recipe hash is then not recorded either, so the next pull tries again.
-                if (clientRecipe.PhotoHash != (string)serverRecipe["photo_hash"])
+                // The photo is downloaded when its hash differs or its file is missing.
+                // DownloadPhoto logs and swallows its own errors, so Photo and PhotoHash are
+                // recorded either way; on a failure the recipe hash is not, so the next pull
+                // fetches the recipe and tries the photo again.
+                if (clientRecipe.PhotoHash != (string)serverRecipe["photo_hash"] || clientRecipe.PhotoPath == null)
                 {
                     // GetFileName drops any directory part of the server value, so the file always
                     // lands directly in the database directory.
                     var photoFilename = Path.GetFileName((string)serverRecipe["photo"]);
                     photoDownloaded = await DownloadPhoto((string)serverRecipe["photo_url"], photoFilename);
 
-                    if (photoDownloaded)
-                    {
-                        clientRecipe.Photo = (string)serverRecipe["photo"];
-                        clientRecipe.PhotoHash = (string)serverRecipe["photo_hash"];
-                    }
+                    clientRecipe.Photo = (string)serverRecipe["photo"];
+                    clientRecipe.PhotoHash = (string)serverRecipe["photo_hash"];
                 }
             }
             else if (clientRecipe.Photo != null)

@@ -137,8 +137,9 @@ namespace Paprika.Views {
 
 		protected override void QueueRefresh() {
 			// Rebuilding replaces every item container, so it is put off while a rename or drag is
-			// under way; treeView_Edited runs the deferred refresh once the edit ends, and
-			// OnDragDropCompleted once a drag from this tree ends.
+			// under way; treeView_Edited runs the deferred refresh once the edit ends,
+			// OnDragDropCompleted once a drag from this tree ends, and OnDropRecipes once recipes
+			// are dropped on it.
 			if (IsVisible && !treeView.IsEditing && !DragDropManager.IsDragInProgress) {
 				RefreshData();
 			} else {
@@ -369,6 +370,10 @@ namespace Paprika.Views {
 					}
 					Context.SaveChanges();
 					MessengerUtil.SendEntityUpdated(Messenger.Default, "categories", ChangeSource.UI);
+				}
+				// A drop of recipes ends their drag too, so a refresh put off during it runs here.
+				if (_needsRefresh) {
+					RefreshData();
 				}
 			} else {
 				e.Effects = DragDropEffects.None;
