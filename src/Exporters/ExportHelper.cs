@@ -84,8 +84,8 @@ namespace Paprika.Exporters
 
 			// The attachment is always a .paprikarecipes archive, whatever the recipe count.
 			fileName += ".paprikarecipes";
-			PaprikarecipesExporter exporter2 = new PaprikarecipesExporter();
-			var attachment = exporter2.ExportRecipesToMemoryStream(recipes);
+			PaprikarecipesExporter attachmentExporter = new PaprikarecipesExporter();
+			var attachment = attachmentExporter.ExportRecipesToMemoryStream(recipes);
 
 			new EmailDialog
 			{
