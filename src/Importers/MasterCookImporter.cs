@@ -19,7 +19,7 @@ namespace Paprika.Importers
         /// Matches the XML declaration plus the mx2 DOCTYPE that begin each embedded document,
         /// along with the whitespace after them, so Split leaves only the document bodies.
         /// </summary>
-        private static Regex regex = new Regex(@"<\?xml.*\?>\s*<!DOCTYPE mx2 SYSTEM ""mx2\.dtd"">\s*");
+        private static Regex DocumentHeaderRegex = new Regex(@"<\?xml.*\?>\s*<!DOCTYPE mx2 SYSTEM ""mx2\.dtd"">\s*");
 
         public override int ParseFile(string filename)
         {
@@ -40,7 +40,7 @@ namespace Paprika.Importers
 
             string mcx = new StreamReader(stream, Encoding.GetEncoding("ISO-8859-1")).ReadToEnd();
             // Text before the first header comes back as an empty piece, which the loop skips.
-            string[] xmls = regex.Split(mcx);
+            string[] xmls = DocumentHeaderRegex.Split(mcx);
 
             int recipeCount = 0;
             foreach (string xml in xmls)
