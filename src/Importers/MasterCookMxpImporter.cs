@@ -48,11 +48,7 @@ namespace Paprika.Importers
                     // Save off whatever we already have
                     if (data != null)
                     {
-                        // Ingredient lines are collected in the list named directions, and
-                        // direction lines in the list named ingredients. The arguments are passed
-                        // in crossed order, so each list lands in the matching parameter. Changing
-                        // one side without the other swaps the two fields.
-                        SaveRecipe(data, directions, ingredients, notes, categories);
+                        SaveRecipe(data, ingredients, directions, notes, categories);
                         count++;
                     }
 
@@ -147,19 +143,19 @@ namespace Paprika.Importers
                         {
                             // Direction lines keep their original indentation. A blank line is
                             // stored as "\n\n" so the paragraph break survives the join.
-                            ingredients.Add(line);
+                            directions.Add(line);
                         }
                         else
                         {
                             // Keep track of new paragraphs
-                            ingredients.Add("\n\n");
+                            directions.Add("\n\n");
                         }
                     }
                     else if (state == MxpParserState.Ingredients && cleaned.Length > 0)
                     {
                         // Collapses column padding; "1  cup    sugar" becomes "1 cup sugar".
                         var ingredient = Regex.Replace(cleaned, " +", " ");
-                        directions.Add(ingredient);
+                        ingredients.Add(ingredient);
                     }
                     else if (state == MxpParserState.Name && cleaned.Length > 0)
                     {
@@ -187,7 +183,7 @@ namespace Paprika.Importers
             {
                 // The format has no end marker, so the last recipe is saved after the loop. A file
                 // without a banner line saves nothing and returns 0.
-                SaveRecipe(data, directions, ingredients, notes, categories);
+                SaveRecipe(data, ingredients, directions, notes, categories);
                 count++;
             }
 
