@@ -166,17 +166,17 @@ namespace Paprika.Importers
                                             var heading = reader.GetAttribute("Heading");
                                             var components = new List<string>();
 
-                                            var list = new List<string>();
+                                            var parts = new List<string>();
                                             // Blank or missing parts are dropped and the rest are
                                             // joined with single spaces: "2", "cups" and "flour"
                                             // give "2 cups flour".
-                                            list.Add(quantity);
-                                            list.Add(unit);
-                                            list.Add(item);
-                                            foreach (var i in list) {
-                                                if (i != null && i.Trim().Length > 0)
+                                            parts.Add(quantity);
+                                            parts.Add(unit);
+                                            parts.Add(item);
+                                            foreach (var part in parts) {
+                                                if (part != null && part.Trim().Length > 0)
                                                 {
-                                                    components.Add(i.Trim());
+                                                    components.Add(part.Trim());
                                                 }
                                             }
 
