@@ -16,8 +16,8 @@ namespace Paprika.Importers
 			object ymlObject;
 			using (var input = File.OpenText(filename))
 			{
-				var d = new Deserializer();
-				ymlObject = d.Deserialize(input);
+				var deserializer = new Deserializer();
+				ymlObject = deserializer.Deserialize(input);
 			}
 			// A single mapping is one recipe and a sequence is a list of recipes. Any other
 			// top-level shape imports nothing and returns 0.
