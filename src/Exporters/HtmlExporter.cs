@@ -161,7 +161,7 @@ namespace Paprika.Exporters {
                     if (source != null) {
                         if (source.PixelWidth > maxDimension || source.PixelHeight > maxDimension) {
                             var longer = source.PixelWidth > source.PixelHeight ? source.PixelWidth : source.PixelHeight;
-                            var ratio = (double)maxDimension / (double)longer;
+                            var ratio = (double)maxDimension / longer;
                             if (source.PixelWidth > source.PixelHeight) {
                                 photoWidth = maxDimension;
                                 photoHeight = (int)Math.Round(source.PixelHeight * ratio);
