@@ -117,9 +117,8 @@ namespace Paprika.Importers
                         else if (nodeName.Equals("DirT"))
                         {
                             reader.Read();
-                            string directionText = reader.Value;
                             // Direction pieces are later joined one per line.
-                            directions.Add(directionText);
+                            directions.Add(reader.Value);
                         }
                         else if (nodeName.Equals("Serv"))
                         {
@@ -152,8 +151,7 @@ namespace Paprika.Importers
                         else if (nodeName.Equals("CatT"))
                         {
                             reader.Read();
-                            string categoryText = reader.Value;
-                            categories.Add(categoryText);
+                            categories.Add(reader.Value);
                         }
                     }
                     else if (reader.NodeType == XmlNodeType.EndElement)
