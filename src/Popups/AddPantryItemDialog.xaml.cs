@@ -68,9 +68,7 @@ namespace Paprika.Popups
             }
 
             // The filter is composed into the query, which only runs here at ToList.
-            var query = ingredients.OrderBy(i => i.Name).ToList();
-
-            gridView.ItemsSource = query;
+            gridView.ItemsSource = ingredients.OrderBy(i => i.Name).ToList();
         }
 
         /// <summary>
@@ -96,8 +94,7 @@ namespace Paprika.Popups
         {
             // A match needs both name and aisle, so the same name under another aisle counts as a
             // new item.
-            var result = Context.PantryItems.Where(i => i.Ingredient == ingredient.Name && i.Aisle == ingredient.Aisle).FirstOrDefault();
-            return result;
+            return Context.PantryItems.Where(i => i.Ingredient == ingredient.Name && i.Aisle == ingredient.Aisle).FirstOrDefault();
         }
     }
 }
