@@ -67,8 +67,8 @@ namespace Paprika.Popups
     {
       // The reminder is due seven days from now, and clearing SkipCurrentVersion undoes an earlier
       // skip.
-      var res = DateTime.Now + TimeSpan.FromDays(7);
-      Properties.Settings.Default.RemindLater = DateUtil.ToString(res);
+      var remindDate = DateTime.Now + TimeSpan.FromDays(7);
+      Properties.Settings.Default.RemindLater = DateUtil.ToString(remindDate);
       Properties.Settings.Default.LastKnownVersion = CurrentVersion.ToString(3);
       Properties.Settings.Default.SkipCurrentVersion = false;
       Properties.Settings.Default.Save();
