@@ -140,13 +140,13 @@ namespace Paprika.Views {
       
       // Each day has its own inner list box. Without Ctrl, picking a meal clears the selection in
       // every other day, so the selection stays within one day unless Ctrl is held.
-      var control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+      var isControlPressed = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
 
       if (e.AddedItems.Count > 0) {
-        MealViewModel items = e.AddedItems[0] as MealViewModel;
-        if (!control) {
+        MealViewModel addedMeal = e.AddedItems[0] as MealViewModel;
+        if (!isControlPressed) {
           foreach(MealSectionViewModel s in _sections) {
-            if (items.Section != s) {
+            if (addedMeal.Section != s) {
               foreach(MealViewModel c in s.Cells) {
                 c.IsSelected = false;
               }
@@ -234,7 +234,7 @@ namespace Paprika.Views {
     private void PasteClicked(object sender, RoutedEventArgs e) {
       // The Paste menu belongs to the outer list, so the right-clicked item is a day section, and
       // that day becomes the date of the copies.
-      MealSectionViewModel meal = GetRightClickedItem<RadListBoxItem>(sender) as MealSectionViewModel;
+      MealSectionViewModel section = GetRightClickedItem<RadListBoxItem>(sender) as MealSectionViewModel;
       var uids = Clipboard.GetData(Meal.ClipboardKey) as List<string>;
       foreach (var uid in uids) {
         var origMeal = Context.Meals.Where(m => m.Uid == uid).FirstOrDefault();
@@ -243,9 +243,9 @@ namespace Paprika.Views {
           newMeal.Initialize();
           newMeal.Name = origMeal.Name;
           newMeal.Recipe = origMeal.Recipe;
-          newMeal.Date = meal.Date;
+          newMeal.Date = section.Date;
           newMeal.Type = origMeal.Type;
-          newMeal.OrderFlag = Context.NextMealOrderFlagForDay(meal.Date);
+          newMeal.OrderFlag = Context.NextMealOrderFlagForDay(section.Date);
           Context.Meals.Add(newMeal);
         }
       }
