@@ -406,8 +406,8 @@ namespace Paprika.Views
 
             try
             {
-                var obj = await Browser.EvaluateScriptAsync("window.getSelection().toString()");
-                selectedText = (string)obj.Result;
+                var response = await Browser.EvaluateScriptAsync("window.getSelection().toString()");
+                selectedText = (string)response.Result;
             }
             catch (Exception ex)
             {
@@ -493,8 +493,8 @@ namespace Paprika.Views
             {
                 // The script is evaluated with a call to its function appended, and the value of
                 // that last expression is returned.
-                var obj = await Browser.EvaluateScriptAsync($"{javascriptCode}\n PaprikaGetStyleAndPositionInfoFromPage()");
-                styles = (string)obj.Result;
+                var response = await Browser.EvaluateScriptAsync($"{javascriptCode}\n PaprikaGetStyleAndPositionInfoFromPage()");
+                styles = (string)response.Result;
             }
             catch (Exception ex)
             {
@@ -504,8 +504,8 @@ namespace Paprika.Views
             // The page HTML is required; a styles failure above is only logged.
             try
             {
-                var obj = await Browser.EvaluateScriptAsync("document.documentElement.outerHTML");
-                html = (string)obj.Result;
+                var response = await Browser.EvaluateScriptAsync("document.documentElement.outerHTML");
+                html = (string)response.Result;
             }
             catch (Exception ex)
             {

@@ -257,13 +257,13 @@ namespace Paprika.Views
 
         private void AddToGroceryListClicked(object sender, RoutedEventArgs e)
         {
-            var dialogs = new ChooseIngredientsDialog
+            var dialog = new ChooseIngredientsDialog
             {
                 Recipes = new List<Recipe> {CurrentRecipe},
                 Owner = Window.GetWindow(this)
             };
 
-            if (dialogs.ShowDialog() == true)
+            if (dialog.ShowDialog() == true)
             {
                 ShowNotification("Recipe added to grocery list.");
 
@@ -598,8 +598,8 @@ namespace Paprika.Views
             {
                 // Thumbnail is sized to the image width; a null result falls back to the
                 // placeholder.
-                BitmapSource source2 = BitmapUtil.CreateScreenThumbFromFile(CurrentRecipe.PhotoPath, (int)recipeImage.Width);
-                recipeImage.Source = source2 ?? _placeholderSource;
+                BitmapSource thumbnail = BitmapUtil.CreateScreenThumbFromFile(CurrentRecipe.PhotoPath, (int)recipeImage.Width);
+                recipeImage.Source = thumbnail ?? _placeholderSource;
             }
             else
             {

@@ -491,8 +491,8 @@ namespace Paprika.Views
 
         private void recipesGridView_RowActivated(object sender, RowEventArgs e)
         {
-            Recipe obj = e.Row.DataContext as Recipe;
-            if (obj != null)
+            Recipe recipe = e.Row.DataContext as Recipe;
+            if (recipe != null)
             {
                 // Deselect first
                 recipesGridView.SelectedItems.Clear();
@@ -506,7 +506,7 @@ namespace Paprika.Views
 
                 if (ShowRecipe != null)
                 {
-                    ShowRecipe(this, new ShowRecipeEventArgs(obj));
+                    ShowRecipe(this, new ShowRecipeEventArgs(recipe));
                 }
             }
         }
