@@ -294,9 +294,8 @@ namespace Paprika.Views {
 		}
 
 		private void OnDragLeave(object sender, DragEventArgs args) {
-			RadTreeViewItem container = (args.OriginalSource as FrameworkElement).ParentOfType<RadTreeViewItem>();
 			// Called only to clear the highlight on the item being left.
-			RecipeCategory category = GetCategory(args, false);
+			GetCategory(args, false);
 		}
 
 		/// <summary>

@@ -448,18 +448,17 @@ namespace Paprika.Views
                 if( item == null )
                     continue;
 
-                var vm = item;
                 // Stops at the first item for the current section that is not already selected. A
                 // return inside a recursive call only ends that level.
-                if( vm.Section == _section && !vm.IsSelected )
+                if( item.Section == _section && !item.IsSelected )
                 {
-                    vm.IsSelected = true;
+                    item.IsSelected = true;
                     return;
                 }
 
-                if( vm.Children != null && vm.Children.Count > 0 )
+                if( item.Children != null && item.Children.Count > 0 )
                 {
-                    SetTreeViewSelectionFromCurrentSection(vm.Children);
+                    SetTreeViewSelectionFromCurrentSection(item.Children);
                 }
             }
         }
