@@ -14,8 +14,6 @@ using Paprika.Misc;
 using Paprika.Popups;
 using Paprika.Properties;
 using Paprika.Utils;
-using DrawingIcon = System.Drawing.Icon;
-using MenuItem = System.Windows.Controls.MenuItem;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 

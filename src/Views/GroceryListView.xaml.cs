@@ -15,9 +15,7 @@ using Paprika.Popups;
 using Paprika.Properties;
 using Paprika.Utils;
 using Paprika.Windows.Utils;
-using FileMenuItem = Telerik.Windows.Controls.RadMenuItem;
 using MenuItem = Telerik.Windows.Controls.RadMenuItem;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 
