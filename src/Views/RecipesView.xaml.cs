@@ -538,11 +538,11 @@ namespace Paprika.Views
 
         private void RadRating_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double?> e)
         {
-            var rr = sender as RadRating;
-            if (rr == null)
+            var radRating = sender as RadRating;
+            if (radRating == null)
                 return;
 
-            Recipe recipe = rr.Tag as Recipe;
+            Recipe recipe = radRating.Tag as Recipe;
             if (recipe != null)
             {
                 // A change from null is skipped, so the first value a rating control gets from its
@@ -557,19 +557,19 @@ namespace Paprika.Views
 
         private void rating_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
-            var rr = sender as RadRating;
-            if (rr == null)
+            var radRating = sender as RadRating;
+            if (radRating == null)
                 return;
 
-            Recipe recipe = rr.Tag as Recipe;
+            Recipe recipe = radRating.Tag as Recipe;
             if (recipe == null)
                 return;
 
             RadRatingItem ratingClicked = e.Source as RadRatingItem;
             if (ratingClicked != null)
             {
-                int indexOfClicked = rr.Items.IndexOf(ratingClicked);
-                int currentRating = (int)rr.Value.GetValueOrDefault();
+                int indexOfClicked = radRating.Items.IndexOf(ratingClicked);
+                int currentRating = (int)radRating.Value.GetValueOrDefault();
 
                 // User has clicked on the rating that matches the current rating, so clear it
                 if (indexOfClicked == (currentRating - 1))
