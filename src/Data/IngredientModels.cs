@@ -23,7 +23,6 @@ namespace Paprika.Data {
             },
             true
             ) {
-            return;
         }
     }
 

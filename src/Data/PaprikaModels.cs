@@ -41,7 +41,6 @@ namespace Paprika.Data {
 
         public PaprikaContext()
             : base() {
-            return;
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder) {
