@@ -396,12 +396,12 @@ namespace Paprika.Misc
             Console.WriteLine("SyncManager: Web socket error. " + e.Message);
             
             // Calculate time until next reconnect attempt
-            double interval = 5.0 * Math.Pow((double)(_connectionAttempts + 1), 2.0);
+            double interval = ReconnectTimerIntervalStart * Math.Pow(_connectionAttempts + 1, 2.0);
             // Backoff is 5 × (attempts + 1)² seconds, capped at 600. This gives 5, 20, 45, 80 and
             // so on, and the cap is first hit on the eleventh error (5 × 11² = 605).
-            if (interval >= 600.0)
+            if (interval >= ReconnectTimerIntervalMax)
             {
-                interval = 600.0;
+                interval = ReconnectTimerIntervalMax;
             }
             _connectionAttempts++;
             Console.WriteLine("SyncManager: Retrying in {0}...", interval);
