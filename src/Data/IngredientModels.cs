@@ -16,7 +16,7 @@ namespace Paprika.Data {
 
         public IngredientContext()
             : base(new SQLiteConnection() {
-                ConnectionString = new Devart.Data.SQLite.SQLiteConnectionStringBuilder() {
+                ConnectionString = new SQLiteConnectionStringBuilder() {
                     DataSource = Location,
                     FailIfMissing = false
                 }.ConnectionString

@@ -22,7 +22,7 @@ namespace Paprika.Misc
     /// </summary>
     public class PaprikaApiClient
     {
-        public ApiVersion Version { get; private set; } = Paprika.Misc.ApiVersion.v2;
+        public ApiVersion Version { get; private set; } = ApiVersion.v2;
         
         AuthenticationHeaderValue _authorization;
         HttpClient httpClient;
@@ -50,7 +50,7 @@ namespace Paprika.Misc
             httpClient.DefaultRequestHeaders.Add("User-Agent", SystemUtil.UserAgent());
         }
 
-        public void SetVersion(Paprika.Misc.ApiVersion version)
+        public void SetVersion(ApiVersion version)
         {
             Version = version;
         }
@@ -60,7 +60,7 @@ namespace Paprika.Misc
         /// alone as Bearer. For any other version the stored header is left as it was, but Version
         /// still changes.
         /// </summary>
-        public void SetCredentials(string email, string token, Paprika.Misc.ApiVersion version)
+        public void SetCredentials(string email, string token, ApiVersion version)
         {
             if (version == ApiVersion.v1) {
                 var authByteArray = Encoding.UTF8.GetBytes(email + ":" + token);

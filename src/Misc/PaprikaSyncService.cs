@@ -68,7 +68,7 @@ namespace Paprika.Misc
 
             try
             {
-                _serverSyncStatus = await Paprika.Misc.PaprikaApiClient.SharedClient.GetSyncStatusAsync(_cts.Token);
+                _serverSyncStatus = await PaprikaApiClient.SharedClient.GetSyncStatusAsync(_cts.Token);
                 _clientSyncStatus = PaprikaContext.MainContext.SyncStatuses.ToDictionary(s => s.Name);
 
                 // Order matters: recipes link categories by uid, meals and menu items link recipes
@@ -86,7 +86,7 @@ namespace Paprika.Misc
                 // The server is notified once per run, and only if some entity pushed changes.
                 if (_clientHasChangesToPush)
                 {
-                    await Paprika.Misc.PaprikaApiClient.SharedClient.PostNotifyAsync(_cts.Token);
+                    await PaprikaApiClient.SharedClient.PostNotifyAsync(_cts.Token);
                 }
 
                 Console.WriteLine(String.Format("Sync finished. Partial? {0}", _isFullSync ? "no" : "yes"));
@@ -148,8 +148,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "bookmarks",
                 PaprikaContext.MainContext.Bookmarks,
-                getObjectsTask: cts => Paprika.Misc.PaprikaApiClient.SharedClient.GetBookmarksAsync(cts),
-                updateTask: (bookmarks, cts) => Paprika.Misc.PaprikaApiClient.SharedClient.UpdateBookmarksAsync(bookmarks, cts),
+                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetBookmarksAsync(cts),
+                updateTask: (bookmarks, cts) => PaprikaApiClient.SharedClient.UpdateBookmarksAsync(bookmarks, cts),
                 updateItem: (Bookmark bookmark, JObject serverItem) =>
                 {
                     string title = (string)serverItem["title"];
@@ -373,7 +373,7 @@ namespace Paprika.Misc
         /// download fails. rating and on_favorites must be present, or the casts throw. A missing
         /// created value falls back to the current time.
         /// </summary>
-        private async Task UpdateRecipeAsync(Paprika.Data.Recipe clientRecipe, JObject serverRecipe)
+        private async Task UpdateRecipeAsync(Recipe clientRecipe, JObject serverRecipe)
         {
             clientRecipe.Uid = (string)serverRecipe["uid"];
             clientRecipe.Name = (string)serverRecipe["name"];
@@ -514,7 +514,7 @@ namespace Paprika.Misc
                     {
                         if (meal.Recipe == null || meal.Recipe.Uid != recipeUid)
                         {
-                            Paprika.Data.Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
+                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
                             meal.Recipe = recipe;
                         }
                     }
@@ -590,7 +590,7 @@ namespace Paprika.Misc
                     {
                         if (menuItem.Recipe == null || menuItem.Recipe.Uid != recipeUid)
                         {
-                            Paprika.Data.Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
+                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
                             menuItem.Recipe = recipe;
                         }
                     }
@@ -603,7 +603,7 @@ namespace Paprika.Misc
                     {
                         if (menuItem.Menu == null || menuItem.Menu.Uid != menuUid)
                         {
-                            Paprika.Data.Menu menu = await context.Menus.FirstOrDefaultAsync(m => m.Uid == menuUid, cts);
+                            Menu menu = await context.Menus.FirstOrDefaultAsync(m => m.Uid == menuUid, cts);
                             menuItem.Menu = menu;
                         }
                     }
