@@ -148,8 +148,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "bookmarks",
                 PaprikaContext.MainContext.Bookmarks,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetBookmarksAsync(cts),
-                updateTask: (bookmarks, cts) => PaprikaApiClient.SharedClient.UpdateBookmarksAsync(bookmarks, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetBookmarksAsync(token),
+                updateTask: (bookmarks, token) => PaprikaApiClient.SharedClient.UpdateBookmarksAsync(bookmarks, token),
                 updateItem: (Bookmark bookmark, JObject serverItem) =>
                 {
                     string title = (string)serverItem["title"];
@@ -170,8 +170,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "groceries",
                 PaprikaContext.MainContext.GroceryListItems,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetGroceryListItemsAsync(cts),
-                updateTask: (groceryItems, cts) => PaprikaApiClient.SharedClient.UpdateGroceriesAsync(groceryItems, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetGroceryListItemsAsync(token),
+                updateTask: (groceryItems, token) => PaprikaApiClient.SharedClient.UpdateGroceriesAsync(groceryItems, token),
                 updateItem: (GroceryListItem groceryItem, JObject serverItem) =>
                 {
                     string name = (string)serverItem["name"];
@@ -196,8 +196,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "categories",
                 PaprikaContext.MainContext.RecipeCategories,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetCategoriesAsync(cts),
-                updateTask: (categories, cts) => PaprikaApiClient.SharedClient.UpdateCategoriesAsync(categories, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetCategoriesAsync(token),
+                updateTask: (categories, token) => PaprikaApiClient.SharedClient.UpdateCategoriesAsync(categories, token),
                 updateItem: (RecipeCategory category, JObject serverItem) =>
                 {
                     string name = (string)serverItem["name"];
@@ -206,7 +206,7 @@ namespace Paprika.Misc
                     if (category.Name != name) { category.Name = name; }
                     if (category.OrderFlag != orderFlag) { category.OrderFlag = orderFlag; }
                 },
-                updateRelationships: async (RecipeCategory category, JObject serverItem, CancellationToken cts) =>
+                updateRelationships: async (RecipeCategory category, JObject serverItem, CancellationToken token) =>
                 {
                     // This runs in a second pass after every category of the batch is saved, so a
                     // parent listed later in the server array is already present. An unknown
@@ -218,7 +218,7 @@ namespace Paprika.Misc
                     {
                         if (category.Parent == null || category.Parent.Uid != parentUid)
                         {
-                            RecipeCategory parentCategory = await context.RecipeCategories.FirstOrDefaultAsync(c => c.Uid == parentUid, cts);
+                            RecipeCategory parentCategory = await context.RecipeCategories.FirstOrDefaultAsync(c => c.Uid == parentUid, token);
                             category.Parent = parentCategory;
                         }
                     }
@@ -479,8 +479,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "meals",
                 PaprikaContext.MainContext.Meals,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetMealsAsync(cts),
-                updateTask: (meals, cts) => PaprikaApiClient.SharedClient.UpdateMealsAsync(meals, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetMealsAsync(token),
+                updateTask: (meals, token) => PaprikaApiClient.SharedClient.UpdateMealsAsync(meals, token),
                 updateItem: (Meal meal, JObject serverItem) =>
                 {
                     string name = (string)serverItem["name"];
@@ -505,7 +505,7 @@ namespace Paprika.Misc
                         meal.Date = DateTime.Today;
                     }
                 },
-                updateRelationships: async (Meal meal, JObject serverItem, CancellationToken cts) =>
+                updateRelationships: async (Meal meal, JObject serverItem, CancellationToken token) =>
                 {
                     var context = PaprikaContext.MainContext;
 
@@ -514,7 +514,7 @@ namespace Paprika.Misc
                     {
                         if (meal.Recipe == null || meal.Recipe.Uid != recipeUid)
                         {
-                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
+                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, token);
                             meal.Recipe = recipe;
                         }
                     }
@@ -530,8 +530,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "pantry",
                 PaprikaContext.MainContext.PantryItems,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetPantryAsync(cts),
-                updateTask: (pantryItems, cts) => PaprikaApiClient.SharedClient.UpdatePantryAsync(pantryItems, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetPantryAsync(token),
+                updateTask: (pantryItems, token) => PaprikaApiClient.SharedClient.UpdatePantryAsync(pantryItems, token),
                 updateItem: (PantryItem pantryItem, JObject serverItem) =>
                 {
                     string aisle = (string)serverItem["aisle"];
@@ -548,8 +548,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "menus",
                 PaprikaContext.MainContext.Menus,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetMenusAsync(cts),
-                updateTask: (menus, cts) => PaprikaApiClient.SharedClient.UpdateMenusAsync(menus, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetMenusAsync(token),
+                updateTask: (menus, token) => PaprikaApiClient.SharedClient.UpdateMenusAsync(menus, token),
                 updateItem: (Menu menu, JObject serverItem) =>
                 {
                     string name = (string)serverItem["name"];
@@ -568,8 +568,8 @@ namespace Paprika.Misc
             await SyncEntityAsync(
                 "menuitems",
                 PaprikaContext.MainContext.MenuItems,
-                getObjectsTask: cts => PaprikaApiClient.SharedClient.GetMenuItemsAsync(cts),
-                updateTask: (menuItems, cts) => PaprikaApiClient.SharedClient.UpdateMenuItemsAsync(menuItems, cts),
+                getObjectsTask: token => PaprikaApiClient.SharedClient.GetMenuItemsAsync(token),
+                updateTask: (menuItems, token) => PaprikaApiClient.SharedClient.UpdateMenuItemsAsync(menuItems, token),
                 updateItem: (MenuItem menuItem, JObject serverItem) =>
                 {
                     string name = (string)serverItem["name"];
@@ -578,7 +578,7 @@ namespace Paprika.Misc
                     if (menuItem.Name != name) { menuItem.Name = name; }
                     if (menuItem.OrderFlag != orderFlag) { menuItem.OrderFlag = orderFlag; }
                 },
-                updateRelationships: async (MenuItem menuItem, JObject serverItem, CancellationToken cts) =>
+                updateRelationships: async (MenuItem menuItem, JObject serverItem, CancellationToken token) =>
                 {
                     var context = PaprikaContext.MainContext;
 
@@ -590,7 +590,7 @@ namespace Paprika.Misc
                     {
                         if (menuItem.Recipe == null || menuItem.Recipe.Uid != recipeUid)
                         {
-                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, cts);
+                            Recipe recipe = await context.Recipes.FirstOrDefaultAsync(c => c.Uid == recipeUid, token);
                             menuItem.Recipe = recipe;
                         }
                     }
@@ -603,7 +603,7 @@ namespace Paprika.Misc
                     {
                         if (menuItem.Menu == null || menuItem.Menu.Uid != menuUid)
                         {
-                            Menu menu = await context.Menus.FirstOrDefaultAsync(m => m.Uid == menuUid, cts);
+                            Menu menu = await context.Menus.FirstOrDefaultAsync(m => m.Uid == menuUid, token);
                             menuItem.Menu = menu;
                         }
                     }
