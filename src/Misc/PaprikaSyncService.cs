@@ -618,13 +618,13 @@ namespace Paprika.Misc
         /// Generic pull and push for entities whose server list already holds every field.
         /// Relationships are resolved in a separate pass after all items exist locally.
         /// </summary>
-        private async Task SyncEntityAsync<t>(
+        private async Task SyncEntityAsync<T>(
             string entityName,
-            DbSet<t> entitySet,
+            DbSet<T> entitySet,
             Func<CancellationToken, Task<JArray>> getObjectsTask,
             Func<IEnumerable<OrderedDictionary>, CancellationToken, Task> updateTask,
-            Action<t, JObject> updateItem,
-            Func<t, JObject, CancellationToken, Task> updateRelationships = null) where t : class, ISyncItemBase
+            Action<T, JObject> updateItem,
+            Func<T, JObject, CancellationToken, Task> updateRelationships = null) where T : class, ISyncItemBase
         {
             var context = PaprikaContext.MainContext;
 
@@ -641,7 +641,7 @@ namespace Paprika.Misc
                 foreach (JObject serverItem in serverObjects)
                 {
                     string serverUid = (string)serverItem["uid"];
-                    t clientCachedItem = clientObjects
+                    T clientCachedItem = clientObjects
                         .Where(o => o.Uid == serverUid)
                         .FirstOrDefault();
 
@@ -675,7 +675,7 @@ namespace Paprika.Misc
                     foreach (JObject serverItem in serverObjects)
                     {
                         string serverUid = (string)serverItem["uid"];
-                        t clientCachedItem = clientObjects
+                        T clientCachedItem = clientObjects
                             .Where(o => o.Uid == serverUid)
                             .First();
                         // Links of items with pending local edits are left as they are, like
@@ -722,11 +722,11 @@ namespace Paprika.Misc
 
                 // The projection is deferred, so the dictionaries are built when updateTask
                 // enumerates it.
-                IEnumerable<OrderedDictionary> ordDex = clientModifiedObjects.Select(c => c.ToDictionary());
+                IEnumerable<OrderedDictionary> dictionaries = clientModifiedObjects.Select(c => c.ToDictionary());
 
                 // The whole batch goes out in one call. If it throws, no status changes and every
                 // item is pushed again next run.
-                await updateTask(ordDex, _cts.Token);
+                await updateTask(dictionaries, _cts.Token);
 
                 // Set the 'unmodified' status or remove the deleted objects
                 foreach (var modifiedObj in clientModifiedObjects)
