@@ -295,10 +295,9 @@ namespace Paprika.Misc
                 }
 
                 var serverRecipeUids = serverRecipes.Select(o => (string)o["uid"]).ToList();
-                var allClientCachedRecipes = clientRecipes;
                 // Only unmodified recipes are removed when absent from the server. Local additions
                 // and edits stay until the push pass sends them.
-                foreach (var unmodClientRecipe in allClientCachedRecipes.Where(o => o.Status == "unmodified"))
+                foreach (var unmodClientRecipe in clientRecipes.Where(o => o.Status == "unmodified"))
                 {
                     // They don't exist on the server anymore - remove them on the client
                     if (!serverRecipeUids.Contains(unmodClientRecipe.Uid))
@@ -326,7 +325,6 @@ namespace Paprika.Misc
                 context.SaveChanges();
 
                 serverRecipes = null;
-                allClientCachedRecipes = null;
                 serverRecipeUids = null;
             }
 
@@ -689,10 +687,9 @@ namespace Paprika.Misc
                 }
 
                 // Check for items that were deleted on the server.
-                var allClientCachedItems = clientObjects;
                 // Only unmodified items are candidates for deletion. Items created above are on
                 // the server, so they survive this check.
-                foreach (var unmodClientCachedItem in allClientCachedItems.Where(o => o.Status == "unmodified"))
+                foreach (var unmodClientCachedItem in clientObjects.Where(o => o.Status == "unmodified"))
                 {
                     // They don't exist on the server anymore - remove them on the client
                     if (!serverObjects.Any(s => (string)s["uid"] == unmodClientCachedItem.Uid))
