@@ -34,40 +34,40 @@ namespace Paprika.Migrations
             this.CreateTable("dbo.Bookmarks",  (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Pattern = (c.String()),
-                        Url = (c.String()),
-                        Ordinal = (c.Int(nullable: false)),
-                        Description = (c.String()),
-                        Name = (c.String())
+                        Id = c.Int(nullable: false, identity: true),
+                        Pattern = c.String(),
+                        Url = c.String(),
+                        Ordinal = c.Int(nullable: false),
+                        Description = c.String(),
+                        Name = c.String()
                     }).PrimaryKey(t => t.Id);
             
             this.CreateTable("dbo.GroceryListItems", (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        ItemCategory = (c.String()),
-                        PackageString = (c.String()),
-                        PurchaseAmount = (c.String()),
-                        UseCount = (c.Boolean(nullable: false)),
-                        Quantity = (c.Int(nullable: false)),
-                        FractionAmount = (c.String()),
-                        Notes = (c.String())
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        ItemCategory = c.String(),
+                        PackageString = c.String(),
+                        PurchaseAmount = c.String(),
+                        UseCount = c.Boolean(nullable: false),
+                        Quantity = c.Int(nullable: false),
+                        FractionAmount = c.String(),
+                        Notes = c.String()
                     })
                     .PrimaryKey(t => t.Id);
             
             this.CreateTable("dbo.Meals",  (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        DateCreated = (c.DateTime()),
-                        UseCount = (c.Int(nullable: false)),
-                        Servings = (c.Int(nullable: false)),
-                        TotalTimeRequired = (c.String()),
-                        TimeRequired = (c.String()),
-                        Recipe_Id = (c.Int()),
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        DateCreated = c.DateTime(),
+                        UseCount = c.Int(nullable: false),
+                        Servings = c.Int(nullable: false),
+                        TotalTimeRequired = c.String(),
+                        TimeRequired = c.String(),
+                        Recipe_Id = c.Int(),
                     })
                     .PrimaryKey(t => t.Id)
                     .ForeignKey("dbo.Recipes", t => t.Recipe_Id)
@@ -76,40 +76,40 @@ namespace Paprika.Migrations
             this.CreateTable("dbo.Recipes",  (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        DateCreated = (c.DateTime()),
-                        Name = (c.String()),
-                        Description = (c.String()),
-                        Directions = (c.String()),
-                        HashValue = (c.String()),
-                        PreparationTime = (c.String()),
-                        CookTime = (c.String()),
-                        TotalTime = (c.String()),
-                        Source = (c.String()),
-                        Course = (c.String()),
-                        UseCount = (c.Int(nullable: false)),
-                        Favorite = (c.Boolean(nullable: false)),
-                        ImagePath = (c.String()),
-                        ImageName = (c.String()),
-                        OriginalModifiedDate = (c.String()),
-                        Serving = (c.String()),
-                        Slop = (c.String()),
-                        Qualifier = (c.String()),
-                        MyNotes = (c.String()),
-                        ImageExtension = (c.String()),
-                        Complexity = (c.String())
+                        Id = c.Int(nullable: false, identity: true),
+                        DateCreated = c.DateTime(),
+                        Name = c.String(),
+                        Description = c.String(),
+                        Directions = c.String(),
+                        HashValue = c.String(),
+                        PreparationTime = c.String(),
+                        CookTime = c.String(),
+                        TotalTime = c.String(),
+                        Source = c.String(),
+                        Course = c.String(),
+                        UseCount = c.Int(nullable: false),
+                        Favorite = c.Boolean(nullable: false),
+                        ImagePath = c.String(),
+                        ImageName = c.String(),
+                        OriginalModifiedDate = c.String(),
+                        Serving = c.String(),
+                        Slop = c.String(),
+                        Qualifier = c.String(),
+                        MyNotes = c.String(),
+                        ImageExtension = c.String(),
+                        Complexity = c.String()
                     })
                     .PrimaryKey(t => t.Id);
             
             this.CreateTable("dbo.RecipeCategories", (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        Ordinal = (c.Int(nullable: false)),
-                        Slop = (c.String()),
-                        Description = (c.String()),
-                        Parent_Id = (c.Int())
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        Ordinal = c.Int(nullable: false),
+                        Slop = c.String(),
+                        Description = c.String(),
+                        Parent_Id = c.Int()
                     })
                     .PrimaryKey(t => t.Id)
                     .ForeignKey("dbo.RecipeCategories", t => t.Parent_Id)
@@ -118,13 +118,13 @@ namespace Paprika.Migrations
             this.CreateTable("dbo.MenuItems", (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        MealIndex = (c.Int(nullable: false)),
-                        Slop = (c.String()),
-                        Day = (c.String()),
-                        Menu_Id = (c.Int()),
-                        Recipe_Id = (c.Int())
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        MealIndex = c.Int(nullable: false),
+                        Slop = c.String(),
+                        Day = c.String(),
+                        Menu_Id = c.Int(),
+                        Recipe_Id = c.Int()
                     })
                     .PrimaryKey(t => t.Id)
                     .ForeignKey("dbo.Menus", t => t.Menu_Id)
@@ -135,35 +135,35 @@ namespace Paprika.Migrations
             this.CreateTable("dbo.Menus",  (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        Notes = (c.String()),
-                        Width = (c.Int(nullable: false)),
-                        Slop = (c.String()),
-                        Description = (c.String())
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        Notes = c.String(),
+                        Width = c.Int(nullable: false),
+                        Slop = c.String(),
+                        Description = c.String()
                     })
                     .PrimaryKey(t => t.Id);
             
             this.CreateTable("dbo.PantryItems", (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        Name = (c.String()),
-                        Place = (c.String()),
-                        Code = (c.String()),
-                        Primary = (c.String())
+                        Id = c.Int(nullable: false, identity: true),
+                        Name = c.String(),
+                        Place = c.String(),
+                        Code = c.String(),
+                        Primary = c.String()
                     })
                     .PrimaryKey(t => t.Id);
             
             this.CreateTable("dbo.SyncStatus", (c) =>
                     new
                     {
-                        Id = (c.Int(nullable: false, identity: true)),
-                        SyncFile = (c.String()),
-                        LastSync = (c.Int(nullable: false))
+                        Id = c.Int(nullable: false, identity: true),
+                        SyncFile = c.String(),
+                        LastSync = c.Int(nullable: false)
                     }).PrimaryKey(t => t.Id);
             
-            this.CreateTable("dbo.Recipe_RecipeCategory", (c) => new { Recipe_Id = (c.Int(nullable: false)), RecipeCategory_Id = (c.Int(nullable: false)) })
+            this.CreateTable("dbo.Recipe_RecipeCategory", (c) => new { Recipe_Id = c.Int(nullable: false), RecipeCategory_Id = c.Int(nullable: false) })
                 .PrimaryKey(t => new { t.Recipe_Id, t.RecipeCategory_Id })
                 .ForeignKey("dbo.Recipes", t => t.Recipe_Id)
                 .ForeignKey("dbo.RecipeCategories", t => t.RecipeCategory_Id)
