@@ -144,7 +144,7 @@ namespace Paprika.Ingredients
                 }
 
                 // This stays true when no merge happened, and then the item gets its own row.
-                bool bItemFound = true;
+                bool needsNew = true;
                 // Merging is limited to the current section, so equal ingredients in different
                 // aisles or recipes stay as separate rows.
                 if (showConsolidated)
@@ -161,14 +161,14 @@ namespace Paprika.Ingredients
                             // item and outta here.
                             consolidatedItem.Name = consolidatedName;
                             consolidatedItem.Items.Add(item);
-                            bItemFound = false;
+                            needsNew = false;
                             break;
                         }
                     }
                 }
 
                 // otherwise create a new list item to add
-                if (bItemFound)
+                if (needsNew)
                 {
                     var newItem = new ConsolidatedItem();
                     newItem.Name = item.Name;
