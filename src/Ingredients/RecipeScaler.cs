@@ -67,27 +67,27 @@ namespace Paprika.Ingredients
             {
                 if (fractionString1 != null && fractionString2 != null)
                 {
-                    var a = int.Parse(intString1);
-                    var b = int.Parse(fractionString1);
-                    var c = int.Parse(fractionString2);
+                    var whole = int.Parse(intString1);
+                    var numerator = int.Parse(fractionString1);
+                    var denominator = int.Parse(fractionString2);
                     // "3 1/2": 3*2+1 over 2 = 7/2.
-                    quantity = new Fraction(a * c + b, c); // 3 1/2 -> combine the ints
+                    quantity = new Fraction(whole * denominator + numerator, denominator); // 3 1/2 -> combine the ints
                 }
                 else if (fractionString3 != null)
                 {
-                    var a = int.Parse(intString1);
-                    var b = int.Parse(fractionString3);
+                    var numerator = int.Parse(intString1);
+                    var denominator = int.Parse(fractionString3);
                     // Group 1 is the numerator here because "/n" follows it directly.
-                    quantity = new Fraction(a, b); // 1/2
+                    quantity = new Fraction(numerator, denominator); // 1/2
                 }
                 else if (fractionString4 != null)
                 {
-                    Fraction sqf = IngredientParser.SharedParser.ConvertFraction(fractionString4).Value;
-                    var a = int.Parse(intString1);
-                    var b = sqf.Denominator;
-                    var c = sqf.Numerator;
+                    Fraction glyphFraction = IngredientParser.SharedParser.ConvertFraction(fractionString4).Value;
+                    var whole = int.Parse(intString1);
+                    var denominator = glyphFraction.Denominator;
+                    var numerator = glyphFraction.Numerator;
                     // "3½" with ½ read as 1/2: (3*2+1)/2 = 7/2.
-                    quantity = new Fraction(a * b + c, b); // 3+½
+                    quantity = new Fraction(whole * denominator + numerator, denominator); // 3+½
                 }
                 else if (intString1.Contains(".")) // test for decimal string
                 {
@@ -95,8 +95,8 @@ namespace Paprika.Ingredients
                     {
                         // Strings like "1.2.3" still match [\d\.]+; the parse failure leaves
                         // quantity null, so the ingredient comes back unchanged.
-                        var s = decimal.Parse(intString1, CultureInfo.InvariantCulture);
-                        quantity = new Fraction(s); // 1.25
+                        var decimalValue = decimal.Parse(intString1, CultureInfo.InvariantCulture);
+                        quantity = new Fraction(decimalValue); // 1.25
                     }
                     catch
                     {
@@ -191,7 +191,7 @@ namespace Paprika.Ingredients
             int index2 = m.Groups[2].Success ? m.Groups[2].Index : -1;
             int length2 = m.Groups[2].Success ? m.Groups[2].Length : -1;
 
-            var builder2 = new StringBuilder(servings);
+            var builder = new StringBuilder(servings);
             // Same order as ScaleIngredients: the second number is replaced before the first so
             // that index1 stays valid.
             if (index2 >= 0 && length2 >= 0)
@@ -199,7 +199,7 @@ namespace Paprika.Ingredients
                 var range = servings.Substring(index2, length2);
                 Fraction from = new Fraction(int.Parse(range));
                 Fraction to = from.Multiply(fraction.Value);
-                builder2.Replace(range, IngredientParser.MixedNumber(to), index2, length2);
+                builder.Replace(range, IngredientParser.MixedNumber(to), index2, length2);
             }
 
             if (index1 >= 0 && length1 >= 0)
@@ -207,11 +207,11 @@ namespace Paprika.Ingredients
                 var serving = servings.Substring(index1, length1);
                 Fraction from = new Fraction(int.Parse(serving));
                 Fraction to = from.Multiply(fraction.Value);
-                builder2.Replace(serving, IngredientParser.MixedNumber(to), index1, length1);
+                builder.Replace(serving, IngredientParser.MixedNumber(to), index1, length1);
             }
 
             // The marker is appended whenever scaling runs, even if no leading number matched.
-            return string.Format("{0} ({1})", builder2.ToString(), "Scaled");
+            return string.Format("{0} ({1})", builder.ToString(), "Scaled");
         }
 
         /// <summary>
@@ -252,14 +252,14 @@ namespace Paprika.Ingredients
                         return null;
                     }
 
-                    int a, b, c;
-                    if (!int.TryParse(parts[0], out a) || !int.TryParse(intParts[0], out b) || !int.TryParse(intParts[1], out c) || c == 0)
+                    int whole, numerator, denominator;
+                    if (!int.TryParse(parts[0], out whole) || !int.TryParse(intParts[0], out numerator) || !int.TryParse(intParts[1], out denominator) || denominator == 0)
                     {
                         return null;
                     }
 
                     // "2 1/2": 2*2+1 over 2 = 5/2.
-                    return new Fraction(new BigInteger(a * c + b), new BigInteger(c)); // 3 1/2 -> combine the ints     
+                    return new Fraction(new BigInteger(whole * denominator + numerator), new BigInteger(denominator)); // 3 1/2 -> combine the ints     
                 }
                 else if (parts.Length == 1) // just 1/2 or 1/33, 3/1/3
                 {
@@ -284,20 +284,20 @@ namespace Paprika.Ingredients
                 if (number.Contains("%")) // 50%
                 {
                     // "33.3333%" becomes 0.333333, which is then rounded to 0.333.
-                    decimal a;
-                    if (!decimal.TryParse(number.Replace("%", ""), out a))
+                    decimal percent;
+                    if (!decimal.TryParse(number.Replace("%", ""), out percent))
                     {
                         return null;
                     }
 
-                    return new Fraction(Math.Round(a / 100, 3));
+                    return new Fraction(Math.Round(percent / 100, 3));
                 }
                 else
                 {
                     try
                     {
-                        var a = decimal.Parse(number);
-                        return new Fraction(Math.Round(a, 3));
+                        var decimalValue = decimal.Parse(number);
+                        return new Fraction(Math.Round(decimalValue, 3));
                     }
                     catch
                     {
