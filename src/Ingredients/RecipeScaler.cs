@@ -43,18 +43,18 @@ namespace Paprika.Ingredients
             }
 
             Match m = quantityRegex.Match(ingredient);
-            var intString1 = m.Groups[1].Success ? m.Groups[1].Value : null;
-            var fractionString1 = m.Groups[2].Success ? m.Groups[2].Value : null;
-            var fractionString2 = m.Groups[3].Success ? m.Groups[3].Value : null;
-            var fractionString3 = m.Groups[4].Success ? m.Groups[4].Value : null;
-            var fractionString4 = m.Groups[5].Success ? m.Groups[5].Value : null;
+            var leadingString = m.Groups[1].Success ? m.Groups[1].Value : null;
+            var numeratorString = m.Groups[2].Success ? m.Groups[2].Value : null;
+            var denominatorString = m.Groups[3].Success ? m.Groups[3].Value : null;
+            var slashDenominatorString = m.Groups[4].Success ? m.Groups[4].Value : null;
+            var glyphString = m.Groups[5].Success ? m.Groups[5].Value : null;
 
             // No quantity?
-            if (intString1 == null &&
-                fractionString1 == null &&
-                fractionString2 == null &&
-                fractionString3 == null &&
-                fractionString4 == null)
+            if (leadingString == null &&
+                numeratorString == null &&
+                denominatorString == null &&
+                slashDenominatorString == null &&
+                glyphString == null)
             {
                 // Text with no leading quantity is left untouched.
                 return ingredient;
@@ -63,39 +63,39 @@ namespace Paprika.Ingredients
             Fraction? quantity = null;
 
             // Calculate the quantity
-            if (intString1 != null)
+            if (leadingString != null)
             {
-                if (fractionString1 != null && fractionString2 != null)
+                if (numeratorString != null && denominatorString != null)
                 {
-                    var whole = int.Parse(intString1);
-                    var numerator = int.Parse(fractionString1);
-                    var denominator = int.Parse(fractionString2);
+                    var whole = int.Parse(leadingString);
+                    var numerator = int.Parse(numeratorString);
+                    var denominator = int.Parse(denominatorString);
                     // "3 1/2": 3*2+1 over 2 = 7/2.
                     quantity = new Fraction(whole * denominator + numerator, denominator); // 3 1/2 -> combine the ints
                 }
-                else if (fractionString3 != null)
+                else if (slashDenominatorString != null)
                 {
-                    var numerator = int.Parse(intString1);
-                    var denominator = int.Parse(fractionString3);
+                    var numerator = int.Parse(leadingString);
+                    var denominator = int.Parse(slashDenominatorString);
                     // Group 1 is the numerator here because "/n" follows it directly.
                     quantity = new Fraction(numerator, denominator); // 1/2
                 }
-                else if (fractionString4 != null)
+                else if (glyphString != null)
                 {
-                    Fraction glyphFraction = IngredientParser.SharedParser.ConvertFraction(fractionString4).Value;
-                    var whole = int.Parse(intString1);
+                    Fraction glyphFraction = IngredientParser.SharedParser.ConvertFraction(glyphString).Value;
+                    var whole = int.Parse(leadingString);
                     var denominator = glyphFraction.Denominator;
                     var numerator = glyphFraction.Numerator;
                     // "3½" with ½ read as 1/2: (3*2+1)/2 = 7/2.
                     quantity = new Fraction(whole * denominator + numerator, denominator); // 3+½
                 }
-                else if (intString1.Contains(".")) // test for decimal string
+                else if (leadingString.Contains(".")) // test for decimal string
                 {
                     try
                     {
                         // Strings like "1.2.3" still match [\d\.]+; the parse failure leaves
                         // quantity null, so the ingredient comes back unchanged.
-                        var decimalValue = decimal.Parse(intString1, CultureInfo.InvariantCulture);
+                        var decimalValue = decimal.Parse(leadingString, CultureInfo.InvariantCulture);
                         quantity = new Fraction(decimalValue); // 1.25
                     }
                     catch
@@ -105,16 +105,16 @@ namespace Paprika.Ingredients
                 }
                 else
                 {
-                    quantity = new Fraction(int.Parse(intString1)); // just an integer           
+                    quantity = new Fraction(int.Parse(leadingString)); // just an integer           
                 }
             }
-            else if (fractionString1 != null && fractionString2 != null)
+            else if (numeratorString != null && denominatorString != null)
             {
-                quantity = new Fraction(int.Parse(fractionString1), int.Parse(fractionString2)); // - 1/2
+                quantity = new Fraction(int.Parse(numeratorString), int.Parse(denominatorString)); // - 1/2
             }
-            else if (fractionString4 != null)
+            else if (glyphString != null)
             {
-                quantity = IngredientParser.SharedParser.ConvertFraction(fractionString4); // just a fraction
+                quantity = IngredientParser.SharedParser.ConvertFraction(glyphString); // just a fraction
             }
 
             // If could not gain a quantity then bail
