@@ -113,8 +113,8 @@ namespace Paprika.Ingredients
 
             foreach (var threshold in thresholds)
             {
-                var tunit = (string)threshold["unit"];
-                if (scaledUnit.Equals(tunit))
+                var thresholdUnit = (string)threshold["unit"];
+                if (scaledUnit.Equals(thresholdUnit))
                 {
                     convertTo = (string)threshold["convert_to"];
                     quantityThreshold = (int)(Int64)threshold["quantity"];
