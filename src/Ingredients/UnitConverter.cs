@@ -105,16 +105,13 @@ namespace Paprika.Ingredients
         /// </summary>
         public Fraction ScaleUnit(Fraction quantity, string unit, out string newUnitName)
         {
-            var scaledQuantity = quantity;
-            var scaledUnit = unit;
-
             string convertTo = null;
             int? quantityThreshold = null;
 
             foreach (var threshold in thresholds)
             {
                 var thresholdUnit = (string)threshold["unit"];
-                if (scaledUnit.Equals(thresholdUnit))
+                if (unit.Equals(thresholdUnit))
                 {
                     convertTo = (string)threshold["convert_to"];
                     quantityThreshold = (int)(Int64)threshold["quantity"];
@@ -122,17 +119,14 @@ namespace Paprika.Ingredients
                 }
             }
 
-            if (convertTo != null && quantityThreshold != null && scaledQuantity.ToDouble() > Convert.ToDouble(quantityThreshold))
+            if (convertTo != null && quantityThreshold != null && quantity.ToDouble() > Convert.ToDouble(quantityThreshold))
             {
-                string newUnit;
-                var newQuantity = ConvertUnit(scaledQuantity, scaledUnit, convertTo, out newUnit);
-                newUnitName = newUnit;
-                return newQuantity;
+                return ConvertUnit(quantity, unit, convertTo, out newUnitName);
             }
 
             // no conversion
-            newUnitName = scaledUnit;
-            return scaledQuantity;
+            newUnitName = unit;
+            return quantity;
         }
     }
 }
