@@ -33,7 +33,7 @@ namespace Paprika.Ingredients
         private List<string> half;
         private List<string> quarter;
         private List<string> single;
-        private Dictionary<string, List<List<string>>> multiWordUnits;
+        private Dictionary<string, List<List<string>>> multiWordEntries;
         private List<string> units;
         private List<string> aisles;
         private UnitConverter _converter;
@@ -99,7 +99,7 @@ namespace Paprika.Ingredients
                     // starting with that word, in the order adjectives, phrases, preparations,
                     // terminators. Single-word entries are left out because the plain list checks
                     // already find them.
-                    multiWordUnits = new Dictionary<string, List<List<string>>>();
+                    multiWordEntries = new Dictionary<string, List<List<string>>>();
                     List<List<string>> multiWordLists = new List<List<string>>();
                     multiWordLists.Add(adjectives);
                     multiWordLists.Add(phrases);
@@ -113,11 +113,11 @@ namespace Paprika.Ingredients
                             if (parts.Length > 1)
                             {
                                 string firstWord = parts[0];
-                                List<List<string>> list = DictionaryUtil.GetValueOrDefault(multiWordUnits, firstWord);
+                                List<List<string>> list = DictionaryUtil.GetValueOrDefault(multiWordEntries, firstWord);
                                 if (list == null)
                                 {
                                     list = new List<List<string>>();
-                                    multiWordUnits[firstWord] = list;
+                                    multiWordEntries[firstWord] = list;
                                 }
 
                                 List<string> additionalWords = new List<string>();
@@ -371,7 +371,7 @@ namespace Paprika.Ingredients
 
                 // The joined value keeps the first word's type, so the list checks below must go
                 // by value.
-                var multiWords = DictionaryUtil.GetValueOrDefault(multiWordUnits, value);
+                var multiWords = DictionaryUtil.GetValueOrDefault(multiWordEntries, value);
                 if (multiWords != null)
                 {
                     foreach (var multiWord in multiWords)
@@ -630,7 +630,7 @@ namespace Paprika.Ingredients
                 // when they match. The type stays that of the first word, so the checks below go
                 // by value. Candidates are tried in the order the lists were added in the
                 // constructor.
-                var multiWords = DictionaryUtil.GetValueOrDefault(multiWordUnits, value);
+                var multiWords = DictionaryUtil.GetValueOrDefault(multiWordEntries, value);
                 if (multiWords != null)
                 {
                     foreach (var multiWord in multiWords)
