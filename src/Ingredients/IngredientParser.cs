@@ -338,7 +338,7 @@ namespace Paprika.Ingredients
         /// </summary>
         public string GetAisle(string name, out string ingredient)
         {
-            bool indentation = false;
+            bool inParentheses = false;
             List<string> matches = new List<string>();
             List<String> buffer = new List<string>();
 
@@ -355,16 +355,16 @@ namespace Paprika.Ingredients
                     // the checks below.
                     if (value.Equals("("))
                     {
-                        indentation = true;
+                        inParentheses = true;
                     }
 
                     if (value.Equals(")"))
                     {
-                        indentation = false;
+                        inParentheses = false;
                     }
                 }
 
-                if (indentation)
+                if (inParentheses)
                 {
                     continue;
                 }
@@ -588,7 +588,7 @@ namespace Paprika.Ingredients
 
         private Dictionary<string, object> ExtractIngredientInformation(string name)
         {
-            bool indented = false;
+            bool inParentheses = false;
             bool inRange = false;
             Fraction? quantity = null;
             string range = null;
@@ -612,16 +612,16 @@ namespace Paprika.Ingredients
                 {
                     if (value.Equals("("))
                     {
-                        indented = true;
+                        inParentheses = true;
                     }
 
                     if (value.Equals(")"))
                     {
-                        indented = false;
+                        inParentheses = false;
                     }
                 }
 
-                if (indented)
+                if (inParentheses)
                 {
                     continue;
                 }
