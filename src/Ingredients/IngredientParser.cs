@@ -135,11 +135,11 @@ namespace Paprika.Ingredients
                     // A unit entry is either an object whose variations are [name, plural] pairs,
                     // or one [name, plural] array. Both need two elements. The plural is added
                     // only when it differs from the name.
-                    foreach (JToken o in parser["units"].ToObject<List<JToken>>())
+                    foreach (JToken unitEntry in parser["units"].ToObject<List<JToken>>())
                     {
-                        if (o is JObject)
+                        if (unitEntry is JObject)
                         {
-                            var variations = o["variations"].ToObject<List<List<string>>>();
+                            var variations = unitEntry["variations"].ToObject<List<List<string>>>();
                             foreach (var variation in variations)
                             {
                                 string name = variation[0];
@@ -151,10 +151,10 @@ namespace Paprika.Ingredients
                                 }
                             }
                         }
-                        else if (o is JArray)
+                        else if (unitEntry is JArray)
                         {
-                            string name = (string)((JArray)o)[0];
-                            string pluralized = (string)((JArray)o)[1];
+                            string name = (string)((JArray)unitEntry)[0];
+                            string pluralized = (string)((JArray)unitEntry)[1];
                             units.Add(name);
                             if (!name.Equals(pluralized))
                             {
@@ -867,11 +867,11 @@ namespace Paprika.Ingredients
                         // Should the new quantity be converted to the old unit?
                         if (quantityCurrent.HasValue && quantityNew.HasValue)
                         {
-                            string validated;
-                            quantityNew = _converter.ConvertUnit(quantityNew.Value, foundNew.Canonical, foundCurrent.Canonical, out validated);
+                            string convertedUnit;
+                            quantityNew = _converter.ConvertUnit(quantityNew.Value, foundNew.Canonical, foundCurrent.Canonical, out convertedUnit);
                             if (quantityRangeNew.HasValue)
                             {
-                                quantityRangeNew = _converter.ConvertUnit(quantityRangeNew.Value, foundNew.Canonical, foundCurrent.Canonical, out validated);
+                                quantityRangeNew = _converter.ConvertUnit(quantityRangeNew.Value, foundNew.Canonical, foundCurrent.Canonical, out convertedUnit);
                             }
                         }
                     }
@@ -939,11 +939,11 @@ namespace Paprika.Ingredients
                     // Try to scale the unit up (like 16 ounces -> 1 pound)
                     if (quantity.HasValue && !quantityRange.HasValue)
                     {
-                        string validated;
-                        quantity = _converter.ScaleUnit(quantity.Value, existingUnit.Canonical, out validated);
-                        if (!validated.Equals(existingUnit.Canonical))
+                        string scaledUnit;
+                        quantity = _converter.ScaleUnit(quantity.Value, existingUnit.Canonical, out scaledUnit);
+                        if (!scaledUnit.Equals(existingUnit.Canonical))
                         {
-                            existingUnit = FetchUnit(validated);
+                            existingUnit = FetchUnit(scaledUnit);
                         }
                     }
                 }
