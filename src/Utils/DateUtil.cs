@@ -64,12 +64,12 @@ namespace Paprika.Utils
 
             // gets the first week day on or before the date, so we could end up with the date we've received if it's already the 
             // first day of the week
-            var sd = date.StartOfDay();
+            var startOfDay = date.StartOfDay();
             // DayOfWeek counts Sunday as 0. Example with Monday as the first day: a Sunday gives 0
             // - 1 = -1, which wraps to 6, so the result is six days earlier.
-            int diff = sd.DayOfWeek - firstDay;
+            int diff = startOfDay.DayOfWeek - firstDay;
             if (diff < 0) diff += 7;
-            return sd.AddDays(-diff);
+            return startOfDay.AddDays(-diff);
         }
 
         /// <summary>
@@ -87,10 +87,10 @@ namespace Paprika.Utils
         public static List<DateTime> GetDaysInWeek(this DateTime date)
         {
             List<DateTime> days = new List<DateTime>();
-            var flDate = date.FirstDayOfWeek();
+            var firstDay = date.FirstDayOfWeek();
             for (int i = 0; i < 7; i ++)
             {
-                days.Add(flDate.AddDays(i));            
+                days.Add(firstDay.AddDays(i));            
             }
             return days;
         }
