@@ -224,9 +224,7 @@ namespace Paprika.Utils
                 }
             }
 
-            var bmp = BitmapSource.Create(width, height, source.DpiX, source.DpiY, source.Format, source.Palette, pixelData, stride);
-
-            return bmp;
+            return BitmapSource.Create(width, height, source.DpiX, source.DpiY, source.Format, source.Palette, pixelData, stride);
         }
     }
 }
